@@ -341,7 +341,7 @@ internal static class BountyPlacement
         }
 
         // Third: the cell farthest from every open spot that passes at all.
-        int[] order = Enumerable.Range(0, count).ToArray();
+        int[] order = Enumerable.Range(0, clearance.Length).ToArray();
         // Sorts the cell indices by the negated clearance keys, which puts them in descending
         // order of clearance.
         Array.Sort(clearance.Select(value => -value).ToArray(), order);

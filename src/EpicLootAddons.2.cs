@@ -6,65 +6,6 @@ using UnityEngine;
 
 namespace EvleNo
 {
-    internal static class EpicLootAddons
-    {
-        internal const string OriginalModId = "authorone.valheim.epiclootaddons";
-        internal const string OriginalModName = "Epic Loot Add-ons";
-
-        /// <summary>
-        /// The order here matters. The provider and effect setup run through run before the patches
-        /// that depend on them.
-        /// </summary>
-        internal static void Enable(Action<Type> patch, Action<string, Action> run)
-        {
-            run("Enchanting table chests", ChestMaterials.Initialize);
-            patch(typeof(ChestMaterials.Track));
-            patch(typeof(ChestMaterials.SacrificeList));
-            patch(typeof(ChestMaterials.Checkboxes));
-            patch(typeof(SacrificeDoubles));
-            run("Damage stacking and Double/Triple Shot cost", EffectRules.Initialize);
-            patch(typeof(EffectRules.Reloaded));
-            patch(typeof(SummonLimit));
-            patch(typeof(ShardClashes));
-            patch(typeof(LuckyLootMessage));
-            patch(typeof(LuckyLootMessage.Register));
-            patch(typeof(LuckyBirds));
-            patch(typeof(LuckyBirds.Drops));
-            patch(typeof(EitrTooltip));
-            // Chest loading is patched only when Epic Loot lacks its own fixes, so the two never
-            // patch the same thing.
-            if (!EpicLootFeatures.EpicLootHasFixes)
-            {
-                patch(typeof(FasterChestLoading));
-                patch(typeof(FasterChestLoading.Loaded));
-            }
-            patch(typeof(EnchantLooks.Effects));
-            patch(typeof(EnchantLooks.Textures));
-            EnchantLooks.Watch();
-        }
-
-        /// <summary>
-        /// Returns the display name of any installed mod that already provides these features, or
-        /// null when none is found. The combined mod is checked before the separate ones.
-        /// </summary>
-        internal static string InstalledOriginal()
-        {
-            if (Chainloader.PluginInfos.ContainsKey(OriginalModId)) return OriginalModName;
-            foreach (string id in SeparateMods)
-                if (Chainloader.PluginInfos.TryGetValue(id, out BepInEx.PluginInfo info))
-                    return info.Metadata.Name;
-            return null;
-        }
-
-        private static readonly string[] SeparateMods =
-        {
-            "authorone.valheim.epiclootstoragematerials", "authorone.valheim.epiclootfixes",
-            "authorone.valheim.enchantglowtoggle", "authorone.valheim.shardexclusivity",
-            "authortwo.valheim.epiclootstoragematerials", "authortwo.valheim.epiclootfixes",
-            "authortwo.valheim.enchantglowtoggle", "authortwo.valheim.shardexclusivity"
-        };
-    }
-
     internal static class ChestMaterials
     {
         private const string ProviderId = "potato.tweaks.nearbychests";

@@ -3,23 +3,8 @@ using UnityEngine;
 
 namespace EvleNo;
 
-internal static class GameFixes
+internal static partial class GameFixes
 {
-    /// <summary>
-    /// Patch classes applied as a group.
-    /// </summary>
-    internal static readonly System.Type[] Patches =
-    {
-        typeof(BowRelease),
-        typeof(QueuedBowRelease),
-        typeof(ShipDeckMelee),
-        typeof(ShamanShield),
-        typeof(PlantGrowthChecks),
-        typeof(FirstPlantGrowthCheck),
-        typeof(OreSupport),
-        typeof(PickableRegrowth),
-    };
-
     internal static readonly AccessTools.FieldRef<Character, bool> AttackHold =
         AccessTools.FieldRefAccess<Character, bool>("m_attackHold");
     internal static readonly AccessTools.FieldRef<Character, bool> Blocking =

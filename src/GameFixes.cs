@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace EvleNo
 {
-    static class GameFixes
+    static partial class GameFixes
     {
         internal static readonly Type[] Patches =
         {
@@ -17,7 +17,9 @@ namespace EvleNo
             typeof(PlantGrowthChecks),
             typeof(FirstPlantGrowthCheck),
             typeof(OreSupport),
-            typeof(PickableRegrowth)
+            typeof(PickableRegrowth),
+            typeof(BowRelease),
+            typeof(QueuedBowRelease)
         };
     }
 

@@ -401,7 +401,7 @@ namespace EvleNo
 
         // Records the visible rows and the quiver on the player's own new grave
         [HarmonyPatch(typeof(TombStone), "Setup")]
-        static class RecordRows
+        internal static class RecordRows
         {
             static void Postfix(long ownerUID, ZNetView ___m_nview)
             {
@@ -426,7 +426,7 @@ namespace EvleNo
 
         // Notes where the worn quiver was just before the grave is created
         [HarmonyPatch(typeof(Player), "CreateTombStone")]
-        static class RememberQuiver
+        internal static class RememberQuiver
         {
             static void Prefix(Player __instance)
             {
@@ -457,7 +457,7 @@ namespace EvleNo
         }
 
         [HarmonyPatch(typeof(Container), "RPC_TakeAllResponse")]
-        static class AutomaticPickup
+        internal static class AutomaticPickup
         {
             /// <summary>
             /// This runs after other prefixes. If one of them already skipped the original,
@@ -473,7 +473,7 @@ namespace EvleNo
         }
 
         [HarmonyPatch(typeof(InventoryGui), "OnTakeAll")]
-        static class TakeAll
+        internal static class TakeAll
         {
             [HarmonyPriority(Priority.Last)]
             static bool Prefix(Container ___m_currentContainer, bool __runOriginal)

@@ -27,7 +27,7 @@ namespace EvleNo
     [BepInDependency("wheeze.valheim.dimmercombatparticleeffects", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("hansenbansen.doublebed", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("com.koendertjh.trophyassister", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("digi.valheim.epiclootaddons", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("fentetor.valheim.epiclootaddons", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInIncompatibility("valheim.epiclootprogressionfix")]
     [BepInDependency("org.bepinex.plugins.spearfishing", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("TastyChickenLegs.DropMoreLoot", BepInDependency.DependencyFlags.SoftDependency)]
@@ -99,6 +99,8 @@ namespace EvleNo
         internal static ConfigEntry<bool> RecycleEnabled, RecycleUpgrades, RecycleConfirmHotbar;
         internal static ConfigEntry<float> RecycleShare;
         internal static ConfigEntry<KeyCode> RecycleKey;
+        // Read by AttackCancel.cs; the option moved to another mod, so it is left unbound.
+        internal static ConfigEntry<bool> AttackCancelEnabled;
         internal static ConfigEntry<bool> TrayEnabled;
         internal static ConfigEntry<int> ItemStackSize;
         internal static ConfigEntry<bool> RowsEarlier, RowsThird, InventorySlotsVisibility, DeathMarkerButton;

@@ -11,9 +11,9 @@ namespace EvleNo;
 /// </summary>
 internal static class QuickStackSlots
 {
-    internal const string QuickStackId = "exampleauthor.quick_stack_store";
+    internal const string QuickStackId = "goldenrevolver.quick_stack_store";
 
-    private const string SlotsId = "examplemodder.mods.equipmentandquickslots";
+    private const string SlotsId = "randyknapp.mods.equipmentandquickslots";
     private static Func<int> visibleRows;
     private static MethodInfo slotAt;
     private static PropertyInfo isQuickSlot;

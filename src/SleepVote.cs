@@ -16,7 +16,7 @@ internal static class SleepVote
 {
     internal static readonly System.Type[] Patches = new[] { typeof(Count), typeof(OnlyVoters) };
 
-    private static readonly int IgnoreSleep = "DEV_GhostIgnoreSleep".GetHashCode();
+    private static readonly int IgnoreSleep = "DEV_GhostIgnoreSleep".GetStableHashCode();
     private static readonly HashSet<ZDOID> Voters = new();
 
     private static bool voted;

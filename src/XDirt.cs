@@ -50,7 +50,7 @@ namespace EvleNo
 
         // A falling log hitting something spawns its impact effect here
         [HarmonyPatch(typeof(ImpactEffect), "OnCollisionEnter")]
-        static class Impact
+        internal static class Impact
         {
             static void Prefix(ImpactEffect __instance, out bool __state)
             {
@@ -73,7 +73,7 @@ namespace EvleNo
         }
 
         [HarmonyPatch(typeof(EffectList), "Create")]
-        static class Created
+        internal static class Created
         {
             static void Postfix(GameObject[] __result)
             {
@@ -161,7 +161,7 @@ namespace EvleNo
         // Multiplies the produced stack; a fractional part becomes one more item by chance, and
         // anything over the product's stack size is spawned in further stacks.
         [HarmonyPatch(typeof(Smelter), "Spawn")]
-        static class Output
+        internal static class Output
         {
             // set while the extra stacks are spawned, so they aren't scaled again
             static bool extra;
@@ -205,7 +205,7 @@ namespace EvleNo
         }
 
         [HarmonyPatch(typeof(Windmill), "GetPowerOutput")]
-        static class WindPower
+        internal static class WindPower
         {
             static readonly AccessTools.FieldRef<Windmill, float> Cover = AccessTools.FieldRefAccess<Windmill, float>("m_cover");
             static void Postfix(Windmill __instance, ref float __result)
