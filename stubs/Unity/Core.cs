@@ -39,13 +39,20 @@ namespace UnityEngine
         public static void DestroyImmediate(Object obj)
         {
             if (obj is null || obj.m_destroyed) return;
-            obj.OnDestroyed();
+            obj.MarkDestroyed();
         }
-        internal virtual void OnDestroyed() => m_destroyed = true;
+        internal virtual void MarkDestroyed() => m_destroyed = true;
         public static void DontDestroyOnLoad(Object obj) { }
 
         public static T Instantiate<T>(T original) where T : Object => (T)original.Clone(null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)original.Clone(parent);
+        public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
+        {
+            if (!instantiateInWorldSpace) return Instantiate(original, parent);
+            var copy = (T)original.Clone(null);
+            (copy is GameObject g ? g.transform : (copy as Component)?.transform)?.SetParent(parent, true);
+            return copy;
+        }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             var copy = (T)original.Clone(null);
@@ -63,12 +70,15 @@ namespace UnityEngine
         internal virtual Object Clone(Transform parent) => (Object)MemberwiseClone();
 
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object =>
-            GameObject.s_all.Where(g => g && g.activeInHierarchy).SelectMany(g => g.m_components).OfType<T>().Where(c => c).ToArray();
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, mode);
+        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
+            GameObject.s_all.Where(g => g && (findObjectsInactive == FindObjectsInactive.Include || g.activeInHierarchy))
+                .SelectMany(g => g.m_components).OfType<T>().Where(c => c).ToArray();
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     }
 
     public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsInactive { Exclude, Include }
 
     public sealed partial class GameObject : Object
     {
@@ -107,6 +117,18 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(type, true);
             c.m_gameObject = this;
             c.name = name;
+            // A RectTransform takes the place of the plain Transform, as in Unity.
+            if (c is RectTransform rect && m_components.Count > 0 && !(m_components[0] is RectTransform))
+            {
+                transform.CopyPose(rect);
+                int index = transform.GetSiblingIndex();
+                rect.SetParent(transform.parent, false);
+                rect.SetSiblingIndex(index);
+                foreach (Transform child in transform.Children.ToList()) child.SetParent(rect, false);
+                transform.SetParent(null, false);
+                m_components[0] = rect;
+                return rect;
+            }
             m_components.Add(c);
             if (wake && c is MonoBehaviour mb) mb.Wake();
             return c;
@@ -129,14 +151,14 @@ namespace UnityEngine
             return default;
         }
 
-        internal override void OnDestroyed()
+        internal override void MarkDestroyed()
         {
             foreach (Transform child in transform.Children.ToList()) DestroyImmediate(child.gameObject);
             foreach (var c in m_components.ToList()) if (c is MonoBehaviour mb) mb.Unload();
             foreach (var c in m_components) c.m_destroyed = true;
             transform.parent?.Children.Remove(transform);
             s_all.Remove(this);
-            base.OnDestroyed();
+            base.MarkDestroyed();
         }
 
         internal override Object Clone(Transform parent)
@@ -145,9 +167,8 @@ namespace UnityEngine
             copy.layer = layer;
             copy.tag = tag;
             copy.m_active = m_active;
-            copy.transform.localPosition = transform.localPosition;
-            copy.transform.localRotation = transform.localRotation;
-            copy.transform.localScale = transform.localScale;
+            if (transform is RectTransform) copy.AddComponentInternal(typeof(RectTransform), false);
+            transform.CopyPose(copy.transform);
             if (parent != null) copy.transform.SetParent(parent, false);
             foreach (var c in m_components.Skip(1))
             {
@@ -177,6 +198,13 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => gameObject.GetComponentInParent<T>(includeInactive);
         internal override Object Clone(Transform parent) => ((GameObject)gameObject.Clone(parent)).GetComponent(GetType());
+        // Destroying a component alone takes it off its object; a MonoBehaviour gets OnDestroy.
+        internal override void MarkDestroyed()
+        {
+            if (this is MonoBehaviour mb && m_gameObject) mb.Unload();
+            m_gameObject?.m_components.Remove(this);
+            base.MarkDestroyed();
+        }
         // Copies the component's fields for a cloned GameObject: Unity's serialized copy.
         internal virtual Component CopyFor(GameObject owner)
         {
@@ -345,7 +373,7 @@ namespace UnityEngine
     {
         internal readonly List<Transform> Children = new List<Transform>();
         private Transform m_parent;
-        public Vector3 localPosition { get; set; }
+        public virtual Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
@@ -409,6 +437,9 @@ namespace UnityEngine
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
+        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
+        public bool IsChildOf(Transform parent) { for (Transform t = this; t != null; t = t.m_parent) if (t == parent) return true; return false; }
+        internal virtual void CopyPose(Transform to) { to.localPosition = localPosition; to.localRotation = localRotation; to.localScale = localScale; }
         public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
         public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;

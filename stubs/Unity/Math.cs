@@ -252,6 +252,8 @@ namespace UnityEngine
         private Matrix4x4(float[] values) => m = values;
         private float[] M => m ?? new float[16];
         public float this[int row, int column] => M[row * 4 + column];
+        // Unity's single index runs down the columns.
+        public float this[int index] => M[index % 4 * 4 + index / 4];
         public static Matrix4x4 identity => new Matrix4x4(new float[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 });
         public static Matrix4x4 TRS(Vector3 t, Quaternion r, Vector3 s)
         {

@@ -21,9 +21,9 @@ public partial class EnemyHud : MonoBehaviour { }
 public partial class GuiBar : MonoBehaviour { }
 public partial class InventoryGui : MonoBehaviour { }
 public partial class InventoryGrid : MonoBehaviour { }
-public partial class InventoryElement { }
+public partial class InventoryElement : MonoBehaviour { }
 public partial class BuildUi : MonoBehaviour { }
-public partial class BuildUiPieceButton { }
+public partial class BuildUiPieceButton : MonoBehaviour { }
 public partial class TabHandler : MonoBehaviour { }
 public partial class KeyHints : MonoBehaviour { }
 public partial class Terminal : MonoBehaviour { }

@@ -10,6 +10,7 @@ public partial class Windmill : MonoBehaviour { }
 public partial class Fermenter : MonoBehaviour { }
 public partial class CookingStation : MonoBehaviour { }
 public partial class CraftingStation : MonoBehaviour { }
+public partial class StationExtension : MonoBehaviour { }
 public partial class Fireplace : MonoBehaviour { }
 public partial class Smoke : MonoBehaviour { }
 public partial class SmokeSpawner : MonoBehaviour { }
@@ -17,7 +18,13 @@ public partial class ItemStand : MonoBehaviour { }
 public partial class Piece : MonoBehaviour { }
 public partial class PieceTable : MonoBehaviour { }
 public partial class WearNTear : MonoBehaviour { }
+public partial class PrivateArea : MonoBehaviour { }
+public partial class Feast : MonoBehaviour { }
 public partial class Plant : MonoBehaviour { }
 public partial class Pickable : MonoBehaviour { }
 public partial class MineRock5 : MonoBehaviour { }
+public partial class TreeBase : MonoBehaviour { }
+public partial class TreeLog : MonoBehaviour { }
 public partial class TombStone : MonoBehaviour { }
+public partial class Vagon : MonoBehaviour { }
+public partial class Ship : MonoBehaviour { }

@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using UnityEngine;
+
+namespace EvleNo.Example
+{
+    // Does BepInEx's part and no more: a config folder, Jotunn and the other plugins it is told
+    // to install in Chainloader.PluginInfos, then EvleNo loaded as BepInEx loads a plugin (a
+    // component on the manager object, so Awake runs). Frame runs the plugins' Update; Unload
+    // destroys them (OnDestroy).
+    public sealed class Start
+    {
+        public string ConfigFolder { get; }
+        // BepInEx's own lines: plugins it could not load, and why.
+        public ManualLogSource Loader { get; } = new ManualLogSource("BepInEx");
+        // EvleNo's log, once it is loaded.
+        public ManualLogSource Log { get; private set; }
+        private readonly GameObject manager = new GameObject("BepInEx_Manager");
+        private readonly List<BaseUnityPlugin> plugins = new List<BaseUnityPlugin>();
+
+        private Start(string configFolder) => ConfigFolder = configFolder;
+
+        // configFolder null makes a fresh temporary one. A GUID whose stand-in plugin is in the
+        // stand-ins' assembly loads that plugin; any other is installed as its metadata alone.
+        public static Start Load(string configFolder, params string[] guids)
+        {
+            configFolder ??= Path.Combine(Path.GetTempPath(), "evleno-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(configFolder);
+            Paths.ConfigPath = configFolder;
+            Chainloader.PluginInfos.Clear();
+            var start = new Start(configFolder);
+            Type[] standIns = typeof(BaseUnityPlugin).Assembly.GetTypes()
+                .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null).ToArray();
+            start.Add(typeof(Jotunn.Main));
+            foreach (string guid in guids)
+            {
+                Type type = standIns.FirstOrDefault(t => t.GetCustomAttribute<BepInPlugin>().GUID == guid);
+                if (type != null) start.Add(type);
+                else Chainloader.PluginInfos[guid] = new PluginInfo { Metadata = new BepInPlugin(guid, guid, "1.0.0") };
+            }
+            var plugin = start.Add(typeof(Plugin));
+            start.Log = plugin == null ? null : (ManualLogSource)typeof(BaseUnityPlugin)
+                .GetProperty("Logger", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(plugin);
+            return start;
+        }
+
+        // As BepInEx: a plugin whose hard dependency is missing, or that is incompatible with a
+        // loaded one, is not loaded; one that throws in Awake is taken out of PluginInfos.
+        private BaseUnityPlugin Add(Type type)
+        {
+            var metadata = type.GetCustomAttribute<BepInPlugin>();
+            string[] missing = type.GetCustomAttributes<BepInDependency>()
+                .Where(d => d.Flags.HasFlag(BepInDependency.DependencyFlags.HardDependency) && !Chainloader.PluginInfos.ContainsKey(d.DependencyGUID))
+                .Select(d => d.DependencyGUID).ToArray();
+            string[] clashing = type.GetCustomAttributes<BepInIncompatibility>()
+                .Where(i => Chainloader.PluginInfos.ContainsKey(i.IncompatibilityGUID)).Select(i => i.IncompatibilityGUID).ToArray();
+            if (missing.Length > 0 || clashing.Length > 0)
+            {
+                Loader.LogError($"Could not load [{metadata.Name} {metadata.Version}]: " +
+                    (missing.Length > 0 ? "missing dependencies " + string.Join(", ", missing) : "incompatible with " + string.Join(", ", clashing)));
+                return null;
+            }
+            var info = new PluginInfo { Metadata = metadata };
+            Chainloader.PluginInfos[metadata.GUID] = info;
+            Loader.LogInfo($"Loading [{metadata.Name} {metadata.Version}]");
+            try
+            {
+                info.Instance = (BaseUnityPlugin)manager.AddComponent(type);
+            }
+            catch (TargetInvocationException error)
+            {
+                Chainloader.PluginInfos.Remove(metadata.GUID);
+                Loader.LogError($"Error loading [{metadata.Name} {metadata.Version}]: {error.GetBaseException()}");
+                return null;
+            }
+            plugins.Add(info.Instance);
+            return info.Instance;
+        }
+
+        // One frame: the stand-in engine's timers and coroutines, then every plugin's Update.
+        public void Frame(float deltaTime = 0.02f)
+        {
+            Host.Frame(deltaTime);
+            foreach (var plugin in plugins)
+                if (plugin) plugin.Call("Update");
+        }
+
+        public void Unload()
+        {
+            UnityEngine.Object.DestroyImmediate(manager);
+            Chainloader.PluginInfos.Clear();
+        }
+    }
+}
