@@ -223,7 +223,7 @@ namespace EpicLoot.Adventure
         {
             var position = new Vector3(point.x, 0, point.y);
             var heightmap = Heightmap.FindHeightmap(position);
-            return heightmap ? null : null; // PENDING Heightmap.GetBiome(Vector3): until the game stand-in has it, no biome is known
+            return heightmap ? heightmap.GetBiome(position) : null;
         }
 
         // A point of the biome, in the band when asked, and in a zone whose centre is of the same

@@ -17,6 +17,8 @@ namespace UnityEngine
         public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
         public void Encapsulate(Bounds bounds) { Encapsulate(bounds.min); Encapsulate(bounds.max); }
         public void Expand(Vector3 amount) => extents += amount * 0.5f;
+        public bool Intersects(Bounds b) =>
+            min.x <= b.max.x && b.min.x <= max.x && min.y <= b.max.y && b.min.y <= max.y && min.z <= b.max.z && b.min.z <= max.z;
         // The eight corners of the box.
         internal IEnumerable<Vector3> Corners()
         {

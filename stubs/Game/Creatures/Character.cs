@@ -262,7 +262,9 @@ public partial class Player
     protected Character m_hoveringCreature;
     protected Skills m_skills;
     protected CraftingStation m_currentStation;
-    protected Bed m_sleeping;
+    private Transform m_attachPoint;
+    private bool m_attachedToBed;
+    private Vector3 m_detachOffset;
     protected bool m_inShelter;
     protected bool m_placeMode;
     protected IDoodadController m_doodadController;
@@ -301,8 +303,25 @@ public partial class Player
     public override float GetSkillFactor(Skills.SkillType skill) => m_skills ? m_skills.GetSkillFactor(skill) : 0f;
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
     public void SetCraftingStation(CraftingStation station) => m_currentStation = station;
-    public bool InBed() => m_sleeping != null;
-    public void AttachStart(Bed bed) => m_sleeping = bed;
+    public bool InBed() => m_attachPoint != null && m_attachedToBed;
+    // Lies down (or sits) at the attach point, which it follows until AttachStop.
+    public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip,
+        string attachAnimation, Vector3 detachOffset)
+    {
+        m_attachPoint = attachPoint;
+        m_attachedToBed = isBed;
+        m_detachOffset = detachOffset;
+        transform.position = attachPoint.position;
+        transform.rotation = attachPoint.rotation;
+    }
+    public bool IsAttached() => m_attachPoint != null;
+    public void AttachStop()
+    {
+        if (m_attachPoint == null) return;
+        transform.position = m_attachPoint.position + m_detachOffset;
+        m_attachPoint = null;
+        m_attachedToBed = false;
+    }
     public bool InShelter() => m_inShelter;
     public bool InPlaceMode() => m_placeMode;
     public IDoodadController GetDoodadController() => m_doodadController;

@@ -115,6 +115,7 @@ public partial class Heightmap
 
     private static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
     public float m_width = 64f;
+    public Biome m_biome = Biome.Meadows;
     private HashSet<(int, int)> m_cultivated;
 
     public void Awake()
@@ -126,6 +127,8 @@ public partial class Heightmap
 
     private bool Covers(Vector3 point) =>
         Mathf.Abs(point.x - transform.position.x) <= m_width / 2f && Mathf.Abs(point.z - transform.position.z) <= m_width / 2f;
+
+    public Biome GetBiome(Vector3 point) => m_biome;
 
     public static Heightmap FindHeightmap(Vector3 point) => s_heightmaps.FirstOrDefault(h => h && h.Covers(point));
 

@@ -131,6 +131,47 @@ public partial class Inventory
         m_height = h;
     }
 
+    // Each item by its prefab name, with its own state; Load rebuilds them from ObjectDB.
+    public void Save(ZPackage pkg)
+    {
+        pkg.Write(m_inventory.Count);
+        foreach (ItemDrop.ItemData item in m_inventory)
+        {
+            pkg.Write(item.m_dropPrefab ? item.m_dropPrefab.name : "");
+            pkg.Write(item.m_stack);
+            pkg.Write(item.m_durability);
+            pkg.Write(item.m_gridPos.x);
+            pkg.Write(item.m_gridPos.y);
+            pkg.Write(item.m_equipped);
+            pkg.Write(item.m_quality);
+            pkg.Write(item.m_variant);
+            pkg.Write(item.m_customData.Count);
+            foreach (var pair in item.m_customData) { pkg.Write(pair.Key); pkg.Write(pair.Value); }
+        }
+    }
+
+    public void Load(ZPackage pkg)
+    {
+        m_inventory.Clear();
+        int count = pkg.ReadInt();
+        for (int i = 0; i < count; i++)
+        {
+            GameObject prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(pkg.ReadString()) : null;
+            ItemDrop.ItemData item = prefab ? prefab.GetComponent<ItemDrop>().m_itemData.Clone() : new ItemDrop.ItemData();
+            item.m_dropPrefab = prefab;
+            item.m_stack = pkg.ReadInt();
+            item.m_durability = pkg.ReadSingle();
+            item.m_gridPos = new Vector2i(pkg.ReadInt(), pkg.ReadInt());
+            item.m_equipped = pkg.ReadBool();
+            item.m_quality = pkg.ReadInt();
+            item.m_variant = pkg.ReadInt();
+            item.m_customData = new Dictionary<string, string>();
+            for (int n = pkg.ReadInt(); n > 0; n--) item.m_customData[pkg.ReadString()] = pkg.ReadString();
+            if (prefab) m_inventory.Add(item);
+        }
+        m_onChanged?.Invoke();
+    }
+
     public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;

@@ -50,6 +50,10 @@ public partial class Container
     private void Save()
     {
         if (!m_nview.IsValid()) return;
+        ZPackage package = new ZPackage();
+        m_inventory.Save(package);
+        m_loaded = package.GetBase64();
+        m_nview.GetZDO().Set(s_items, m_loaded);
     }
 
     // Reads the items from the ZDO; true when they changed since last read.
@@ -58,6 +62,7 @@ public partial class Container
         string data = m_nview.GetZDO().GetString(s_items, "");
         if (data == m_loaded) return false;
         m_loaded = data;
+        if (data != "") m_inventory.Load(new ZPackage(data));
         return true;
     }
 
@@ -208,7 +213,7 @@ public partial class Bed
             return true;
         }
         // The owner lies down in their current bed.
-        player.AttachStart(this);
+        player.AttachStart(m_spawnPoint, gameObject, true, true, false, "attach_bed", new Vector3(0f, 0.5f, 0f));
         return false;
     }
 }

@@ -148,9 +148,6 @@ public partial class MineRock5
         UpdateSupport();
     }
 
-    private static bool Touching(Bounds a, Bounds b) =>
-        a.min.x <= b.max.x && b.min.x <= a.max.x && a.min.y <= b.max.y && b.min.y <= a.max.y && a.min.z <= b.max.z && b.min.z <= a.max.z;
-
     private void UpdateSupport()
     {
         foreach (HitArea area in m_hitAreas) area.m_supported = area.m_health > 0f && area.m_bound.min.y <= transform.position.y;
@@ -159,7 +156,7 @@ public partial class MineRock5
         do
         {
             List<HitArea> reached = m_hitAreas.FindAll(area => !area.m_supported && area.m_health > 0f
-                && m_hitAreas.Exists(other => other.m_supported && Touching(other.m_bound, area.m_bound)));
+                && m_hitAreas.Exists(other => other.m_supported && other.m_bound.Intersects(area.m_bound)));
             reached.ForEach(area => area.m_supported = true);
             spread = reached.Count > 0;
             pass++;
