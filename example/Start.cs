@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -12,8 +11,8 @@ namespace EvleNo.Example
 {
     // Does BepInEx's part and no more: a config folder, Jotunn and the other plugins it is told
     // to install in Chainloader.PluginInfos, then EvleNo loaded as BepInEx loads a plugin (a
-    // component on the manager object, so Awake runs). Frame runs the plugins' Update; Unload
-    // destroys them (OnDestroy).
+    // component on the manager object, so Awake runs). Frame runs a frame (the plugins' Update);
+    // Unload destroys them (OnDestroy).
     public sealed class Start
     {
         public string ConfigFolder { get; }
@@ -22,7 +21,6 @@ namespace EvleNo.Example
         // EvleNo's log, once it is loaded.
         public ManualLogSource Log { get; private set; }
         private readonly GameObject manager = new GameObject("BepInEx_Manager");
-        private readonly List<BaseUnityPlugin> plugins = new List<BaseUnityPlugin>();
 
         private Start(string configFolder) => ConfigFolder = configFolder;
 
@@ -79,17 +77,12 @@ namespace EvleNo.Example
                 Loader.LogError($"Error loading [{metadata.Name} {metadata.Version}]: {error.GetBaseException()}");
                 return null;
             }
-            plugins.Add(info.Instance);
             return info.Instance;
         }
 
-        // One frame: the stand-in engine's timers and coroutines, then every plugin's Update.
-        public void Frame(float deltaTime = 0.02f)
-        {
-            Host.Frame(deltaTime);
-            foreach (var plugin in plugins)
-                if (plugin) plugin.Call("Update");
-        }
+        // One frame of the stand-in engine: timers, coroutines, then every behaviour's Update
+        // (the plugins' included).
+        public void Frame(float deltaTime = 0.02f) => Host.Frame(deltaTime);
 
         public void Unload()
         {

@@ -246,6 +246,7 @@ namespace UnityEngine
     public partial class MonoBehaviour : Behaviour
     {
         private bool m_awake;
+        internal bool IsAwake => m_awake;
         internal void Wake()
         {
             if (m_awake || !gameObject.activeInHierarchy) return;
@@ -262,13 +263,18 @@ namespace UnityEngine
         // Runs one of Unity's message methods (Awake, Update, OnDestroy...) if the class has it.
         public object Call(string message, params object[] args)
         {
-            for (var type = GetType(); type != null && type != typeof(MonoBehaviour); type = type.BaseType)
-            {
-                var method = type.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-                if (method != null && method.GetParameters().Length == args.Length)
-                    return method.Invoke(this, args);
-            }
-            return null;
+            var method = Message(GetType(), message, args.Length);
+            return method?.Invoke(this, args);
+        }
+
+        private static readonly Dictionary<(Type, string, int), MethodInfo> s_messages = new Dictionary<(Type, string, int), MethodInfo>();
+        private static MethodInfo Message(Type type, string message, int arguments)
+        {
+            if (s_messages.TryGetValue((type, message, arguments), out var found)) return found;
+            for (var t = type; t != null && t != typeof(MonoBehaviour) && found == null; t = t.BaseType)
+                found = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                    .FirstOrDefault(m => m.Name == message && m.GetParameters().Length == arguments);
+            return s_messages[(type, message, arguments)] = found;
         }
 
         public Coroutine StartCoroutine(IEnumerator routine) => Host.Start(this, routine);
@@ -351,6 +357,21 @@ namespace UnityEngine
             s_timers.RemoveAll(t => t.Dead);
             foreach (var c in s_routines.ToList()) Step(c);
             s_routines.RemoveAll(c => c.Done);
+            Send("Update");
+            Send("LateUpdate");
+        }
+
+        // Unity's per-frame message to every awake, enabled behaviour of an active object.
+        private static void Send(string message)
+        {
+            var live = GameObject.s_all.Where(g => g && g.activeInHierarchy).SelectMany(g => g.m_components).OfType<MonoBehaviour>().ToList();
+            foreach (var behaviour in live)
+                if (behaviour && behaviour.enabled && behaviour.IsAwake && behaviour.gameObject.activeInHierarchy)
+                {
+                    // As in Unity, an exception is logged and the other behaviours still run.
+                    try { behaviour.Call(message); }
+                    catch (TargetInvocationException error) { System.Console.Error.WriteLine(error.GetBaseException()); }
+                }
         }
 
         // Runs frames until the given seconds have passed.
