@@ -273,6 +273,18 @@ namespace EvleNo
         /// <summary>
         /// The factor is floored at 0.1, so a radius of 100 at 2 becomes 200.
         /// </summary>
-        static float Radius(Minimap map) => map.m_exploreRadius * Mathf.Max(0.1f, Plugin.MapRevealRadius.Value);
+        static float Radius(Minimap map) => Plugin.MapSailingRadius.Value > 0f && Sailing()
+            ? Plugin.MapSailingRadius.Value : map.m_exploreRadius * Mathf.Max(0.1f, Plugin.MapRevealRadius.Value);
+
+        // The local player, or a player within 20 m of them, steers a ship.
+        static bool Sailing()
+        {
+            var near = new List<Player>();
+            if (Player.m_localPlayer)
+            {
+                Player.GetPlayersInRange(Player.m_localPlayer.transform.position, 20f, near);
+            }
+            return near.Any(p => p.GetControlledShip() != null);
+        }
     }
 }
