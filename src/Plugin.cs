@@ -236,9 +236,6 @@ namespace EvleNo
                 "Fixes for bugs in Valheim: swings stopped by the deck of the ship you stand on, broken fuling shaman shields still blocking, plants that stop growing, buried ore veins losing support, berry bushes slow to regrow; also other mods' mining arrows and bolts that never dig (Warfare). Takes effect after a restart; keep it the same on the server and every player's game.");
             TidyConfigs = Config.Bind("1 - General", "Tidy other mods config files", true,
                 "At startup, fixes small things in other mods' config files that make them warn on every launch, without changing what they do: tabs in LetMeTameYou's tame list comments, and berry bushes listed twice in StarLevelSystem's location resets. Personal.");
-            // Runs on the value just bound, so turning it off takes effect from the next launch.
-            if (TidyConfigs.Value)
-                ConfigTidy.Run();
 
             // This entry exists only with Epic Loot loaded. EnableEpicLoot reads its Value and is
             // called under the same condition.
@@ -621,6 +618,9 @@ namespace EvleNo
             // the Epic Loot ones when that mod is present. It gets the text as first read, not the
             // text Bind has written since.
             ConfigLayout.Apply(Config, original);
+            // Runs once the old layout's value is carried over, so turning it off takes effect from the next launch.
+            if (TidyConfigs.Value)
+                ConfigTidy.Run();
 
             // Only these two settings trigger a redraw while the game runs.
             GlowEnabled.SettingChanged += (_, __) => UpgradeGlow.RefreshAll();

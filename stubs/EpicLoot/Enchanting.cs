@@ -37,6 +37,22 @@ namespace EpicLoot.CraftingV2
                 products.Add(new InventoryItemListElement { Item = prefab.GetComponent<ItemDrop>().m_itemData, Amount = entry.Item2 });
             return products;
         }
+
+        // Pays a cost (enchanting, augmenting, upgrading) of the named material: from the local
+        // player's inventory first, then from the other registered inventories. Nothing is taken
+        // when they don't hold enough together.
+        public static bool TakeCost(string itemName, int amount)
+        {
+            var inventory = Player.m_localPlayer.GetInventory();
+            var own = inventory.CountItems(itemName);
+            if (own + API.InventoryProviders.Values.Sum(provider => provider.Count(itemName)) < amount)
+                return false;
+            inventory.RemoveItem(itemName, Mathf.Min(own, amount));
+            amount -= Mathf.Min(own, amount);
+            foreach (var provider in API.InventoryProviders.Values)
+                amount -= amount > 0 ? provider.Remove(itemName, amount) : 0;
+            return true;
+        }
     }
 }
 

@@ -177,7 +177,7 @@ namespace UnityEngine
             }
             foreach (Transform child in transform.Children.ToList())
                 child.gameObject.Clone(copy.transform);
-            foreach (var c in copy.m_components.OfType<MonoBehaviour>()) c.Wake();
+            foreach (var c in copy.m_components.OfType<MonoBehaviour>().ToList()) c.Wake();
             return copy;
         }
     }
@@ -211,8 +211,33 @@ namespace UnityEngine
             var copy = (Component)MemberwiseClone();
             copy.m_gameObject = owner;
             copy.m_destroyed = false;
+            // Lists, arrays and dictionaries are the copy's own, with their plain (non-Object)
+            // entries copied too, so a change to one object's list leaves the prefab's alone.
+            for (Type type = GetType(); type != typeof(Component); type = type.BaseType)
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (field.GetValue(this) is ICollection items) field.SetValue(copy, Own(items));
             return copy;
         }
+
+        private static object Own(ICollection items)
+        {
+            if (items is Array array)
+            {
+                var copied = (Array)array.Clone();
+                for (int i = 0; i < copied.Length; i++) copied.SetValue(Plain(copied.GetValue(i)), i);
+                return copied;
+            }
+            if (!(items is IList || items is IDictionary) || items.GetType().GetConstructor(Type.EmptyTypes) == null) return items;
+            var own = Activator.CreateInstance(items.GetType());
+            if (own is IList list) foreach (object item in items) list.Add(Plain(item));
+            else foreach (DictionaryEntry entry in (IDictionary)items) ((IDictionary)own).Add(entry.Key, entry.Value);
+            return own;
+        }
+
+        private static readonly MethodInfo s_memberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
+        private static object Plain(object value) =>
+            value == null || value is Object || value is string || value is Delegate || value.GetType().IsValueType ? value
+            : value is ICollection items ? Own(items) : s_memberwiseClone.Invoke(value, null);
     }
 
     public partial class Behaviour : Component

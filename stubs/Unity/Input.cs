@@ -18,6 +18,7 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_held.Contains(key) && ChangedNow(key);
         public static bool GetKeyUp(KeyCode key) => !s_held.Contains(key) && ChangedNow(key);
-        private static bool ChangedNow(KeyCode key) => s_changed.TryGetValue(key, out int frame) && frame == Time.frameCount;
+        // A key set between frames is also seen by the frame that comes next, as Unity reads input as a frame begins.
+        private static bool ChangedNow(KeyCode key) => s_changed.TryGetValue(key, out int frame) && (frame == Time.frameCount || frame == Time.frameCount - 1);
     }
 }

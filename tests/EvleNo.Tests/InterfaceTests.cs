@@ -1,7 +1,4 @@
 using System.Linq;
-using BepInEx;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using BepInEx.Logging;
 using TMPro;
 using UnityEngine;
@@ -11,13 +8,6 @@ namespace EvleNo.Tests
 {
     public class InterfaceTests
     {
-        // A setting of the started plugin, by its section and key in potato.tweaks.cfg.
-        private static ConfigEntry<T> Setting<T>(string section, string key)
-        {
-            Assert.True(Chainloader.PluginInfos["potato.tweaks"].Instance.Config.TryGetEntry(section, key, out ConfigEntry<T> entry));
-            return entry;
-        }
-
         // An item of the given quality dropped in the world, its glow a child's particles.
         private static ParticleSystem DropGlowingItem(int quality)
         {
@@ -37,16 +27,16 @@ namespace EvleNo.Tests
         public void UpgradeGlowFollowsItsStrengthAndRedrawsWhenChanged()
         {
             using var s = new Started();
-            Setting<float>("2 - Visual effects", "Upgrade glow strength").Value = 2f;
+            Plugin.GlowStrength.Value = 2f;
             // Level 5 over a max of 3: the game's intensity 2, doubled; the rate started at 10.
             ParticleSystem glow = DropGlowingItem(5);
             Assert.Equal(40f, glow.emission.rateOverTimeMultiplier, 3);
-            Setting<float>("2 - Visual effects", "Upgrade glow strength").Value = 0.5f;
+            Plugin.GlowStrength.Value = 0.5f;
             Assert.Equal(10f, glow.emission.rateOverTimeMultiplier, 3);
-            Setting<bool>("2 - Visual effects", "Upgrade glow").Value = false;
+            Plugin.GlowEnabled.Value = false;
             Assert.Equal(20f, glow.emission.rateOverTimeMultiplier, 3);
             // At or below the max level there is no glow to scale.
-            Setting<bool>("2 - Visual effects", "Upgrade glow").Value = true;
+            Plugin.GlowEnabled.Value = true;
             Assert.Equal(0f, DropGlowingItem(3).emission.rateOverTimeMultiplier, 3);
         }
 
@@ -60,13 +50,9 @@ namespace EvleNo.Tests
             return new EffectList { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = prefab } } };
         }
 
-        // The live effects made since the last call, and forgets them.
-        private static ParticleSystem[] Made()
-        {
-            ParticleSystem[] made = Object.FindObjectsOfType<ParticleSystem>();
-            foreach (ParticleSystem system in made) Object.Destroy(system.transform.root.gameObject == system.gameObject ? system.gameObject : system.gameObject);
-            return made;
-        }
+        // The live effects made since the last call.
+        private readonly System.Collections.Generic.HashSet<ParticleSystem> seen = new();
+        private ParticleSystem[] Made() => Object.FindObjectsOfType<ParticleSystem>().Where(seen.Add).ToArray();
 
         private static T Creature<T>(string name) where T : Character
         {
@@ -84,9 +70,9 @@ namespace EvleNo.Tests
 
         private static void Dimming(float opacity, float brightness, float size)
         {
-            Setting<float>("2 - Visual effects", "Combat effects opacity").Value = opacity;
-            Setting<float>("2 - Visual effects", "Combat effects brightness").Value = brightness;
-            Setting<float>("2 - Visual effects", "Combat effects size").Value = size;
+            Plugin.DimOpacity.Value = opacity;
+            Plugin.DimBrightness.Value = brightness;
+            Plugin.DimSize.Value = size;
         }
 
         [Fact]
@@ -104,7 +90,7 @@ namespace EvleNo.Tests
             // A hit on a player stays as the game makes it until the players' setting is on.
             HitBy(player, boar);
             Assert.Equal(Color.white, Assert.Single(Made()).main.startColor.color);
-            Setting<bool>("2 - Visual effects", "Also dim effects on players").Value = true;
+            Plugin.DimOnPlayers.Value = true;
             HitBy(player, boar);
             Assert.Equal(0.5f, Assert.Single(Made()).main.startColor.color.a, 3);
         }
@@ -114,7 +100,7 @@ namespace EvleNo.Tests
         {
             using var s = new Started();
             Dimming(0.5f, 0.5f, 0.5f);
-            Setting<bool>("2 - Visual effects", "Dim creature hit bursts").Value = false;
+            Plugin.DimCreatureHits.Value = false;
             Character boar = Creature<Character>("Boar");
             HitBy(boar, null);
             Assert.Equal(Color.white, Assert.Single(Made()).main.startColor.color);
@@ -124,8 +110,11 @@ namespace EvleNo.Tests
             burning.m_tickEffect = Effect();
             boar.GetSEMan().AddStatusEffect(burning);
             boar.GetSEMan().Update(1f);
-            Assert.All(Made(), p => Assert.Equal(0.5f, p.main.startColor.color.a, 3));
-            Setting<bool>("2 - Visual effects", "Combat effects dimmer").Value = false;
+            // The tick's burst is dimmed; the hit it deals is a creature hit, left alone.
+            ParticleSystem[] made = Made();
+            Assert.Equal(0.5f, made[0].main.startColor.color.a, 3);
+            Assert.Equal(Color.white, made[1].main.startColor.color);
+            Plugin.DimEnabled.Value = false;
             boar.GetSEMan().Update(1f);
             Assert.All(Made(), p => Assert.Equal(Color.white, p.main.startColor.color));
         }
@@ -144,7 +133,7 @@ namespace EvleNo.Tests
         public void TreeDustIsThinnedOnlyForTreesAndLogs()
         {
             using var s = new Started();
-            Setting<float>("2 - Visual effects", "Tree-felling dust").Value = 0.25f;
+            Plugin.QolTreeDust.Value = 0.25f;
             var tree = new GameObject("Beech").AddComponent<TreeBase>();
             tree.m_hitEffect = Effect();
             tree.Damage(new HitData { m_damage = new HitData.DamageTypes { m_chop = 1f } });
@@ -161,7 +150,7 @@ namespace EvleNo.Tests
             rock.Call("OnCollisionEnter", new object[] { null });
             Assert.Equal(1000, Assert.Single(Made()).main.maxParticles);
             // At zero the dust is switched off altogether.
-            Setting<float>("2 - Visual effects", "Tree-felling dust").Value = 0f;
+            Plugin.QolTreeDust.Value = 0f;
             tree.Damage(new HitData());
             ParticleSystem off = Assert.Single(Made());
             Assert.False(off.emission.enabled);
@@ -176,6 +165,166 @@ namespace EvleNo.Tests
             tree.m_hitEffect = Effect();
             tree.Damage(new HitData());
             Assert.Equal(1000, Assert.Single(Made()).main.maxParticles);
+        }
+
+        // The local player, standing at the origin facing +z.
+        private static Player LocalPlayer()
+        {
+            Player player = new GameObject("Player").AddComponent<Player>();
+            player.OnSpawned(false);
+            return player;
+        }
+
+        // The hud with its hover text and status effect list.
+        private static Hud MakeHud()
+        {
+            var root = new GameObject("hud", typeof(RectTransform));
+            var hud = root.AddComponent<Hud>();
+            hud.m_hoverName = new GameObject("hover", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+            var font = ScriptableObject.CreateInstance<TMP_FontAsset>();
+            font.atlasTexture = new Texture2D();
+            font.material = new Material { mainTexture = font.atlasTexture };
+            hud.m_hoverName.font = font;
+            hud.m_hoverName.fontSharedMaterial = font.material;
+            hud.m_statusEffectListRoot = new GameObject("effects", typeof(RectTransform)).GetComponent<RectTransform>();
+            var template = new GameObject("template", typeof(RectTransform));
+            template.SetActive(false);
+            new GameObject("Name", typeof(RectTransform)).AddComponent<TextMeshProUGUI>().transform.SetParent(template.transform, false);
+            hud.m_statusEffectTemplate = template.GetComponent<RectTransform>();
+            return hud;
+        }
+
+        private static bool NameShown(Hud hud) => hud.m_statusEffectListRoot.GetChild(0).Find("Name").GetComponent<TMP_Text>().enabled;
+
+        [Fact]
+        public void StatusEffectNamesAreHiddenUnderTheirIcons()
+        {
+            using var s = new Started();
+            Player player = LocalPlayer();
+            Hud hud = MakeHud();
+            var rested = ScriptableObject.CreateInstance<StatusEffect>();
+            rested.name = "Rested";
+            player.GetSEMan().AddStatusEffect(rested);
+            s.Frames(1);
+            Assert.False(NameShown(hud));
+            Plugin.StatusEffectNamesHidden.Value = false;
+            s.Frames(1);
+            Assert.True(NameShown(hud));
+        }
+
+        // A world with its network, the game, the text input and the hud, and the local player.
+        private static (Player Player, Hud Hud) World()
+        {
+            new GameObject("ZNet").AddComponent<ZNet>();
+            new GameObject("ZNetScene").AddComponent<ZNetScene>();
+            new GameObject("Game").AddComponent<Game>();
+            new GameObject("TextInput").AddComponent<TextInput>();
+            return (LocalPlayer(), MakeHud());
+        }
+
+        // A chest two metres in front of the player.
+        private static Container Chest(Container.PrivacySetting privacy = Container.PrivacySetting.Public)
+        {
+            var go = new GameObject("piece_chest_wood", typeof(ZNetView), typeof(Piece));
+            go.transform.position = new Vector3(0f, 1f, 2f);
+            Container chest = go.AddComponent<Container>();
+            chest.m_name = "Chest";
+            chest.m_privacy = privacy;
+            return chest;
+        }
+
+        // Ctrl+N pressed for one frame, and the name typed into the box it opens.
+        private static void Name(Started s, string name)
+        {
+            Input.SetKey(KeyCode.LeftControl, true);
+            Input.SetKey(KeyCode.N, true);
+            s.Frames(1);
+            Input.SetKey(KeyCode.N, false);
+            Input.SetKey(KeyCode.LeftControl, false);
+            Assert.True(TextInput.IsVisible());
+            TextInput.instance.OnEnter(name);
+            s.Frames(1);
+        }
+
+        [Fact]
+        public void ChestNamedWithTheKeyShowsItsNameUntilCleared()
+        {
+            using var s = new Started();
+            var (_, hud) = World();
+            Chest();
+            s.Frames(1);
+            Assert.Equal("Chest ( $piece_container_empty )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open\n[<color=yellow><b>Ctrl + N</b></color>] Name",
+                hud.m_hoverName.text);
+            Name(s, "  Iron <b>bars</b>\nand more ore than fits in a name ");
+            // The box takes 32 characters; tags and line breaks go, the ends are trimmed.
+            Assert.StartsWith("Iron bbars/b and more ore ( $piece_container_empty )", hud.m_hoverName.text);
+            Name(s, "");
+            Assert.StartsWith("Chest ( ", hud.m_hoverName.text);
+        }
+
+        [Fact]
+        public void PrivateChestOfAnotherIsNeitherNamedNorShown()
+        {
+            using var s = new Started();
+            var (_, hud) = World();
+            Chest(Container.PrivacySetting.Private).GetComponent<Piece>().SetCreator(12345L);
+            Input.SetKey(KeyCode.LeftControl, true);
+            Input.SetKey(KeyCode.N, true);
+            s.Frames(1);
+            Input.SetKey(KeyCode.N, false);
+            Input.SetKey(KeyCode.LeftControl, false);
+            Assert.False(TextInput.IsVisible());
+            Assert.DoesNotContain("Name", hud.m_hoverName.text);
+        }
+
+        [Fact]
+        public void ChestNamesOffLeavesTheKeyUnused()
+        {
+            using var s = new Started();
+            var (_, hud) = World();
+            Plugin.ChestNamesEnabled.Value = false;
+            Chest();
+            Input.SetKey(KeyCode.LeftControl, true);
+            Input.SetKey(KeyCode.N, true);
+            s.Frames(1);
+            Input.SetKey(KeyCode.N, false);
+            Input.SetKey(KeyCode.LeftControl, false);
+            Assert.False(TextInput.IsVisible());
+            Assert.DoesNotContain("Name", hud.m_hoverName.text);
+        }
+
+        private static ItemDrop.ItemData Item(string name, int stack)
+        {
+            var item = new ItemDrop.ItemData { m_stack = stack };
+            item.m_shared.m_name = name;
+            item.m_shared.m_maxStackSize = 10000;
+            item.m_shared.m_icons = new[] { new Sprite() };
+            return item;
+        }
+
+        [Fact]
+        public void HoveredChestShowsItsContentsMostFirst()
+        {
+            using var s = new Started();
+            var (_, hud) = World();
+            Plugin.ChestIconCount.Value = 2;
+            Inventory inventory = Chest().GetInventory();
+            s.Frames(1);
+            Assert.Null(hud.m_hoverName.transform.Find("PotatoChestContents"));
+            inventory.AddItem(Item("Wood", 20), new Vector2i(0, 0));
+            inventory.AddItem(Item("Stone", 5), new Vector2i(1, 0));
+            inventory.AddItem(Item("Wood", 10), new Vector2i(2, 0));
+            inventory.AddItem(Item("Coins", 2500), new Vector2i(3, 0));
+            s.Frames(1);
+            Assert.Empty(s.Lines(LogLevel.Error));
+            Transform row = hud.m_hoverName.transform.Find("PotatoChestContents");
+            Assert.True(row.gameObject.activeSelf);
+            string[] counts = row.GetComponentsInChildren<TextMeshProUGUI>().Select(t => t.text).ToArray();
+            Assert.Equal(new[] { "2.5k", "30", "+1 more" }, counts);
+            // Looking away hides the row.
+            Player.m_localPlayer.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+            s.Frames(1);
+            Assert.False(row.gameObject.activeSelf);
         }
     }
 }

@@ -24,6 +24,8 @@ namespace EvleNo.Tests
         public Started(Action<string> prepare, params string[] guids)
         {
             Host.Reset();
+            // A fresh game: its console has only the commands registered from now on.
+            Terminal.commands.Clear();
             string folder = Path.Combine(Path.GetTempPath(), "evleno-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             prepare?.Invoke(folder);

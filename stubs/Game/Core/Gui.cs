@@ -130,6 +130,12 @@ public partial class EnemyHud : MonoBehaviour
     }
 }
 
+// What shows a hover text when the player looks at it.
+public interface Hoverable
+{
+    string GetHoverText();
+}
+
 public partial class Hud : MonoBehaviour
 {
     public static Hud instance { get; private set; }
@@ -163,9 +169,9 @@ public partial class Hud : MonoBehaviour
     // The hover text of what the player looks at.
     private void UpdateCrosshair(Player player, float bowDrawPercentage)
     {
-        // PENDING (lead): needs the world's Hoverable interface, implemented by Container, Pickable...:
-        // GameObject hover = player.GetHoverObject(); Hoverable h = hover ? hover.GetComponentInParent<Hoverable>() : null;
-        // m_hoverName.text = h != null ? h.GetHoverText() : "";
+        GameObject hover = player.GetHoverObject();
+        Hoverable hoverable = hover ? hover.GetComponentInParent<Hoverable>() : null;
+        m_hoverName.text = hoverable != null ? hoverable.GetHoverText() : "";
     }
 
     // One entry per effect, made from the template, named after the effect.

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public partial class Character
+public partial class Character : Hoverable
 {
     private static readonly List<Character> s_characters = new List<Character>();
     private static int s_groundRayMask = 1;
@@ -66,6 +66,8 @@ public partial class Character
     }
 
     public virtual bool IsPlayer() => false;
+    // A creature's hover text is its taming state; others have none.
+    public string GetHoverText() => GetComponent<Tameable>() is Tameable tameable && tameable ? tameable.GetHoverText() : "";
     public bool IsBoss() => m_boss;
     public bool IsTamed() => m_tamed;
     public bool IsDead() => m_dead;
@@ -366,6 +368,14 @@ public partial class Player
             hover = character.gameObject;
             hoverCreature = character;
         }
+        foreach (MonoBehaviour thing in Object.FindObjectsOfType<MonoBehaviour>())
+        {
+            if (!(thing is Hoverable) || thing is Character || Vector3.Distance(eye, thing.transform.position) > best
+                || Vector3.Dot(transform.forward, thing.transform.position - transform.position) <= 0f) continue;
+            best = Vector3.Distance(eye, thing.transform.position);
+            hover = thing.gameObject;
+            hoverCreature = null;
+        }
     }
 
     public void UpdateHover()
@@ -413,6 +423,7 @@ public partial class Player
     public virtual void Update()
     {
         if (this != m_localPlayer) return;
+        UpdateHover();
         UpdateAttacks(Time.deltaTime);
         UpdateEnvStatusEffects(Time.deltaTime);
     }

@@ -200,23 +200,20 @@ public partial class Aoe
     public void OnTriggerEnter(Collider collider) => OnHit(collider, collider.transform.position);
 }
 
-// A summoning staff's ability: spawns its creature for the owner, at most m_maxSpawned at once.
+// A summoning staff's ability, made anew for each cast: spawns its creature, while fewer than
+// m_maxSpawned of that creature are in the world.
 public partial class SpawnAbility
 {
     public GameObject m_spawnPrefab;
     public int m_maxSpawned;
-    private List<GameObject> m_spawned;
-
-    public void Awake() => m_spawned = new List<GameObject>();
 
     public void Setup(Character owner, Vector3 velocity, float hitNoise, HitData hitData, ItemDrop.ItemData item, ItemDrop.ItemData ammo)
     {
-        m_spawned.RemoveAll(s => !s);
-        if (!m_spawnPrefab || m_maxSpawned > 0 && m_spawned.Count >= m_maxSpawned) return;
-        m_spawned.Add(Object.Instantiate(m_spawnPrefab, transform.position, Quaternion.identity));
+        if (!m_spawnPrefab || m_maxSpawned > 0 && GetSpawnedCount() >= m_maxSpawned) return;
+        Object.Instantiate(m_spawnPrefab, transform.position, Quaternion.identity);
     }
 
-    public int GetSpawnedCount() => m_spawned.Count(s => s);
+    public int GetSpawnedCount() => Object.FindObjectsOfType<Transform>().Count(t => t.parent == null && Utils.GetPrefabName(t.gameObject) == m_spawnPrefab.name);
 }
 
 // Plays its effect where something hits the object it sits on.

@@ -21,6 +21,7 @@ public partial class ItemDrop
         if (ZNet.instance) m_spawnTime = ZNet.instance.GetTime();
         if (!m_itemData.m_dropPrefab) m_itemData.m_dropPrefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(name) : null;
         foreach (ParticleIntensityScaler scaler in GetComponentsInChildren<ParticleIntensityScaler>(true)) scaler.SetQuality(m_itemData.m_quality);
+        InvokeRepeating("TimedDestruction", 60f, 60f);
     }
 
     public bool CanPickup(bool autoPickupDelay = true) => !m_piece;

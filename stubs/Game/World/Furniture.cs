@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public partial class Container
+public partial class Container : Hoverable
 {
     public enum PrivacySetting { Private, Group, Public }
 
@@ -219,7 +219,7 @@ public partial class Bed
 }
 
 // Shows the item attached to it, kept in its ZDO as the item's prefab name.
-public partial class ItemStand
+public partial class ItemStand : Hoverable
 {
     public string m_name = "Item stand";
     public Transform m_attachOther;
@@ -237,6 +237,9 @@ public partial class ItemStand
         m_nview.Register<string>("RPC_SetItem", RPC_SetItem);
         UpdateVisual();
     }
+
+    public string GetHoverText() => Localization.instance.Localize(m_name + (m_visualItem ? "" : " ( $piece_itemstand_empty )")
+        + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_itemstand_attach");
 
     public bool CanAttach(ItemDrop.ItemData item) => item.m_dropPrefab && GetAttachPrefab(item.m_dropPrefab) != null;
 

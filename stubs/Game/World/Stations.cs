@@ -25,6 +25,8 @@ public partial class Smelter
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
     public Windmill m_windmill;
     public Transform m_outputPoint;
+    public Switch m_addOreSwitch;
+    public Switch m_addWoodSwitch;
     private ZNetView m_nview;
     private float m_lastUpdate;
     private static readonly int s_queued = "queued".GetStableHashCode();
@@ -34,6 +36,8 @@ public partial class Smelter
     public void Awake()
     {
         m_nview = GetComponent<ZNetView>();
+        if (m_addOreSwitch) m_addOreSwitch.m_onHover = OnHoverAddOre;
+        if (m_addWoodSwitch) m_addWoodSwitch.m_onHover = OnHoverAddFuel;
         if (m_nview == null || m_nview.GetZDO() == null) return;
         m_nview.Register<string>("RPC_AddOre", RPC_AddOre);
         m_nview.Register("RPC_AddFuel", RPC_AddFuel);
@@ -120,6 +124,14 @@ public partial class Smelter
         $"{m_name} ({Mathf.Ceil(GetFuel())}/{m_maxFuel})\n[<color=yellow><b>$KEY_Use</b></color>] Add fuel");
 }
 
+// A part of a station that the player points at; its hover text comes from the station.
+public partial class Switch : MonoBehaviour, Hoverable
+{
+    public Func<string> m_onHover;
+
+    public string GetHoverText() => m_onHover != null ? m_onHover() : "";
+}
+
 // Turns with the wind, less when covered; smelters it drives run at its power.
 public partial class Windmill
 {
@@ -131,7 +143,7 @@ public partial class Windmill
 }
 
 // A brew put in ferments for m_fermentationDuration seconds under a roof, then is tapped.
-public partial class Fermenter
+public partial class Fermenter : Hoverable
 {
     public class ItemConversion
     {
@@ -218,7 +230,7 @@ public partial class Fermenter
 // Raw items on its slots cook over a fire (or on fuel); left on, they burn at twice their cook time.
 // Each slot i keeps in the ZDO its item ("slot" + i), seconds spent (a float under the same key)
 // and status ("slotstatus" + i: 0 cooking, 1 done, 2 burnt).
-public partial class CookingStation
+public partial class CookingStation : Hoverable
 {
     public class ItemConversion
     {
@@ -258,6 +270,7 @@ public partial class CookingStation
     private ItemConversion GetItemConversion(string name) => m_conversion.Find(c => c.m_from && c.m_from.gameObject.name == name);
 
     public string HoverText() => Localization.instance.Localize($"{m_name}\n[<color=yellow><b>$KEY_Use</b></color>] Cook");
+    public string GetHoverText() => HoverText();
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item)
     {
