@@ -12,13 +12,14 @@ namespace EvleNo.DoubleBed
         public readonly float[] H;
 
         // The grid's corner at the lowest X and Z, the cells' size, and how many there are.
-        internal readonly float MinX, MinZ, Cell;
+        private readonly float m_minX, m_minZ;
+        internal readonly float Cell;
         internal readonly int Nx, Nz;
 
         internal Field(float minX, float minZ, float cell, int nx, int nz)
         {
-            MinX = minX;
-            MinZ = minZ;
+            m_minX = minX;
+            m_minZ = minZ;
             Cell = cell;
             Nx = nx;
             Nz = nz;
@@ -26,7 +27,7 @@ namespace EvleNo.DoubleBed
         }
 
         /// <summary>A new grid over the same cells as `like`, its heights at 0.</summary>
-        public Field(Field like) : this(like.MinX, like.MinZ, like.Cell, like.Nx, like.Nz)
+        public Field(Field like) : this(like.m_minX, like.m_minZ, like.Cell, like.Nx, like.Nz)
         {
         }
 
@@ -38,8 +39,8 @@ namespace EvleNo.DoubleBed
         public void CopyFrom(Field other) => other.H.CopyTo(H, 0);
 
         // The centre of column i and of row j.
-        internal float X(int i) => MinX + (i + 0.5f) * Cell;
-        internal float Z(int j) => MinZ + (j + 0.5f) * Cell;
+        internal float X(int i) => m_minX + (i + 0.5f) * Cell;
+        private float Z(int j) => m_minZ + (j + 0.5f) * Cell;
 
         /// <summary>
         /// The height at a point, blended from the four nearest cells; points off the grid take
@@ -47,8 +48,8 @@ namespace EvleNo.DoubleBed
         /// </summary>
         internal float At(float x, float z)
         {
-            float u = Mathf.Clamp((x - MinX) / Cell - 0.5f, 0f, Nx - 1);
-            float v = Mathf.Clamp((z - MinZ) / Cell - 0.5f, 0f, Nz - 1);
+            float u = Mathf.Clamp((x - m_minX) / Cell - 0.5f, 0f, Nx - 1);
+            float v = Mathf.Clamp((z - m_minZ) / Cell - 0.5f, 0f, Nz - 1);
             int i = Mathf.Min((int)u, Nx - 2), j = Mathf.Min((int)v, Nz - 2);
             float fu = u - i, fv = v - j;
             float near = Mathf.LerpUnclamped(H[j * Nx + i], H[j * Nx + i + 1], fu);
@@ -63,8 +64,8 @@ namespace EvleNo.DoubleBed
             if (height > H[k]) H[k] = height;
         }
 
-        private int Column(float x) => Mathf.FloorToInt((x - MinX) / Cell);
-        private int Row(float z) => Mathf.FloorToInt((z - MinZ) / Cell);
+        private int Column(float x) => Mathf.FloorToInt((x - m_minX) / Cell);
+        private int Row(float z) => Mathf.FloorToInt((z - m_minZ) / Cell);
 
         /// <summary>Raises every cell whose centre lies within the box to the box's top.</summary>
         public void Box(Vector3 min, Vector3 max)

@@ -4,6 +4,7 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using BepInEx;
+using HarmonyLib;
 using StarLevelSystem.common;
 using StarLevelSystem.modules.CreatureSetup;
 using StarLevelSystem.modules.LevelSystem;
@@ -13,7 +14,26 @@ using UnityEngine;
 namespace StarLevelSystem
 {
     [BepInPlugin("MidnightsFX.StarLevelSystem", "StarLevelSystem", "0.9.0")]
-    public partial class StarLevelSystemPlugin : BaseUnityPlugin { }
+    public partial class StarLevelSystemPlugin : BaseUnityPlugin
+    {
+        private readonly Harmony harmony = new Harmony("MidnightsFX.StarLevelSystem");
+
+        // Its own loot tables replace what the game rolls for the creatures they list.
+        private void Awake() => harmony.Patch(AccessTools.Method(typeof(CharacterDrop), nameof(CharacterDrop.GenerateDropList)),
+            postfix: new HarmonyMethod(typeof(StarLevelSystemPlugin), nameof(RollOwnLoot)));
+
+        private void OnDestroy() => harmony.UnpatchSelf();
+
+        private static void RollOwnLoot(CharacterDrop __instance, ref List<KeyValuePair<GameObject, int>> __result)
+        {
+            if (!Data.LootSystemData.SLS_Drop_Settings.CharacterSpecificLoot.TryGetValue(Utils.GetPrefabName(__instance.gameObject), out var drops))
+                return;
+            __result = new List<KeyValuePair<GameObject, int>>();
+            foreach (var drop in drops)
+                if (Random.value < drop.Drop.Chance && ObjectDB.instance && ObjectDB.instance.GetItemPrefab(drop.Drop.Prefab) is GameObject item && item)
+                    __result.Add(new KeyValuePair<GameObject, int>(item, 1));
+        }
+    }
 }
 
 namespace StarLevelSystem.common

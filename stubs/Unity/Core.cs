@@ -161,7 +161,20 @@ namespace UnityEngine
             base.MarkDestroyed();
         }
 
+        // As Unity: a reference to an object or component inside the copied hierarchy points at
+        // its copy, then the copies wake, children first.
         internal override Object Clone(Transform parent)
+        {
+            var copies = new Dictionary<Object, Object>();
+            var woken = new List<GameObject>();
+            var copy = CloneTree(parent, copies, woken);
+            foreach (var c in copies.Values.OfType<Component>()) c.Remap(copies);
+            foreach (var g in woken)
+                foreach (var c in g.m_components.OfType<MonoBehaviour>().ToList()) c.Wake();
+            return copy;
+        }
+
+        private GameObject CloneTree(Transform parent, Dictionary<Object, Object> copies, List<GameObject> woken)
         {
             var copy = new GameObject(name);
             copy.layer = layer;
@@ -170,14 +183,17 @@ namespace UnityEngine
             if (transform is RectTransform) copy.AddComponentInternal(typeof(RectTransform), false);
             transform.CopyPose(copy.transform);
             if (parent != null) copy.transform.SetParent(parent, false);
+            copies[this] = copy;
+            copies[transform] = copy.transform;
             foreach (var c in m_components.Skip(1))
             {
                 var clone = (Component)c.CopyFor(copy);
                 copy.m_components.Add(clone);
+                copies[c] = clone;
             }
             foreach (Transform child in transform.Children.ToList())
-                child.gameObject.Clone(copy.transform);
-            foreach (var c in copy.m_components.OfType<MonoBehaviour>().ToList()) c.Wake();
+                child.gameObject.CloneTree(copy.transform, copies, woken);
+            woken.Add(copy);
             return copy;
         }
     }
@@ -217,6 +233,19 @@ namespace UnityEngine
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     if (field.GetValue(this) is ICollection items) field.SetValue(copy, Own(items));
             return copy;
+        }
+
+        internal void Remap(Dictionary<Object, Object> copies)
+        {
+            for (Type type = GetType(); type != typeof(Component); type = type.BaseType)
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    object value = field.GetValue(this);
+                    if (value is Object o && copies.TryGetValue(o, out Object mapped)) field.SetValue(this, mapped);
+                    else if (value is IList list && !list.IsReadOnly)
+                        for (int i = 0; i < list.Count; i++)
+                            if (list[i] is Object item && copies.TryGetValue(item, out Object mappedItem)) list[i] = mappedItem;
+                }
         }
 
         private static object Own(ICollection items)

@@ -262,6 +262,8 @@ namespace UnityEngine
 
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             Nearest(SweepAll(origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction), out hitInfo);
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance, int layerMask) =>
+            SweepAll(origin, radius, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal).ToArray();
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) =>
             OverlapSphere(position, radius, layerMask, QueryTriggerInteraction.UseGlobal);

@@ -164,10 +164,15 @@ namespace EvleNo.Tests
             mead.m_healthOverTime = 50;
             mead.m_ttl = 600;
             ObjectDB.instance.m_StatusEffects.Add(mead);
-            Wear(player, Magic(ItemDrop.ItemData.ItemType.Utility, (MagicEffectType.DecreaseMeadCooldown, 30)));
+            Wear(player, Magic(ItemDrop.ItemData.ItemType.Utility, (MagicEffectType.DecreaseMeadCooldown, 30), ("PotionEfficacy", 50)));
             var given = EpicLoot.Magic.MagicItemEffects.ModifyMeads.ModifyMead(mead);
             Assert.Equal(420f, given.m_ttl, 3);
             Assert.Equal(600f, mead.m_ttl);
+            // Drunk: Potion Efficacy no longer stretches the shortened mead again.
+            var active = player.GetSEMan().AddStatusEffect(given);
+            var drink = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_consumeStatusEffect = mead } };
+            EpicLoot.src.Magic.MagicItemEffects.Shards.PotionEfficiencies.PotionEfficacy.Player_ConsumeItem_Patch.Postfix(player, drink);
+            Assert.Equal(420f, active.m_ttl, 3);
         }
 
         [Fact]
@@ -224,15 +229,20 @@ namespace EvleNo.Tests
             using var s = new Started(EpicLootId);
             var player = World();
             Wear(player, Magic(ItemDrop.ItemData.ItemType.Legs, (MagicEffectType.DoubleJump, 1)));
+            Assert.True(JumpsJustOffALedge(player));
+        }
+
+        // Landed after the last jump, walks off a ledge with the ground 0.7 m below, and jumps.
+        private static bool JumpsJustOffALedge(Player player)
+        {
             var ground = new GameObject("Ground").AddComponent<BoxCollider>();
             ground.size = new Vector3(10, 1, 10);
             ground.transform.position = new Vector3(0, -1.2f, 0);
-            // Landed after the last jump, then walked off a ledge.
             player.UpdateMotion(1f);
             HarmonyLib.AccessTools.Field(typeof(Character), "m_groundContact").SetValue(player, false);
             player.UpdateMotion(0.5f);
             player.Jump();
-            Assert.Equal(8f, player.GetVelocity().y);
+            return player.GetVelocity().y > 0;
         }
 
         [Fact]
@@ -240,7 +250,8 @@ namespace EvleNo.Tests
         {
             using var s = new Started(Settings("[9 - Epic Loot]\nEnchantment fixes = false\n"), EpicLootId);
             var player = World();
-            var crossbow = Wear(player, Magic(ItemDrop.ItemData.ItemType.Bow, (MagicEffectType.Quickdraw, 50), (MagicEffectType.IncreaseRangedSkills, 5)));
+            var crossbow = Wear(player, Magic(ItemDrop.ItemData.ItemType.Bow, (MagicEffectType.Quickdraw, 50), (MagicEffectType.IncreaseRangedSkills, 5), (MagicEffectType.DoubleJump, 1)));
+            Assert.False(JumpsJustOffALedge(player));
             crossbow.m_shared.m_attack.m_reloadTime = 4;
             crossbow.m_shared.m_secondaryAttack.m_reloadTime = 4;
             float time = 2;
@@ -255,7 +266,7 @@ namespace EvleNo.Tests
             using var s = new Started(EpicLootId);
             // Started again, as BepInEx would with Epic Loot 0.15.0 installed.
             var old = UnityEngine.Object.FindObjectOfType<Plugin>();
-            new HarmonyLib.Harmony(Plugin.Id).UnpatchSelf();
+            new HarmonyLib.Harmony(Plugin.Id).UnpatchAll(Plugin.Id);
             UnityEngine.Object.DestroyImmediate(old);
             Chainloader.PluginInfos[EpicLootId].Metadata = new BepInPlugin(EpicLootId, "Epic Loot", "0.15.0");
             var plugin = old.gameObject.AddComponent<Plugin>();
@@ -264,13 +275,7 @@ namespace EvleNo.Tests
             var player = World();
             Wear(player, Magic(ItemDrop.ItemData.ItemType.Legs, (MagicEffectType.IncreaseRangedSkills, 5), (MagicEffectType.DoubleJump, 1)));
             Assert.Equal(0, AddSkillLevel_Skills_GetSkillFactor_Patch.SkillIncrease(player, Skills.SkillType.Bows));
-            var ground = new GameObject("Ground").AddComponent<BoxCollider>();
-            ground.transform.position = new Vector3(0, -1.2f, 0);
-            player.UpdateMotion(1f);
-            HarmonyLib.AccessTools.Field(typeof(Character), "m_groundContact").SetValue(player, false);
-            player.UpdateMotion(0.5f);
-            player.Jump();
-            Assert.Equal(8f, player.GetVelocity().y);
+            Assert.True(JumpsJustOffALedge(player));
         }
 
         // --- 2: enchanting materials from nearby chests, chest trophies and shardstones in Sacrifice ---

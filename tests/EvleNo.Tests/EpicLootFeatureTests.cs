@@ -1,7 +1,5 @@
 using System;
-using System.Collections;
 using System.Linq;
-using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -48,15 +46,15 @@ namespace EvleNo.Tests
             return root;
         }
 
-        // The networked world with a troll (and whatever else) to spawn, and the local player at the origin.
-        private static Player World(GameObject root, params GameObject[] prefabs)
+        // The networked world with a troll to spawn, a fresh save, and the local player at the origin.
+        private static Player World(GameObject root)
         {
             new GameObject("ZNet").AddComponent<ZNet>();
             PlayerExtensions_Adventure.Saved.Clear();
             var troll = Prefab(root, "Troll", typeof(ZNetView), typeof(Character), typeof(CharacterDrop), typeof(MonsterAI));
             troll.GetComponent<Character>().m_name = "Troll";
             var scene = Inactive("ZNetScene");
-            scene.AddComponent<ZNetScene>().m_prefabs.AddRange(prefabs.Prepend(troll));
+            scene.AddComponent<ZNetScene>().m_prefabs.Add(troll);
             scene.SetActive(true);
             new GameObject("MessageHud").AddComponent<MessageHud>();
             var go = new GameObject("Player");
@@ -179,11 +177,13 @@ namespace EvleNo.Tests
             earlier.SaveAdventureSaveData();
             var saved = PlayerExtensions_Adventure.Saved[PlayerId];
             UnityEngine.Object.Destroy(earlier.gameObject);
+            var pins = Traverse.Create(minimap).Field<System.Collections.Generic.List<Minimap.PinData>>("m_pins").Value;
+            Assert.Single(pins);
 
             var bounties = player.GetAdventureSaveData().Bounties;
             Assert.Equal(new[] { BountyState.Complete, BountyState.InProgress, BountyState.InProgress }, bounties.Select(b => b.State));
             Assert.NotEqual(saved, PlayerExtensions_Adventure.Saved[PlayerId]);
-            Assert.Empty(Traverse.Create(minimap).Field<System.Collections.Generic.List<Minimap.PinData>>("m_pins").Value);
+            Assert.Empty(pins);
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System.Linq;
 using BepInEx.Logging;
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace EvleNo.Tests
@@ -325,6 +326,271 @@ namespace EvleNo.Tests
             Player.m_localPlayer.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
             s.Frames(1);
             Assert.False(row.gameObject.activeSelf);
+        }
+
+        // An item prefab, asleep, and one of it in the player's hands.
+        private static ItemDrop Prefab(string name)
+        {
+            var root = new GameObject("items");
+            root.SetActive(false);
+            var drop = new GameObject(name).AddComponent<ItemDrop>();
+            drop.transform.SetParent(root.transform);
+            drop.m_itemData.m_shared.m_name = name;
+            drop.m_itemData.m_dropPrefab = drop.gameObject;
+            return drop;
+        }
+
+        // A station two metres ahead, set up by the caller before it wakes.
+        private static T Station<T>(string name, System.Action<T> setup) where T : MonoBehaviour
+        {
+            var go = new GameObject(name, typeof(ZNetView));
+            go.SetActive(false);
+            go.transform.position = new Vector3(0f, 1f, 2f);
+            T station = go.AddComponent<T>();
+            setup(station);
+            go.SetActive(true);
+            return station;
+        }
+
+        private static Smelter Kiln(Player player, int ores)
+        {
+            ItemDrop ore = Prefab("Copper ore"), coal = Prefab("Coal");
+            Smelter smelter = Station<Smelter>("smelter", k =>
+            {
+                var add = new GameObject("add_ore").AddComponent<Switch>();
+                add.transform.SetParent(k.transform, false);
+                k.m_addOreSwitch = add;
+                k.m_fuelItem = coal;
+                k.m_secPerProduct = 30f;
+                k.m_fuelPerProduct = 2;
+                k.m_conversion.Add(new Smelter.ItemConversion { m_from = ore, m_to = Prefab("Copper") });
+            });
+            for (int i = 0; i < ores; i++) smelter.OnAddOre(player, ore.m_itemData);
+            for (int i = 0; i < 4; i++) smelter.OnAddFuel(player, coal.m_itemData);
+            return smelter;
+        }
+
+        [Fact]
+        public void StationTimersShowWhenSmeltingBrewingAndCookingAreDone()
+        {
+            using var s = new Started();
+            var (player, hud) = World();
+            Smelter smelter = Kiln(player, 3);
+            s.Frames(1);
+            // 30 s a bar, three queued; 4 coal at 2 a bar lasts two bars.
+            Assert.Equal("Smelter (3/10)\nNext in 0:30, all done in 1:30\nCoal lasts 1:00, runs out first\n[<color=yellow><b>$KEY_Use</b></color>] Add ore",
+                hud.m_hoverName.text);
+            // A windmill without wind says so.
+            smelter.m_windmill = smelter.gameObject.AddComponent<Windmill>();
+            Windmill.s_windIntensity = 0f;
+            try
+            {
+                s.Frames(1);
+                Assert.Contains("\nNo wind\n", hud.m_hoverName.text);
+            }
+            finally { Windmill.s_windIntensity = 1f; }
+            Object.Destroy(smelter.gameObject);
+
+            ItemDrop honey = Prefab("Mead base");
+            Fermenter fermenter = Station<Fermenter>("fermenter", f => f.m_conversion.Add(new Fermenter.ItemConversion { m_from = honey, m_to = Prefab("Mead") }));
+            new GameObject("roof", typeof(BoxCollider)).transform.position = new Vector3(0f, 5f, 2f);
+            fermenter.UseItem(player, honey.m_itemData);
+            s.Frames(2);
+            Assert.Equal("Fermenter ( Fermenting )\nReady in 40:00\n[<color=yellow><b>$KEY_Use</b></color>] Add", hud.m_hoverName.text);
+            Object.Destroy(fermenter.gameObject);
+
+            ItemDrop raw = Prefab("Raw meat"), fuel = Prefab("Wood");
+            CookingStation grill = Station<CookingStation>("grill", c =>
+            {
+                c.m_slots = new Transform[2];
+                c.m_requireFire = false;
+                c.m_useFuel = true;
+                c.m_fuelItem = fuel;
+                c.m_conversion.Add(new CookingStation.ItemConversion { m_from = raw, m_to = Prefab("Cooked meat"), m_cookTime = 25f });
+            });
+            grill.UseItem(player, fuel.m_itemData);
+            grill.UseItem(player, raw.m_itemData);
+            s.Frames(1);
+            Assert.Equal("Cooking station\nRaw meat done in 0:25\n[<color=yellow><b>$KEY_Use</b></color>] Cook", hud.m_hoverName.text);
+        }
+
+        [Fact]
+        public void StationTimersOffLeaveTheHoverAsTheGameHasIt()
+        {
+            using var s = new Started();
+            var (player, hud) = World();
+            Plugin.StationTimersEnabled.Value = false;
+            Kiln(player, 3);
+            s.Frames(1);
+            Assert.Equal("Smelter (3/10)\n[<color=yellow><b>$KEY_Use</b></color>] Add ore", hud.m_hoverName.text);
+        }
+
+        // A comfort piece prefab, asleep, or placed live where given.
+        private static Piece ComfortPiece(string name, Piece.ComfortGroup group, int comfort, Vector3? at = null)
+        {
+            var go = new GameObject(name);
+            if (at == null) go.SetActive(false);
+            else go.transform.position = at.Value;
+            Piece piece = go.AddComponent<Piece>();
+            piece.m_name = name;
+            piece.m_comfortGroup = group;
+            piece.m_comfort = comfort;
+            return piece;
+        }
+
+        // The hammer in the player's hand and in the item database, offering the pieces; the player
+        // knows those named.
+        private static void Hammer(Player player, Piece[] pieces, params string[] known)
+        {
+            ItemDrop hammer = Prefab("Hammer");
+            hammer.m_itemData.m_shared.m_buildPieces = new PieceTable
+            {
+                m_pieces = pieces.Select(p => p.gameObject).ToList(),
+                m_availablePieces = pieces.ToList()
+            };
+            var db = new GameObject("ObjectDB");
+            db.SetActive(false);
+            ObjectDB objects = db.AddComponent<ObjectDB>();
+            objects.m_items.Add(hammer.gameObject);
+            var resting = ScriptableObject.CreateInstance<SE_Rested>();
+            resting.name = "Resting";
+            objects.m_StatusEffects.Add(resting);
+            db.SetActive(true);
+            player.m_rightItem = hammer.m_itemData;
+            foreach (string name in known) player.AddKnownRecipe(new Recipe { m_item = Prefab(name) });
+        }
+
+        // The build menu with two tabs, on the hud.
+        private static BuildUi BuildMenu(Hud hud)
+        {
+            var go = new GameObject("BuildUi", typeof(RectTransform));
+            go.SetActive(false);
+            BuildUi ui = go.AddComponent<BuildUi>();
+            ui.m_tabContainer = new GameObject("tabs", typeof(RectTransform)).GetComponent<RectTransform>();
+            ui.m_tabHandler = go.AddComponent<TabHandler>();
+            for (int i = 0; i < 2; i++)
+            {
+                var tab = new GameObject("tab" + i, typeof(RectTransform), typeof(Button));
+                tab.transform.SetParent(ui.m_tabContainer, false);
+                new GameObject("label", typeof(RectTransform)).AddComponent<TextMeshProUGUI>().transform.SetParent(tab.transform, false);
+                ui.m_tabHandler.m_tabs.Add(new TabHandler.Tab { m_button = tab.GetComponent<Button>() });
+            }
+            ui.m_pieceButtonRoot = new GameObject("pieces", typeof(RectTransform)).GetComponent<RectTransform>();
+            ui.m_tagRoot = new GameObject("tagRoot", typeof(RectTransform)).GetComponent<RectTransform>();
+            ui.m_tagPrefab = new GameObject("tag", typeof(RectTransform), typeof(Button));
+            ui.m_tagPrefab.SetActive(false);
+            new GameObject("label", typeof(RectTransform)).AddComponent<TextMeshProUGUI>().transform.SetParent(ui.m_tagPrefab.transform, false);
+            go.SetActive(true);
+            hud.m_buildUi = ui;
+            return ui;
+        }
+
+        [Fact]
+        public void ComfortTabListsComfortPiecesByGroupAndTicksWhatIsNearby()
+        {
+            using var s = new Started();
+            var (player, hud) = World();
+            Piece campfire = ComfortPiece("Campfire", Piece.ComfortGroup.Fire, 1), hearth = ComfortPiece("Hearth", Piece.ComfortGroup.Fire, 2),
+                bed = ComfortPiece("Bed", Piece.ComfortGroup.Bed, 1), wall = ComfortPiece("Wall", Piece.ComfortGroup.None, 0);
+            Hammer(player, new[] { campfire, wall, bed, hearth });
+            ComfortPiece("Campfire", Piece.ComfortGroup.Fire, 1, new Vector3(3f, 0f, 0f));
+            BuildUi ui = BuildMenu(hud);
+            s.Frames(1);
+            Transform tab = ui.m_tabContainer.GetChild(2);
+            Assert.Equal("Comfort", tab.GetComponentInChildren<TMP_Text>().text);
+            tab.GetComponent<Button>().onClick.Invoke();
+            s.Frames(1);
+            BuildUiPieceButton[] buttons = ui.m_pieceButtonRoot.GetComponentsInChildren<BuildUiPieceButton>();
+            Assert.Equal(new[] { "Hearth", "Campfire", "Bed" }, buttons.Select(b => b.Piece.m_name));
+            // Only the campfire stands nearby, and it is what counts for fires.
+            Assert.Null(buttons[0].transform.Find("EvleNo_ComfortCheck"));
+            Transform check = buttons[1].transform.Find("EvleNo_ComfortCheck");
+            Assert.True(check.gameObject.activeSelf);
+            Assert.Equal(new Color(0.45f, 0.95f, 0.45f), check.GetComponentInChildren<Image>().color);
+            Assert.Equal(new[] { "<color=#7CFC7C>Fires +1</color>", "Beds" },
+                ui.m_tagRoot.GetComponentsInChildren<TMP_Text>().Select(t => t.text));
+            // A tag shows its group alone.
+            ui.m_tagRoot.GetChild(1).GetComponent<Button>().onClick.Invoke();
+            Assert.Equal(new[] { "Bed" }, ui.m_pieceButtonRoot.GetComponentsInChildren<BuildUiPieceButton>().Select(b => b.Piece.m_name));
+            // Choosing the hearth says what it would add over the campfire.
+            hud.m_pieceDescription = hud.m_hoverName;
+            hud.Call("SetupPieceInfo", hearth);
+            Assert.EndsWith("\n\n<color=#ffb347>Comfort +2</color> (Fires: only the best one nearby counts)\nCampfire counts here now: <color=#7CFC7C>+1 more</color> with this one.",
+                hud.m_pieceDescription.text);
+        }
+
+        [Fact]
+        public void ComfortTabOffLeavesTheBuildMenuAlone()
+        {
+            using var s = new Started();
+            var (player, hud) = World();
+            Plugin.ComfortTab.Value = false;
+            BuildUi ui = BuildMenu(hud);
+            Assert.Equal(2, ui.m_tabContainer.childCount);
+            Assert.Equal(2, ui.m_tabHandler.m_tabs.Count);
+        }
+
+        [Fact]
+        public void RestingStartsWithAComfortMessageOncePerCooldown()
+        {
+            using var s = new Started();
+            var (player, _) = World();
+            var messages = new GameObject("MessageHud").AddComponent<MessageHud>();
+            Piece campfire = ComfortPiece("Campfire", Piece.ComfortGroup.Fire, 1), hearth = ComfortPiece("Hearth", Piece.ComfortGroup.Fire, 2),
+                bed = ComfortPiece("Bed", Piece.ComfortGroup.Bed, 1), bench = ComfortPiece("Bench", Piece.ComfortGroup.Chair, 1);
+            Hammer(player, new[] { campfire, hearth, bed, bench }, "Hearth", "Bed", "Bench");
+            ComfortPiece("Campfire", Piece.ComfortGroup.Fire, 1, new Vector3(3f, 0f, 0f));
+            Plugin.ComfortSuggestions.Value = 2;
+            var roof = new GameObject("roof", typeof(BoxCollider));
+            roof.transform.position = new Vector3(0f, 4f, 0f);
+            s.Frames(1);
+            Assert.Equal((MessageHud.MessageType.TopLeft, "Comfort 3 (best so far 0, Comfort is King needs 20)\nTo raise it: +1 Hearth (instead of Campfire), +1 Bed, ... (/comfort lists all)"),
+                Assert.Single(messages.m_shown));
+            // Leaving the shelter and coming back within the cooldown says nothing more.
+            roof.SetActive(false);
+            s.Frames(1);
+            roof.SetActive(true);
+            s.Frames(1);
+            Assert.Single(messages.m_shown);
+            Plugin.ComfortMessageCooldown.Value = 0f;
+            roof.SetActive(false);
+            s.Frames(1);
+            roof.SetActive(true);
+            s.Frames(1);
+            Assert.Equal(2, messages.m_shown.Count);
+        }
+
+        [Fact]
+        public void ComfortCommandListsWhatWouldRaiseComfort()
+        {
+            using var s = new Started();
+            var (player, _) = World();
+            Piece campfire = ComfortPiece("Campfire", Piece.ComfortGroup.Fire, 1), hearth = ComfortPiece("Hearth", Piece.ComfortGroup.Fire, 2),
+                bed = ComfortPiece("Bed", Piece.ComfortGroup.Bed, 1);
+            Hammer(player, new[] { campfire, hearth, bed }, "Campfire", "Bed");
+            ComfortPiece("Campfire", Piece.ComfortGroup.Fire, 1, new Vector3(3f, 0f, 0f));
+            Console console = new GameObject("Console").AddComponent<Console>();
+            console.TryRunCommand("comfort");
+            Assert.Equal(new[]
+            {
+                "Comfort here 2, best so far 0 (Comfort is King needs 20).",
+                "  You are not under a roof: pieces only count in a shelter.",
+                "  With the pieces you know, the most you can reach is 4. Pieces you haven't unlocked yet add up to 1 more.",
+                "  Within 10 m, add:",
+                "    +1 Bed",
+            }, console.m_chatBuffer);
+        }
+
+        [Fact]
+        public void ComfortHelperInstalledTakesTheCommandAndMessage()
+        {
+            using var s = new Started("com.koendertjh.comforthelper");
+            Terminal.commands.Remove("comfort");
+            var (player, _) = World();
+            Console console = new GameObject("Console").AddComponent<Console>();
+            console.TryRunCommand("comfort");
+            Assert.Equal(new[] { "Unknown command: comfort" }, console.m_chatBuffer);
+            Assert.Contains(s.Lines(LogLevel.Warning), l => l.Contains("ComfortHelper"));
         }
     }
 }

@@ -69,19 +69,26 @@ namespace EvleNo.Tests
             return player;
         }
 
-        private static Character Kill(GameObject prefab, Character by, int level = 1)
+        private static void Kill(GameObject prefab, Character by, int level = 1)
         {
             var creature = UnityEngine.Object.Instantiate(prefab).GetComponent<Character>();
             creature.SetLevel(level);
+            Kill(creature, by);
+        }
+
+        private static void Kill(Character creature, Character by)
+        {
             var hit = new HitData { m_damage = new HitData.DamageTypes { m_damage = 10000f } };
             hit.SetAttacker(by);
             creature.Damage(hit);
-            return creature;
         }
 
         // How many of the item lie on the ground.
         private static int Lying(ItemDrop item) =>
             UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => d.name == item.name && d.transform.parent == null).Sum(d => d.m_itemData.m_stack);
+
+        private static Action<string> Settings(string section, string lines) =>
+            folder => File.WriteAllText(Path.Combine(folder, "potato.tweaks.cfg"), "[" + section + "]\n" + lines + "\n");
 
         private static List<string> Shown() => MessageHud.instance.m_shown.Select(m => m.Text).ToList();
 
@@ -132,8 +139,7 @@ namespace EvleNo.Tests
         [Fact]
         public void AutoPickupStaysOnVWithTheSettingOff()
         {
-            using var s = new Started(folder => File.WriteAllText(Path.Combine(folder, "potato.tweaks.cfg"),
-                "[4 - Items and loot]\nAuto-pickup key with Equipment & Quick Slots = false\n"), Slots);
+            using var s = new Started(Settings("4 - Items and loot", "Auto-pickup key with Equipment & Quick Slots = false"), Slots);
             Assert.Equal("<Keyboard>/v", AutoPickupAfterBindingsLoad());
         }
 
@@ -207,8 +213,7 @@ namespace EvleNo.Tests
         [Fact]
         public void LootStaysAsItIsWhenDropMoreLootIsInstalled()
         {
-            using var s = new Started(folder => File.WriteAllText(Path.Combine(folder, "potato.tweaks.cfg"),
-                "[4 - Items and loot]\nCreature drops = 3\nResource drops = 3\nPickable drops = 3\n"), "TastyChickenLegs.DropMoreLoot");
+            using var s = new Started(Settings("4 - Items and loot", "Creature drops = 3\nResource drops = 3\nPickable drops = 3"), "TastyChickenLegs.DropMoreLoot");
             Assert.Contains(s.Lines(LogLevel.Warning), l => l.StartsWith("DropMoreLoot is installed"));
             ItemDrop hide = Item("DeerHide"), wood = Item("Wood"), berries = Item("Raspberry");
             var deer = Creature("Deer", (hide, 3));
@@ -254,9 +259,6 @@ namespace EvleNo.Tests
             Assert.All(Enumerable.Range(0, 20), _ => Assert.Equal(first, loose.GetStackSize()));
         }
 
-        private static Action<string> Settings(string section, string lines) =>
-            folder => File.WriteAllText(Path.Combine(folder, "potato.tweaks.cfg"), "[" + section + "]\n" + lines + "\n");
-
         [Fact]
         public void ItemWeightStackSizeAndPickupRangeApplyAtOnceWhenChanged()
         {
@@ -271,8 +273,7 @@ namespace EvleNo.Tests
             Plugin.PickupRangeSetting.Value = 8f;
             Assert.Equal((0.5f, 150, 8f), (shared.m_weight, shared.m_maxStackSize, player.m_autoPickupRange));
             // Dropped items sink unless items float.
-            Prefab("Log", typeof(Rigidbody), typeof(ItemDrop));
-            Assert.Null(UnityEngine.Object.Instantiate(root.transform.Find("Log").gameObject).GetComponent<Floating>());
+            Assert.Null(UnityEngine.Object.Instantiate(Prefab("Stone", typeof(Rigidbody), typeof(ItemDrop))).GetComponent<Floating>());
         }
 
         [Fact]
@@ -327,9 +328,7 @@ namespace EvleNo.Tests
             UnityEngine.Object.Destroy(friend.gameObject);
             Another(Vector3.zero);
             Another(Vector3.zero);
-            var hit = new HitData { m_damage = new HitData.DamageTypes { m_damage = 10000f } };
-            hit.SetAttacker(player);
-            creature.Damage(hit);
+            Kill(creature, player);
             Assert.Equal(2, Lying(orb));
             Assert.Equal(0f, fenring.m_drops[0].m_chance);
         }
@@ -560,6 +559,153 @@ namespace EvleNo.Tests
             Player.m_localPlayer.SetCraftingStation(null);
             hints.UpdateHints();
             Assert.False(hint.gameObject.activeSelf);
+        }
+
+        // The trophy counts live as long as the game runs (the plugin's statics, its file path taken
+        // at the first start): each test begins a new run with no counts and no file.
+        private static string FreshTrophies()
+        {
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+            foreach (var name in new[] { "Dry", "Killed" }) ((System.Collections.IDictionary)typeof(Trophies).GetField(name, flags).GetValue(null)).Clear();
+            typeof(Trophies).GetField("loaded", flags).SetValue(null, false);
+            typeof(Trophies).GetField("sourcesByTrophy", flags).SetValue(null, null);
+            typeof(Trophies.StarLevelLoot).GetField("looked", flags).SetValue(null, false);
+            string file = (string)typeof(Trophies).GetField("FilePath", flags).GetValue(null);
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.Delete(file);
+            return file;
+        }
+
+        private static string[] Counts(string file) => File.Exists(file) ? File.ReadAllLines(file) : new string[0];
+
+        // A boar that never drops its trophy by chance alone.
+        private static (ItemDrop trophy, CharacterDrop boar) Boar(float chance = 0f)
+        {
+            var trophy = Item("TrophyBoar", Type.Trophy);
+            var boar = Creature("Boar", (trophy, 1));
+            boar.m_drops[0].m_chance = chance;
+            return (trophy, boar);
+        }
+
+        [Fact]
+        public void DryKillsCountUpAndAGuaranteedTrophyResetsThem()
+        {
+            using var s = new Started(Settings("5 - Trophies", "Guarantee after dry kills = 3\nMessage on dry kill = true\nMessage on drop = true"));
+            string file = FreshTrophies();
+            Assert.EndsWith("potato.tweaks.trophies.txt", file);
+            var (trophy, boar) = Boar();
+            var player = World(new[] { trophy }, boar.gameObject);
+            Kill(boar.gameObject, player);
+            Assert.StartsWith("No trophy: 1 dry kills, next 0", Shown().Last());
+            // One star counts one extra dry kill.
+            Kill(boar.gameObject, player, 2);
+            Assert.Equal(new[] { "player|dry|Boar=3", "player|killed|Boar" }, Counts(file));
+            Kill(boar.gameObject, player);
+            Assert.Equal(1, Lying(trophy));
+            Assert.Equal("Trophy dropped!", Shown().Last());
+            Assert.Equal(new[] { "player|killed|Boar" }, Counts(file));
+            Assert.Equal(0f, boar.m_drops[0].m_chance);
+        }
+
+        [Fact]
+        public void OnlyMyKillsAndOnlyUncollectedTrophiesCount()
+        {
+            using var s = new Started();
+            string file = FreshTrophies();
+            var (trophy, boar) = Boar();
+            var player = World(new[] { trophy }, boar.gameObject);
+            Kill(boar.gameObject, null);
+            Assert.Empty(Counts(file));
+            Plugin.TrophyOnlyMine.Value = false;
+            Kill(boar.gameObject, null);
+            Assert.Equal(new[] { "player|dry|Boar=1", "player|killed|Boar" }, Counts(file));
+            Plugin.TrophyOnlyUncollected.Value = true;
+            player.AddTrophy(UnityEngine.Object.Instantiate(trophy).m_itemData);
+            Kill(boar.gameObject, player);
+            Assert.Equal(new[] { "player|dry|Boar=1", "player|killed|Boar" }, Counts(file));
+        }
+
+        [Fact]
+        public void AKillByAnotherPlayersTameIsRolledWithTheirCountsAndSentToThem()
+        {
+            using var s = new Started(Settings("5 - Trophies", "Guarantee after dry kills = 4\nMessage on drop = true"));
+            FreshTrophies();
+            var (trophy, boar) = Boar();
+            World(new[] { trophy }, boar.gameObject);
+            s.Frames(1);
+            var friend = Another(new Vector3(50f, 0f, 0f));
+            ZNet.instance.GetPeers().Add(new ZNetPeer { m_uid = 42 });
+            var zdo = friend.GetComponent<ZNetView>().GetZDO();
+            zdo.SetOwner(42);
+            zdo.Set("EvleNo.TrophyPity", "1|Boar=4|");
+            var wolf = Make<Character>(null, typeof(MonsterAI));
+            ((MonsterAI)wolf.GetBaseAI()).SetFollowTarget(friend.gameObject);
+            Kill(boar.gameObject, wolf);
+            Assert.Equal(1, Lying(trophy));
+            Assert.Equal("Trophy dropped!", Shown().Last());
+        }
+
+        [Fact]
+        public void StarLevelSystemsLootTableGetsThePityToo()
+        {
+            using var s = new Started(Settings("5 - Trophies", "Guarantee after dry kills = 1"), "MidnightsFX.StarLevelSystem");
+            FreshTrophies();
+            var drop = new StarLevelSystem.common.DataObjects.Drop { Prefab = "TrophyBoar", Chance = 0f };
+            var loot = StarLevelSystem.Data.LootSystemData.SLS_Drop_Settings = new StarLevelSystem.common.DataObjects.LootSettings();
+            loot.CharacterSpecificLoot["Boar"] = new List<StarLevelSystem.common.DataObjects.ExtendedCharacterDrop> { new() { Drop = drop } };
+            try
+            {
+                var (trophy, boar) = Boar();
+                boar.m_drops.Clear();
+                var player = World(new[] { trophy }, boar.gameObject);
+                Kill(boar.gameObject, player);
+                Assert.Equal(0, Lying(trophy));
+                Kill(boar.gameObject, player);
+                Assert.Equal((1, 0f), (Lying(trophy), drop.Chance));
+            }
+            finally { StarLevelSystem.Data.LootSystemData.SLS_Drop_Settings = new StarLevelSystem.common.DataObjects.LootSettings(); }
+        }
+
+        private static string[] Cards(InventoryGui gui) => gui.m_trophieListRoot.Cast<Transform>()
+            .Select(c => c.Find("name").GetComponent<TMPro.TMP_Text>().text + " | " + c.Find("description").GetComponent<TMPro.TMP_Text>().text).ToArray();
+
+        [Fact]
+        public void TrophiesTabShowsChancesMissingAndSpoilerFreeTrophies()
+        {
+            using var s = new Started(folder => File.WriteAllText(Path.Combine(folder, "TrophyAssister_pity.txt"), "Someone|Boar=2\nSomeone|Neck=2\nOther|Troll=1\n"));
+            FreshTrophies();
+            var (boarTrophy, boar) = Boar(0.05f);
+            boarTrophy.m_itemData.m_shared.m_name = "Boar trophy";
+            ItemDrop neckTrophy = Item("TrophyNeck", Type.Trophy), trollTrophy = Item("TrophyTroll", Type.Trophy), white = Item("TrophyDeerWhite", Type.Trophy);
+            var neck = Creature("Neck", (neckTrophy, 1));
+            neck.m_drops[0].m_chance = 0.5f;
+            var troll = Creature("Troll", (trollTrophy, 1));
+            var player = World(new[] { boarTrophy, neckTrophy, trollTrophy, white }, boar.gameObject, neck.gameObject, troll.gameObject);
+            Assert.True(File.Exists(Path.Combine(s.Folder, "TrophyAssister_pity.txt.imported")));
+            player.AddTrophy(UnityEngine.Object.Instantiate(neckTrophy).m_itemData);
+            var card = Prefab("card");
+            card.AddComponent<RectTransform>();
+            foreach (var part in new[] { "name", "description" })
+                new GameObject(part, typeof(TMPro.TextMeshProUGUI)).transform.SetParent(card.transform);
+            var gui = Make<InventoryGui>(g =>
+            {
+                g.m_trophieElementPrefab = card;
+                g.m_trophieListRoot = new GameObject("trophies").AddComponent<RectTransform>();
+            });
+            gui.UpdateTrophyList();
+            Assert.Equal(new[]
+            {
+                "TrophyNeck | <color=#7CFC00>Next drop: 60.5% - 2 dry kills</color>\n",
+                "<color=#888888>Boar</color> | <color=#FFA500>Next drop: 7.2% - 2 dry kills</color>\n<color=#888888>Not collected yet.</color>",
+                "<color=#888888>??????</color> | <color=#888888>Not found yet.</color>",
+            }, Cards(gui));
+            Plugin.TrophyFlatMode.Value = true;
+            gui.UpdateTrophyList();
+            Assert.Contains("Next drop: 15% - 2 dry kills", Cards(gui)[1]);
+            // Without pity the chance stays the game's, dry kills or not.
+            Plugin.TrophyPity.Value = false;
+            gui.UpdateTrophyList();
+            Assert.Contains("Next drop: 5% - 2 dry kills", Cards(gui)[1]);
         }
     }
 }

@@ -481,9 +481,10 @@ public partial class BuildUi : MonoBehaviour
         }
     }
 
+    // One list for each of the game's categories, in the order of their tabs.
     private void Awake()
     {
-        for (int i = 0; i < m_tabHandler.m_tabs.Count; i++)
+        for (int i = 0; i < (int)Piece.PieceCategory.Max; i++)
         {
             m_pieceLists.Add(new CategoryList((Piece.PieceCategory)i));
         }

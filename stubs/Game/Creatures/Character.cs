@@ -410,9 +410,15 @@ public partial class Player
         }
     }
 
+    // A pressed attack waits its queue time for the weapon to be ready; a bow draws instead.
     public void UpdateAttacks(float dt)
     {
         UpdateAttackBowDraw(GetCurrentWeapon(), dt);
+        if (m_queuedAttackTimer > 0f && GetCurrentWeapon() is { m_shared.m_attack.m_bowDraw: false })
+        {
+            m_queuedAttackTimer -= dt;
+            if (StartAttack(null, false)) m_queuedAttackTimer = 0f;
+        }
         if (m_currentAttack != null)
         {
             m_currentAttack.Update(dt);
@@ -428,9 +434,10 @@ public partial class Player
         UpdateEnvStatusEffects(Time.deltaTime);
     }
 
-    // Resting comes from shelter and a fire nearby.
+    // Resting comes from shelter: something solid over the player's head.
     private void UpdateEnvStatusEffects(float dt)
     {
+        m_inShelter = Physics.Raycast(GetTopPoint() + Vector3.up * 0.1f, Vector3.up, out RaycastHit _, 30f, Physics.DefaultRaycastLayers);
         if (InShelter()) m_seman.AddStatusEffect(SEMan.s_statusEffectResting);
         else m_seman.RemoveStatusEffect(SEMan.s_statusEffectResting);
     }

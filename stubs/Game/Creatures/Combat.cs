@@ -16,6 +16,7 @@ public partial class Attack
     public AttackType m_attackType;
     public string m_attackAnimation = "";
     public float m_attackRange = 2f;
+    public float m_attackRayWidth = 0.3f;
     public int m_hitMask = -1;
     public float m_triggerTime = 0.3f;
     public float m_duration = 1f;
@@ -84,12 +85,12 @@ public partial class Attack
         return hit;
     }
 
-    // Everything along the swing, nearest first; each object is hit once.
+    // Everything the swing's sphere sweeps through, nearest first; each object is hit once.
     public void DoMeleeAttack()
     {
         Transform self = m_character.transform;
         s_hitList.Clear();
-        s_hitList.AddRange(Physics.RaycastAll(m_character.GetCenterPoint(), self.forward, m_attackRange, m_hitMask));
+        s_hitList.AddRange(Physics.SphereCastAll(m_character.GetCenterPoint(), m_attackRayWidth, self.forward, m_attackRange, m_hitMask));
         s_hitList.Sort((a, b) => a.distance.CompareTo(b.distance));
         HashSet<GameObject> done = new HashSet<GameObject>();
         foreach (RaycastHit hit in s_hitList)
@@ -411,14 +412,19 @@ public partial class SE_Shield
         base.Setup(character);
     }
 
-    // Takes what is left of its absorb total out of the hit; once used up the shield ends.
+    public EffectList m_breakEffects = new EffectList();
+
+    // Takes what is left of its absorb total out of the hit; once used up the shield breaks (its
+    // break effect shows) and ends at the next status effect update.
     public override void OnDamaged(HitData hit, Character attacker)
     {
         float left = Mathf.Max(0f, m_totalAbsorbDamage - m_damage);
         float damage = hit.GetTotalDamage();
         m_damage += damage;
         if (damage > 0f) hit.ApplyModifier(1f - Mathf.Min(left, damage) / damage);
-        if (m_damage > m_totalAbsorbDamage) Stop();
+        if (m_damage <= m_totalAbsorbDamage) return;
+        m_breakEffects.Create(m_character.GetCenterPoint(), Quaternion.identity, m_character.transform);
+        Stop();
     }
 }
 

@@ -6,7 +6,7 @@ using UnityEngine;
 
 public partial class Piece
 {
-    public enum PieceCategory { Misc }
+    public enum PieceCategory { Misc, Crafting, Max }
 
     public enum ComfortGroup { None, Fire, Bed, Banner, Chair, Table, Carpet, Shelf, Statue, Garland, Lantern, Fountain }
 
