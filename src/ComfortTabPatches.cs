@@ -98,9 +98,10 @@ namespace EvleNo
             var player = Player.m_localPlayer;
             // Ticks show on the Comfort tab, or on every tab when ComfortChecksEverywhere is set.
             bool ticks = player != null && (ComfortTabShown(__instance) || Plugin.ComfortChecksEverywhere.Value);
-            if (ticks)
+            // The tags were named before this rescan, so a change rebuilds the menu once more.
+            if (ticks && NearbyState.Update(player, true))
             {
-                NearbyState.Update(player, true);
+                AvailablePieceCountRef.Invoke(__instance) = -1;
             }
             foreach (var button in PieceButtonsRef.Invoke(__instance))
             {
