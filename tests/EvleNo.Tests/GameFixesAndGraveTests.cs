@@ -310,5 +310,263 @@ namespace EvleNo.Tests
             Host.Run(1f, 0.05f);
             Assert.Equal(1, Count("Arrow"));
         }
+        // ---- 7. Tombstone items back in their slots ----
+
+        // The plugin binds Equipment and Quick Slots once a process and looks Better Archery up once,
+        // as the installed mods never change while the game runs; each test binds again for its mods.
+        private static void Rebind()
+        {
+            Type grave = typeof(GraveSlotRecovery);
+            if (BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(EquipmentAndQuickSlots))
+                grave.TypeInitializer.Invoke(null, null);
+            else
+                foreach (string name in new[] { "SlotAt", "VisibleRows" })
+                {
+                    var unbind = new DynamicMethod("Unbind", null, Type.EmptyTypes, grave, true);
+                    ILGenerator il = unbind.GetILGenerator();
+                    il.Emit(OpCodes.Ldnull);
+                    il.Emit(OpCodes.Stsfld, grave.GetField(name, Any));
+                    il.Emit(OpCodes.Ret);
+                    unbind.Invoke(null, null);
+                }
+            grave.GetField("quiverLooked", Any).SetValue(null, false);
+            grave.GetField("quiverWorn", Any).SetValue(null, null);
+        }
+
+        // The local player, with a tombstone as large as a five-row inventory to leave at death.
+        private static Player Mourner(bool slots, params string[] mods)
+        {
+            Player player = World();
+            Rebind();
+            Plugin.QolGraveSlots.Value = slots;
+            player.m_tombstone = Prefab("Tombstone", typeof(ZNetView), typeof(Container), typeof(TombStone));
+            player.m_tombstone.GetComponent<Container>().m_width = 8;
+            player.m_tombstone.GetComponent<Container>().m_height = 5;
+            return player;
+        }
+
+        private static ItemDrop.ItemData Carry(Player player, string name, ItemDrop.ItemData.ItemType type, int x, int y)
+        {
+            ItemDrop.ItemData item = Item(name, type);
+            Assert.True(player.GetInventory().AddItem(item, new Vector2i(x, y)));
+            return item;
+        }
+
+        // Dies, comes back as a new player that picks things up with `before`, and takes the grave back.
+        private static Player DieAndRecover(Player player, Action<Player> before)
+        {
+            Hit(player, 1000f);
+            Player again = Spawn();
+            before(again);
+            foreach (var t in UnityEngine.Object.FindObjectsOfType<TombStone>()) foreach (var i in t.GetComponent<Container>().GetInventory().GetAllItems()) Console.WriteLine("DBG " + t.name + " " + i.m_shared.m_name + " " + i.m_gridPos);
+            UnityEngine.Object.FindObjectOfType<TombStone>().Interact(again, false, false);
+            return again;
+        }
+
+        [Fact]
+        public void TombstoneItemsGoBackToTheirCellsAndWhatWasPickedUpSinceMovesAside()
+        {
+            foreach (bool slots in new[] { true, false })
+                using (Start(true))
+                {
+                    Player player = Mourner(slots);
+                    ItemDrop.ItemData sword = Carry(player, "Sword", ItemDrop.ItemData.ItemType.OneHandedWeapon, 0, 0);
+                    ItemDrop.ItemData wood = Carry(player, "Wood", ItemDrop.ItemData.ItemType.Material, 1, 0);
+                    ItemDrop.ItemData quiver = Carry(player, "$item_quiver", ItemDrop.ItemData.ItemType.Ammo, 7, 2);
+                    player.EquipItem(quiver);
+                    ItemDrop.ItemData stone = Item("Stone");
+                    Player again = DieAndRecover(player, p => p.GetInventory().AddItem(stone));
+                    Assert.Equal(new Vector2i(slots ? 0 : 1, 0), sword.m_gridPos);
+                    Assert.Equal(new Vector2i(slots ? 2 : 0, 0), stone.m_gridPos);
+                    Assert.Equal(slots ? new Vector2i(1, 0) : new Vector2i(2, 0), wood.m_gridPos);
+                    // Without Better Archery a quiver is an ordinary item: back in its cell, not worn.
+                    Assert.Equal(new Vector2i(7, 2), quiver.m_gridPos);
+                    Assert.False(again.IsItemEquiped(quiver));
+                }
+        }
+
+        [Fact]
+        public void ATombstonePickupWithoutRoomForWhatMovesAsideIsRefusedWhole()
+        {
+            using var started = Start(true);
+            Player player = Mourner(true);
+            ItemDrop.ItemData sword = Carry(player, "Sword", ItemDrop.ItemData.ItemType.OneHandedWeapon, 0, 0);
+            Player again = DieAndRecover(player, p =>
+            {
+                for (int i = 0; i < 32; i++) p.GetInventory().AddItem(Item("Stone"));
+            });
+            Assert.Contains(sword, UnityEngine.Object.FindObjectOfType<TombStone>().GetComponent<Container>().GetInventory().GetAllItems());
+            Assert.Equal(32, again.GetInventory().NrOfItems());
+            Assert.Contains((MessageHud.MessageType.Center, "$inventory_full"), MessageHud.instance.m_shown);
+        }
+
+        [Fact]
+        public void TombstoneItemsFindTheirEquipmentAndQuickSlotsBelowARowBoughtSince()
+        {
+            using var started = Start(true, EquipmentAndQuickSlots);
+            Player player = Mourner(true);
+            ItemDrop.ItemData helmet = Carry(player, "Iron helmet", ItemDrop.ItemData.ItemType.Helmet, 0, 3);
+            player.EquipItem(helmet);
+            ItemDrop.ItemData mead = Carry(player, "Healing mead", ItemDrop.ItemData.ItemType.Consumable, 5, 3);
+            ItemDrop.ItemData bronze = Item("Bronze helmet", ItemDrop.ItemData.ItemType.Helmet);
+            Player again = DieAndRecover(player, p =>
+            {
+                Set(p, "m_inventory", new Inventory("Inventory", 8, 5));
+                p.GetInventory().AddItem(bronze, new Vector2i(0, 4));
+                p.EquipItem(bronze);
+            });
+            Assert.Equal(new Vector2i(0, 4), helmet.m_gridPos);
+            Assert.Equal(new Vector2i(5, 4), mead.m_gridPos);
+            Assert.Equal(new Vector2i(0, 0), bronze.m_gridPos);
+            Assert.False(again.IsItemEquiped(bronze), "a helmet leaving its slot comes off");
+        }
+
+        [Fact]
+        public void AQuiverWornAtDeathIsWornAgainWithBetterArchery()
+        {
+            using var started = Start(true, BetterArchery);
+            Player player = Mourner(true);
+            ItemDrop.ItemData quiver = Carry(player, "$item_quiver", ItemDrop.ItemData.ItemType.Ammo, 7, 2);
+            player.EquipItem(quiver);
+            Player again = DieAndRecover(player, p => p.GetInventory().AddItem(Item("Stone", ItemDrop.ItemData.ItemType.Material)));
+            Assert.Equal(new Vector2i(7, 2), quiver.m_gridPos);
+            Assert.True(again.IsItemEquiped(quiver));
+        }
+
+        // ---- 8. Quality of life ----
+
+        private static bool Tramples(Character animal, GameObject target)
+        {
+            int before = Count("Trample");
+            var run = new GameObject("RunDamage").AddComponent<Aoe>();
+            run.Setup(animal);
+            run.m_hitEffects = Effect("Trample");
+            (animal.GetComponent<MovementDamage>() ?? animal.gameObject.AddComponent<MovementDamage>()).m_runDamageObject = run.gameObject;
+            run.OnTriggerEnter(target.GetComponent<Collider>());
+            return Count("Trample") > before;
+        }
+
+        private static Character Boar(bool tamed)
+        {
+            var boar = new GameObject("Boar").AddComponent<Character>();
+            boar.m_tamed = tamed;
+            return boar;
+        }
+
+        // A crop in the world, planted by a player (creator) or wild (0).
+        private static GameObject Crop(Type kind, long creator, Vector3 at = default)
+        {
+            var go = new GameObject("Crop", typeof(ZNetView), typeof(BoxCollider));
+            go.transform.position = at;
+            go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, creator);
+            go.SetActive(false);
+            go.AddComponent(kind);
+            return go;
+        }
+
+        [Fact]
+        public void TamedAnimalsSpareCropsThatWildOnesTrample()
+        {
+            using var started = Start(true);
+            Player player = World();
+            GameObject carrot = Crop(typeof(Plant), player.GetPlayerID());
+            carrot.SetActive(true);
+            Assert.False(Tramples(Boar(true), carrot));
+            Assert.True(Tramples(Boar(false), carrot));
+            Plugin.QolTamedCrops.Value = false;
+            Assert.True(Tramples(Boar(true), carrot));
+        }
+
+        [Fact]
+        public void TamedAnimalsStillTrampleTreeSaplingsAndWildBushesButNotBushesOnTilledGround()
+        {
+            using var started = Start(true);
+            Player player = World();
+            Character boar = Boar(true);
+            GameObject birch = Crop(typeof(Plant), player.GetPlayerID());
+            birch.GetComponent<Plant>().m_grownPrefabs = new[] { Prefab("Birch", typeof(TreeBase)) };
+            birch.SetActive(true);
+            Assert.True(Tramples(boar, birch));
+
+            GameObject wild = Crop(typeof(Pickable), 0L, new Vector3(5f, 0f, 0f));
+            wild.GetComponent<Pickable>().m_harvestable = true;
+            wild.SetActive(true);
+            Assert.True(Tramples(boar, wild));
+            new GameObject("Ground").AddComponent<Heightmap>().Cultivate(wild.transform.position);
+            Assert.False(Tramples(boar, wild));
+        }
+
+        private static float Speed(Character character, bool swimming)
+        {
+            character.m_moveDir = Vector3.forward;
+            character.m_swimming = swimming;
+            character.m_crouchToggled = !swimming;
+            character.UpdateMotion(0.02f);
+            return character.GetVelocity().magnitude;
+        }
+
+        [Fact]
+        public void SwimAndSneakSpeedsRiseWithTheSkills()
+        {
+            using var started = Start(true);
+            Player player = World();
+            SetSkill(player, Skills.SkillType.Swim, 100f);
+            SetSkill(player, Skills.SkillType.Sneak, 50f);
+            Assert.Equal(2.5f, Speed(player, true), 3);
+            Assert.Equal(3f, Speed(player, false), 3);
+            Plugin.QolSwimSpeed.Value = false;
+            Plugin.QolSneakSpeed.Value = 0f;
+            Assert.Equal(2f, Speed(player, true), 3);
+            Assert.Equal(2f, Speed(player, false), 3);
+        }
+
+        [Fact]
+        public void OnlyPlayersSwimFasterAndNobodySneaksFasterOverEncumbered()
+        {
+            using var started = Start(true);
+            Player player = World();
+            SetSkill(player, Skills.SkillType.Sneak, 50f);
+            var wolf = new GameObject("Wolf").AddComponent<Character>();
+            Assert.Equal(2f, Speed(wolf, true), 3);
+            ItemDrop.ItemData rocks = Item("Rocks");
+            rocks.m_shared.m_weight = 400f;
+            player.GetInventory().AddItem(rocks);
+            Assert.Equal(2f, Speed(player, false), 3);
+        }
+
+        private static WearNTear Build(Player player, string name, Type kind)
+        {
+            GameObject prefab = Prefab(name, new[] { typeof(ZNetView), kind, typeof(WearNTear), typeof(Piece) }.Where(t => t != null).ToArray());
+            typeof(Player).GetMethod("PlacePiece", Any).Invoke(player, new object[] { prefab.GetComponent<Piece>(), Vector3.zero, Quaternion.identity });
+            return UnityEngine.Object.FindObjectsOfType<WearNTear>().Last(w => w.name.StartsWith(name));
+        }
+
+        // A crafted cart coming back into the world with the builder's recorded skill.
+        private static WearNTear LoadedCart(float skill)
+        {
+            var go = new GameObject("Cart");
+            go.AddComponent<ZNetView>().GetZDO().Set("EvleNo.BuilderCrafting", skill);
+            go.AddComponent<Vagon>();
+            return go.AddComponent<WearNTear>();
+        }
+
+        [Fact]
+        public void CartsAndBoatsGetHealthFromTheBuildersCraftingSkill()
+        {
+            using var started = Start(true);
+            Player player = World();
+            SetSkill(player, Skills.SkillType.Crafting, 50f);
+            WearNTear cart = Build(player, "Cart", typeof(Vagon));
+            Assert.Equal(300f, cart.m_health);
+            Assert.Equal(300f, cart.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_health));
+            Assert.Equal(150f, Build(player, "Karve", typeof(Ship)).m_health);
+            Assert.Equal(100f, Build(player, "Wall", null).m_health);
+            Assert.Equal(300f, LoadedCart(0.5f).m_health);
+            // A changed setting rescales crafted carts as they load; 0 leaves new ones as the game has them.
+            Plugin.CartHealthBonus.Value = 2f;
+            Assert.Equal(200f, LoadedCart(0.5f).m_health);
+            Plugin.CartHealthBonus.Value = 0f;
+            Assert.Equal(100f, Build(player, "Cart", typeof(Vagon)).m_health);
+        }
     }
 }

@@ -499,7 +499,7 @@ namespace EvleNo.Tests
             Transform tab = ui.m_tabContainer.GetChild(2);
             Assert.Equal("Comfort", tab.GetComponentInChildren<TMP_Text>().text);
             tab.GetComponent<Button>().onClick.Invoke();
-            s.Frames(1);
+            s.Frames(2);
             BuildUiPieceButton[] buttons = ui.m_pieceButtonRoot.GetComponentsInChildren<BuildUiPieceButton>();
             Assert.Equal(new[] { "Hearth", "Campfire", "Bed" }, buttons.Select(b => b.Piece.m_name));
             // Only the campfire stands nearby, and it is what counts for fires.
@@ -591,6 +591,78 @@ namespace EvleNo.Tests
             console.TryRunCommand("comfort");
             Assert.Equal(new[] { "Unknown command: comfort" }, console.m_chatBuffer);
             Assert.Contains(s.Lines(LogLevel.Warning), l => l.Contains("ComfortHelper"));
+        }
+
+        // A window under the inventory's root, drawn, at a place from the screen's centre.
+        private static RectTransform Window(Transform root, string name, Vector2 size, Vector2 at)
+        {
+            var window = new GameObject(name, typeof(RectTransform), typeof(Image)).GetComponent<RectTransform>();
+            window.SetParent(root, false);
+            window.sizeDelta = size;
+            window.anchoredPosition = at;
+            return window;
+        }
+
+        // The inventory on an overlay canvas: the player's window with its slots, and a chest's
+        // window drawn over them.
+        private static (InventoryGui Gui, RectTransform Chest) Inventory()
+        {
+            var canvas = new GameObject("GUI", typeof(RectTransform)).AddComponent<Canvas>();
+            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            var gui = new GameObject("InventoryGui").AddComponent<InventoryGui>();
+            gui.m_inventoryRoot = new GameObject("root", typeof(RectTransform)).GetComponent<RectTransform>();
+            gui.m_inventoryRoot.SetParent(canvas.transform, false);
+            gui.m_inventoryRoot.anchorMin = Vector2.zero;
+            gui.m_inventoryRoot.anchorMax = Vector2.one;
+            gui.m_inventoryRoot.sizeDelta = Vector2.zero;
+            gui.m_player = Window(gui.m_inventoryRoot, "Player", new Vector2(600f, 300f), new Vector2(0f, -200f));
+            gui.m_playerGrid = gui.m_player.gameObject.AddComponent<InventoryGrid>();
+            gui.m_playerGrid.m_gridRoot = gui.m_player;
+            var slot = new GameObject("slot", typeof(RectTransform));
+            slot.SetActive(false);
+            slot.GetComponent<RectTransform>().sizeDelta = new Vector2(64f, 64f);
+            gui.m_playerGrid.m_elementPrefab = slot;
+            RectTransform chest = Window(gui.m_inventoryRoot, "Chest", new Vector2(400f, 300f), new Vector2(0f, -150f));
+            gui.Show(null);
+            return (gui, chest);
+        }
+
+        [Fact]
+        public void WindowCoveringSlotsMovesOffThemAndBackWhenNoLongerInTheWay()
+        {
+            using var s = new Started();
+            LocalPlayer();
+            var (gui, chest) = Inventory();
+            const string moved = "Inventory Slots Visibility: Chest covered slots of Player; moved Chest by 0, 136 px (screen 1920x1080)";
+            s.Start.Frame(0.3f);
+            // The shortest way off the slots that keeps it on screen: up by 136 px.
+            Assert.Equal(new Vector2(0f, -14f), chest.anchoredPosition);
+            Assert.Contains(moved, s.Lines(LogLevel.Info));
+            // The player's window goes lower, out from under the chest's: the chest goes home.
+            gui.m_player.anchoredPosition = new Vector2(0f, -400f);
+            s.Start.Frame(0.3f);
+            Assert.Equal(new Vector2(0f, -150f), chest.anchoredPosition);
+            // Closing puts everything back; the same move again is not logged again.
+            gui.m_player.anchoredPosition = new Vector2(0f, -200f);
+            s.Start.Frame(0.3f);
+            gui.Hide();
+            s.Start.Frame(0.3f);
+            Assert.Equal(new Vector2(0f, -150f), chest.anchoredPosition);
+            gui.Show(null);
+            s.Start.Frame(0.3f);
+            Assert.Equal(new Vector2(0f, -14f), chest.anchoredPosition);
+            Assert.Single(s.Lines(LogLevel.Info), moved);
+        }
+
+        [Fact]
+        public void InventorySlotVisibilityOffMovesNothing()
+        {
+            using var s = new Started();
+            LocalPlayer();
+            Plugin.InventorySlotsVisibility.Value = false;
+            var (_, chest) = Inventory();
+            s.Start.Frame(0.3f);
+            Assert.Equal(new Vector2(0f, -150f), chest.anchoredPosition);
         }
     }
 }

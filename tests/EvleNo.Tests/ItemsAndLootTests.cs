@@ -469,6 +469,10 @@ namespace EvleNo.Tests
         public void HotbarAndEnchantedItemsAskFirst()
         {
             using var s = new Started();
+            // Without Epic Loot the plugin tells enchanted items by their data keys; an earlier
+            // start with Epic Loot in this process handed it Epic Loot's check.
+            Recycling.Enchanted = HarmonyLib.AccessTools.MethodDelegate<Func<ItemDrop.ItemData, bool>>(
+                HarmonyLib.AccessTools.Method(typeof(Recycling), "DetectEpicLoot"));
             var player = AtForge(out var sword, row: 0);
             RecycleClick(sword);
             Assert.Equal("Recycle?", UnifiedPopup.Current.header);
