@@ -58,8 +58,9 @@ namespace EvleNo.Tests
         {
             var root = new GameObject("Prefabs");
             root.SetActive(false);
-            var prefab = new GameObject(name, components);
+            var prefab = new GameObject(name);
             prefab.transform.SetParent(root.transform);
+            foreach (Type component in components) prefab.AddComponent(component);
             return prefab;
         }
 
@@ -317,24 +318,24 @@ namespace EvleNo.Tests
         private static void Rebind()
         {
             Type grave = typeof(GraveSlotRecovery);
-            if (BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(EquipmentAndQuickSlots))
-                grave.TypeInitializer.Invoke(null, null);
-            else
-                foreach (string name in new[] { "SlotAt", "VisibleRows" })
-                {
-                    var unbind = new DynamicMethod("Unbind", null, Type.EmptyTypes, grave, true);
-                    ILGenerator il = unbind.GetILGenerator();
-                    il.Emit(OpCodes.Ldnull);
-                    il.Emit(OpCodes.Stsfld, grave.GetField(name, Any));
-                    il.Emit(OpCodes.Ret);
-                    unbind.Invoke(null, null);
-                }
+            // Reflection runs a type initializer once only, so its body is called from IL. Without
+            // the mod it returns at once, so the bindings are cleared before.
+            var bind = new DynamicMethod("Bind", null, Type.EmptyTypes, grave, true);
+            ILGenerator il = bind.GetILGenerator();
+            foreach (string name in new[] { "SlotAt", "VisibleRows" })
+            {
+                il.Emit(OpCodes.Ldnull);
+                il.Emit(OpCodes.Stsfld, grave.GetField(name, Any));
+            }
+            il.Emit(OpCodes.Call, grave.TypeInitializer);
+            il.Emit(OpCodes.Ret);
+            bind.Invoke(null, null);
             grave.GetField("quiverLooked", Any).SetValue(null, false);
             grave.GetField("quiverWorn", Any).SetValue(null, null);
         }
 
         // The local player, with a tombstone as large as a five-row inventory to leave at death.
-        private static Player Mourner(bool slots, params string[] mods)
+        private static Player Mourner(bool slots)
         {
             Player player = World();
             Rebind();
@@ -358,7 +359,6 @@ namespace EvleNo.Tests
             Hit(player, 1000f);
             Player again = Spawn();
             before(again);
-            foreach (var t in UnityEngine.Object.FindObjectsOfType<TombStone>()) foreach (var i in t.GetComponent<Container>().GetInventory().GetAllItems()) Console.WriteLine("DBG " + t.name + " " + i.m_shared.m_name + " " + i.m_gridPos);
             UnityEngine.Object.FindObjectOfType<TombStone>().Interact(again, false, false);
             return again;
         }

@@ -664,5 +664,118 @@ namespace EvleNo.Tests
             s.Start.Frame(0.3f);
             Assert.Equal(new Vector2(0f, -150f), chest.anchoredPosition);
         }
+
+        [Fact]
+        public void HammerMenuShowsWhatIsAffordableAsTheInventoryChanges()
+        {
+            using var s = new Started();
+            var (player, hud) = World();
+            ItemDrop wood = Prefab("Wood");
+            Piece bench = ComfortPiece("Bench", Piece.ComfortGroup.Chair, 1);
+            bench.m_category = Piece.PieceCategory.Misc;
+            bench.m_resources = new[] { new Piece.Requirement { m_resItem = wood, m_amount = 4 } };
+            Hammer(player, new[] { bench });
+            BuildUi ui = BuildMenu(hud);
+            s.Frames(1);
+            Image icon = ui.m_pieceButtonRoot.GetComponentInChildren<BuildUiPieceButton>().m_icon;
+            Assert.NotEqual(Color.white, icon.color);
+            player.GetInventory().AddItem(Item("Wood", 4));
+            s.Start.Frame(0.25f);
+            Assert.Equal(Color.white, icon.color);
+            // Off, the menu keeps what it showed when it was built.
+            Plugin.QolLiveBuildMenu.Value = false;
+            player.GetInventory().RemoveItem("Wood", 4);
+            s.Start.Frame(0.25f);
+            Assert.Equal(Color.white, icon.color);
+        }
+
+        // A creature with a mind, a health bar prefab on the enemy hud and the main camera at the
+        // player's eyes.
+        private static (Character Boar, EnemyHud Bars) Creatures(Vector3 at)
+        {
+            var camera = new GameObject("camera").AddComponent<Camera>();
+            camera.tag = "MainCamera";
+            camera.transform.position = new Vector3(0f, 1.6f, 0f);
+            EnemyHud bars = new GameObject("EnemyHud").AddComponent<EnemyHud>();
+            bars.m_hudRoot = new GameObject("bars");
+            bars.m_baseHud = new GameObject("bar");
+            bars.m_baseHud.SetActive(false);
+            bars.m_hoverShowDuration = 1f;
+            var boar = new GameObject("Boar", typeof(ZNetView));
+            boar.transform.position = at;
+            boar.AddComponent<MonsterAI>();
+            return (boar.AddComponent<Character>(), bars);
+        }
+
+        private static bool BarShown(EnemyHud bars) => bars.m_hudRoot.transform.GetChild(0).gameObject.activeSelf;
+
+        [Fact]
+        public void AlertedEnemyKeepsItsHealthBarWithoutBeingLookedAt()
+        {
+            using var s = new Started();
+            var (player, _) = World();
+            var (boar, bars) = Creatures(new Vector3(0f, 0f, 8f));
+            s.Start.Frame(0.5f);
+            s.Start.Frame(0.5f);
+            Assert.False(BarShown(bars));
+            boar.GetBaseAI().SetAlerted(true);
+            ((MonsterAI)boar.GetBaseAI()).SetTarget(player);
+            s.Start.Frame(0.5f);
+            Assert.True(BarShown(bars));
+            Plugin.QolCombatHealthBars.Value = false;
+            s.Start.Frame(0.5f);
+            s.Start.Frame(0.6f);
+            Assert.False(BarShown(bars));
+        }
+
+        [Fact]
+        public void BuildToolStillShowsTheHealthBarOfTheCreatureInView()
+        {
+            using var s = new Started();
+            var (player, _) = World();
+            var (_, bars) = Creatures(new Vector3(0f, 0f, 3f));
+            Hammer(player, new Piece[0]);
+            s.Start.Frame(0.5f);
+            s.Start.Frame(0.5f);
+            Assert.True(BarShown(bars));
+            Plugin.QolBuildToolHealthBars.Value = false;
+            s.Start.Frame(0.5f);
+            s.Start.Frame(0.6f);
+            Assert.False(BarShown(bars));
+        }
+
+        // A boar at the given distance ahead, its taming begun with the time left given.
+        private static Character TamingBoar(float distance, float timeLeft)
+        {
+            var (boar, _) = Creatures(new Vector3(0f, 0f, distance));
+            boar.m_name = "Boar";
+            boar.gameObject.AddComponent<CapsuleCollider>().center = Vector3.up;
+            boar.gameObject.AddComponent<Tameable>().m_tamingTime = 1000f;
+            boar.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_tameTimeLeft, timeLeft);
+            return boar;
+        }
+
+        [Fact]
+        public void TamingProgressShowsForAnAnimalOutOfReach()
+        {
+            using var s = new Started();
+            var (_, hud) = World();
+            TamingBoar(8f, 750f);
+            s.Frames(2);
+            Assert.Equal("Boar ( $hud_tameness 25%, $hud_tameness_inprogress )", hud.m_hoverName.text);
+            Plugin.QolTamingHover.Value = false;
+            s.Frames(2);
+            Assert.Equal("", hud.m_hoverName.text);
+        }
+
+        [Fact]
+        public void TamingJustBegunShowsItsProgressUpClose()
+        {
+            using var s = new Started();
+            var (_, hud) = World();
+            TamingBoar(2f, 999.9f);
+            s.Frames(2);
+            Assert.Equal("Boar ( $hud_tameness 0%, $hud_tameness_inprogress )", hud.m_hoverName.text);
+        }
     }
 }

@@ -84,6 +84,16 @@ namespace EvleNo.Tests
             return smelter;
         }
 
+        // A world with one station of that kind placed at the origin.
+        private static (World, Smelter) OneSmelter(string name, string from, string to, Action<Smelter> prepare = null, int maxStack = 50)
+        {
+            var world = new World();
+            Smelter prefab = SmelterPrefab(world, name, from, to, maxStack);
+            prepare?.Invoke(prefab);
+            world.Start();
+            return (world, world.Place<Smelter>(prefab.gameObject, Vector3.zero));
+        }
+
         // Loads one at a time, as a player does, until the station refuses; gives how many went in.
         private static int Load(World world, Func<Humanoid, ItemDrop.ItemData, bool> add, string item, int offered)
         {
@@ -102,16 +112,13 @@ namespace EvleNo.Tests
             Plugin.SmelterFuelPerProduct.Value = 0.5f;
             Plugin.SmelterSpeed.Value = 2f;
             Plugin.SmelterOutput.Value = 2f;
-            var world = new World();
-            var prefab = SmelterPrefab(world, "smelter", "CopperOre", "Copper");
-            world.Start();
-            Smelter smelter = world.Place<Smelter>(prefab.gameObject, Vector3.zero);
+            var (world, smelter) = OneSmelter("smelter", "CopperOre", "Copper");
 
             Assert.Equal(20, Load(world, smelter.OnAddOre, "CopperOre", 25));
             Assert.Equal(20, Load(world, smelter.OnAddFuel, "Coal", 25));
             Host.Run(20f, 1f);
 
-            // 30 s at speed 2 is one bar in 20 s, doubled, for 1 coal instead of 2.
+            // 30 s at speed 2 is a bar every 15 s: one in 20 s, doubled, for 1 coal instead of 2.
             Assert.Equal(2, World.Lying("Copper"));
             Assert.Contains("(19/20)", smelter.OnHoverAddOre());
             Assert.Contains("(19/20)", smelter.OnHoverAddFuel());
@@ -125,10 +132,7 @@ namespace EvleNo.Tests
             Plugin.SmelterOreCapacity.Value = 2f;
             Plugin.SmelterSpeed.Value = 2f;
             Plugin.SmelterOutput.Value = 2f;
-            var world = new World();
-            var prefab = SmelterPrefab(world, "smelter", "CopperOre", "Copper");
-            world.Start();
-            Smelter smelter = world.Place<Smelter>(prefab.gameObject, Vector3.zero);
+            var (world, smelter) = OneSmelter("smelter", "CopperOre", "Copper");
 
             Assert.Equal(10, Load(world, smelter.OnAddOre, "CopperOre", 25));
             Load(world, smelter.OnAddFuel, "Coal", 10);
@@ -144,11 +148,7 @@ namespace EvleNo.Tests
             using var started = new Started();
             Plugin.SmelterSpeed.Value = 10f;
             Plugin.SmelterOutput.Value = 10f;
-            var world = new World();
-            var prefab = SmelterPrefab(world, "smelter", "CopperOre", "Copper", maxStack: 3);
-            prefab.m_maxFuel = 0;
-            world.Start();
-            Smelter smelter = world.Place<Smelter>(prefab.gameObject, Vector3.zero);
+            var (world, smelter) = OneSmelter("smelter", "CopperOre", "Copper", prefab => prefab.m_maxFuel = 0, maxStack: 3);
             Load(world, smelter.OnAddOre, "CopperOre", 1);
             Host.Run(4f, 1f);
             // Ten bars go out as 3, 3, 3 and 1.
@@ -169,13 +169,12 @@ namespace EvleNo.Tests
             Plugin.WindmillCapacity.Value = 2f;
             Plugin.WindmillOutput.Value = 2f;
             Plugin.WindmillMinWind.Value = 0.5f;
-            var world = new World();
-            var prefab = SmelterPrefab(world, "windmill", "Barley", "BarleyFlour");
-            prefab.m_maxFuel = 0;
-            prefab.m_secPerProduct = 10f;
-            prefab.m_windmill = prefab.gameObject.AddComponent<Windmill>();
-            world.Start();
-            Smelter mill = world.Place<Smelter>(prefab.gameObject, Vector3.zero);
+            var (world, mill) = OneSmelter("windmill", "Barley", "BarleyFlour", prefab =>
+            {
+                prefab.m_maxFuel = 0;
+                prefab.m_secPerProduct = 10f;
+                prefab.m_windmill = prefab.gameObject.AddComponent<Windmill>();
+            });
             Assert.Equal(20, Load(world, mill.OnAddOre, "Barley", 25));
 
             Windmill.s_windIntensity = 0f;
@@ -462,6 +461,197 @@ namespace EvleNo.Tests
                 "[8 - Stations and building]\nServing tray takes every crafted food = false\n"));
             var (_, table) = TrayWorld();
             Assert.Equal(new[] { "FishAndBread" }, table.m_pieces.Select(p => p.name));
+        }
+
+        // A door the player built, ten metres ahead.
+        private static (World, Door) DoorWorld()
+        {
+            var world = new World();
+            GameObject prefab = world.Prefab("wood_door", typeof(ZNetView), typeof(Door), typeof(Piece));
+            prefab.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 0.2f);
+            world.Scene.Add(prefab);
+            world.Start();
+            Door door = world.Place<Door>(prefab, new Vector3(0f, 1f, 10f));
+            door.GetComponent<Piece>().SetCreator(Game.instance.GetPlayerProfile().GetPlayerID());
+            return (world, door);
+        }
+
+        private static bool Open(Door door) => door.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state) != 0;
+
+        [Fact]
+        public void DoorClosesAfterItsSecondsOnceTheDoorwayIsClear()
+        {
+            using var started = new Started();
+            var (world, door) = DoorWorld();
+            Assert.True(door.Interact(world.Player, false, false));
+            Host.Run(4f, 0.25f);
+            Assert.True(Open(door));
+            Host.Run(2f, 0.25f);
+            Assert.False(Open(door));
+
+            door.Interact(world.Player, false, false);
+            world.Player.transform.position = new Vector3(1.5f, 0f, 10.5f);
+            Host.Run(8f, 0.25f);
+            Assert.True(Open(door));
+            world.Player.transform.position = Vector3.zero;
+            Host.Run(0.5f, 0.25f);
+            Assert.False(Open(door));
+        }
+
+        [Fact]
+        public void DoorsStayOpenWhenOffLockedOrNotBuilt()
+        {
+            using var started = new Started();
+            Plugin.DoorsCloseEnabled.Value = false;
+            var (world, built) = DoorWorld();
+            built.Interact(world.Player, false, false);
+
+            Plugin.DoorsCloseEnabled.Value = true;
+            Door locked = world.Place<Door>(world.Scene[0], new Vector3(3f, 1f, 10f));
+            locked.GetComponent<Piece>().SetCreator(Game.instance.GetPlayerProfile().GetPlayerID());
+            locked.m_keyItem = world.Item("CryptKey");
+            locked.Interact(world.Player, false, false);
+            Door wild = world.Place<Door>(world.Scene[0], new Vector3(-3f, 1f, 10f));
+            wild.Interact(world.Player, false, false);
+            Host.Run(6f, 0.25f);
+            Assert.True(Open(built) && Open(locked) && Open(wild));
+        }
+
+        // A fire with its smoke vent at the origin, and a piece of the given kind just above it.
+        private static (Fireplace, Collider) FireUnder(string piece)
+        {
+            var world = new World();
+            GameObject puff = world.Prefab("smoke", typeof(SphereCollider), typeof(Smoke));
+            puff.layer = 31;
+            GameObject fire = world.Prefab("fire_pit", typeof(Fireplace), typeof(SmokeSpawner));
+            fire.GetComponent<SmokeSpawner>().m_smokePrefab = puff;
+            GameObject cover = world.Prefab(piece, typeof(BoxCollider));
+            cover.GetComponent<BoxCollider>().size = new Vector3(2f, 0.1f, 2f);
+            cover.layer = 10;
+            world.Start();
+            Collider placed = world.Place<Collider>(cover, new Vector3(0f, 0.25f, 0f));
+            return (world.Place<Fireplace>(fire, Vector3.zero), placed);
+        }
+
+        private static bool Passes(Collider piece)
+        {
+            Smoke puff = Object.FindObjectOfType<Smoke>();
+            foreach (MonoBehaviour part in puff.GetComponents<MonoBehaviour>()) part.Call("OnCollisionEnter", new Collision(piece));
+            return Physics.GetIgnoreCollision(puff.GetComponent<Collider>(), piece);
+        }
+
+        [Fact]
+        public void SmokePassesThroughAListedPieceThatDoesNotCoverTheFire()
+        {
+            using var started = new Started();
+            var (fire, grate) = FireUnder("iron_grate");
+            Host.Run(1.1f, 0.1f);
+            Assert.True(fire.IsBurning());
+            Assert.Equal(2, Object.FindObjectsOfType<Smoke>().Length);
+            Assert.True(Passes(grate));
+        }
+
+        [Fact]
+        public void UnlistedPiecesAndAnEmptyListStillCoverTheFire()
+        {
+            using (var started = new Started())
+            {
+                var (fire, floor) = FireUnder("wood_floor");
+                Host.Run(1.1f, 0.1f);
+                Assert.False(fire.IsBurning());
+                Assert.Empty(Object.FindObjectsOfType<Smoke>());
+                Object.Instantiate(Object.FindObjectOfType<SmokeSpawner>().m_smokePrefab);
+                Assert.False(Passes(floor));
+            }
+            using (var started = new Started())
+            {
+                Plugin.SmokeThroughPieces.Value = "";
+                var (fire, grate) = FireUnder("iron_grate");
+                Host.Run(1.1f, 0.1f);
+                Assert.False(fire.IsBurning());
+                Assert.Empty(Object.FindObjectsOfType<Smoke>());
+            }
+        }
+
+        // The Wisplight, its recipe at a workbench with two extensions, and its wisp ball, whose
+        // light clears 10 m.
+        private static (World, Recipe, SE_Demister) WispWorld()
+        {
+            var world = new World();
+            ItemDrop staff = world.Item("Demister", 1, ItemDrop.ItemData.ItemType.Utility);
+            CraftingStation bench = world.Prefab("piece_workbench").AddComponent<CraftingStation>();
+            bench.m_name = "$piece_workbench";
+            world.Scene.Add(bench.gameObject);
+            foreach (string name in new[] { "piece_workbench_ext1", "piece_workbench_ext2" })
+            {
+                StationExtension extension = world.Prefab(name).AddComponent<StationExtension>();
+                extension.m_craftingStation = bench;
+                world.Scene.Add(extension.gameObject);
+            }
+            Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.m_item = staff;
+            recipe.m_craftingStation = bench;
+            recipe.m_resources = new[]
+            {
+                new Piece.Requirement { m_resItem = world.Item("Wisp"), m_amount = 5, m_amountPerLevel = 0 },
+                new Piece.Requirement { m_resItem = world.Item("Silver"), m_amount = 10, m_amountPerLevel = 0 },
+            };
+            world.Item("Eitr");
+            world.Db.m_recipes.Add(recipe);
+            GameObject ball = world.Prefab("demister_ball", typeof(ZNetView), typeof(Demister));
+            var field = new GameObject("field", typeof(ParticleSystemForceField));
+            field.GetComponent<ParticleSystemForceField>().endRange = 10f;
+            field.transform.SetParent(ball.transform, false);
+            world.Scene.Add(ball);
+            SE_Demister light = ScriptableObject.CreateInstance<SE_Demister>();
+            light.name = "Demister";
+            light.m_ballPrefab = ball;
+            world.Db.m_StatusEffects.Add(light);
+            return (world.Start(), recipe, light);
+        }
+
+        // Equips a Wisplight of that level: its light comes on, and the wisp shows after a moment.
+        private static float WispRange(World world, SE_Demister light, int level)
+        {
+            ItemDrop.ItemData staff = world.Give("Demister", 1);
+            staff.m_quality = level;
+            world.Player.EquipItem(staff);
+            world.Player.GetSEMan().AddStatusEffect(light);
+            world.Player.GetSEMan().Update(0.1f);
+            Host.Run(0.6f, 0.1f);
+            return Object.FindObjectOfType<Demister>().m_forceField.endRange;
+        }
+
+        [Fact]
+        public void WisplightUpgradesCostMoreEachLevelAndClearFarther()
+        {
+            using var started = new Started();
+            var (world, recipe, light) = WispWorld();
+            Assert.Equal(5, recipe.m_item.m_itemData.m_shared.m_maxQuality);
+            Assert.Equal((5, 10), (recipe.m_resources[0].GetAmount(1), recipe.m_resources[1].GetAmount(1)));
+            Assert.Equal((10, 20), (recipe.m_resources[0].GetAmount(3), recipe.m_resources[1].GetAmount(3)));
+            Assert.Equal(2, recipe.m_resources.Length);
+            // The workbench reaches level 3 with its two extensions, so no upgrade asks for more.
+            Assert.Equal((2, 3), (recipe.GetRequiredStationLevel(2), recipe.GetRequiredStationLevel(5)));
+            Assert.Equal(20f, WispRange(world, light, 3));
+
+            Plugin.WispEitrPerLevel.Value = 2;
+            Assert.Equal(("Eitr", 0, 4), (recipe.m_resources[2].m_resItem.name, recipe.m_resources[2].GetAmount(1), recipe.m_resources[2].GetAmount(3)));
+            Plugin.WispLevels.Value = 1;
+            Assert.Equal(1, recipe.m_item.m_itemData.m_shared.m_maxQuality);
+            Assert.Equal((5, 10), (recipe.m_resources[0].GetAmount(1), recipe.m_resources[1].GetAmount(1)));
+            Host.Run(0.6f, 0.1f);
+            Assert.Equal(10f, Object.FindObjectOfType<Demister>().m_forceField.endRange);
+        }
+
+        [Fact]
+        public void WisplightStaysTheGamesWithBetterWispsInstalled()
+        {
+            using var started = new Started("digitalroot.mods.betterWisps");
+            var (world, recipe, light) = WispWorld();
+            Assert.Equal(1, recipe.m_item.m_itemData.m_shared.m_maxQuality);
+            Assert.Equal(10f, WispRange(world, light, 3));
+            Assert.Contains("Better Wisps is installed, so EvleNo' Wisplight upgrades stays off. Remove Better Wisps to use it.", started.Lines(LogLevel.Warning));
         }
     }
 }

@@ -530,11 +530,14 @@ public partial class BuildUi : MonoBehaviour
         {
             GameObject go = new GameObject("piece", typeof(RectTransform));
             go.transform.SetParent(m_pieceButtonRoot, false);
-            m_pieceButtons.Add(go.AddComponent<BuildUiPieceButton>());
+            BuildUiPieceButton button = go.AddComponent<BuildUiPieceButton>();
+            button.m_icon = go.AddComponent<Image>();
+            m_pieceButtons.Add(button);
         }
         for (int i = 0; i < m_pieceButtons.Count; i++)
         {
             m_pieceButtons[i].Piece = i < pieces.Count ? pieces[i] : null;
+            m_pieceButtons[i].UpdateRequirements();
             m_pieceButtons[i].gameObject.SetActive(i < pieces.Count);
         }
     }

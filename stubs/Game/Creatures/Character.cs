@@ -325,7 +325,8 @@ public partial class Player
         m_attachedToBed = false;
     }
     public bool InShelter() => m_inShelter;
-    public bool InPlaceMode() => m_placeMode;
+    // Holding a build tool puts the player in place mode.
+    public bool InPlaceMode() => m_placeMode || m_rightItem != null && m_rightItem.m_shared.m_buildPieces != null;
     public IDoodadController GetDoodadController() => m_doodadController;
     public Ship GetControlledShip() => m_controlledShip;
     public GameObject GetHoverObject() => m_hovering;
@@ -378,8 +379,15 @@ public partial class Player
         }
     }
 
+    // Nothing is hovered while placing pieces.
     public void UpdateHover()
     {
+        if (InPlaceMode())
+        {
+            m_hovering = null;
+            m_hoveringCreature = null;
+            return;
+        }
         FindHoverObject(out m_hovering, out m_hoveringCreature);
     }
 

@@ -291,8 +291,8 @@ public partial class Inventory
     {
         foreach (ItemDrop.ItemData item in fromInventory.GetAllItems().ToList())
         {
-            if (GetItemAt(item.m_gridPos.x, item.m_gridPos.y) != null || !AddItem(item, item.m_gridPos)) AddItem(item);
-            fromInventory.m_inventory.Remove(item);
+            bool moved = GetItemAt(item.m_gridPos.x, item.m_gridPos.y) == null && AddItem(item, item.m_gridPos) || AddItem(item);
+            if (moved) fromInventory.m_inventory.Remove(item);
         }
         fromInventory.Changed();
     }
