@@ -121,6 +121,26 @@ namespace EvleNo.Tests
         }
 
         [Fact]
+        public void AreaImpactsAreDimmedOnlyWhenAPlayerCausedThem()
+        {
+            using var s = new Started();
+            Dimming(0.5f, 0.5f, 0.5f);
+            Player player = Creature<Player>("Player");
+            Character troll = Creature<Character>("Troll");
+            var wall = new GameObject("wall", typeof(BoxCollider));
+            foreach (Character owner in new[] { player, troll })
+            {
+                var blast = new GameObject("blast").AddComponent<Aoe>();
+                blast.m_hitEffects = Effect();
+                blast.Setup(owner);
+                blast.OnTriggerEnter(wall.GetComponent<BoxCollider>());
+            }
+            ParticleSystem[] made = Made();
+            Assert.Equal(0.5f, made[0].main.startColor.color.a, 3);
+            Assert.Equal(Color.white, made[1].main.startColor.color);
+        }
+
+        [Fact]
         public void CombatEffectsStayWhenTheDimmerModIsInstalled()
         {
             using var s = new Started("wheeze.valheim.dimmercombatparticleeffects");
@@ -234,14 +254,20 @@ namespace EvleNo.Tests
             return chest;
         }
 
-        // Ctrl+N pressed for one frame, and the name typed into the box it opens.
-        private static void Name(Started s, string name)
+        // Ctrl+N pressed for one frame.
+        private static void PressNameKey(Started s)
         {
             Input.SetKey(KeyCode.LeftControl, true);
             Input.SetKey(KeyCode.N, true);
             s.Frames(1);
             Input.SetKey(KeyCode.N, false);
             Input.SetKey(KeyCode.LeftControl, false);
+        }
+
+        // The name key, and the name typed into the box it opens.
+        private static void Name(Started s, string name)
+        {
+            PressNameKey(s);
             Assert.True(TextInput.IsVisible());
             TextInput.instance.OnEnter(name);
             s.Frames(1);
@@ -269,11 +295,7 @@ namespace EvleNo.Tests
             using var s = new Started();
             var (_, hud) = World();
             Chest(Container.PrivacySetting.Private).GetComponent<Piece>().SetCreator(12345L);
-            Input.SetKey(KeyCode.LeftControl, true);
-            Input.SetKey(KeyCode.N, true);
-            s.Frames(1);
-            Input.SetKey(KeyCode.N, false);
-            Input.SetKey(KeyCode.LeftControl, false);
+            PressNameKey(s);
             Assert.False(TextInput.IsVisible());
             Assert.DoesNotContain("Name", hud.m_hoverName.text);
         }
@@ -285,11 +307,7 @@ namespace EvleNo.Tests
             var (_, hud) = World();
             Plugin.ChestNamesEnabled.Value = false;
             Chest();
-            Input.SetKey(KeyCode.LeftControl, true);
-            Input.SetKey(KeyCode.N, true);
-            s.Frames(1);
-            Input.SetKey(KeyCode.N, false);
-            Input.SetKey(KeyCode.LeftControl, false);
+            PressNameKey(s);
             Assert.False(TextInput.IsVisible());
             Assert.DoesNotContain("Name", hud.m_hoverName.text);
         }
