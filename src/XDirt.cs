@@ -107,7 +107,7 @@ namespace EvleNo
     [HarmonyPatch(typeof(Smelter), "Awake")]
     static class SmelterSettings
     {
-        internal static bool Excluded(Smelter smelter)
+        internal static bool Excluded(Component smelter)
         {
             string listed = Plugin.SmelterExcluded.Value;
             // The setting is a comma-separated list of prefab names, trimmed and matched without
@@ -212,7 +212,7 @@ namespace EvleNo
             {
                 // a minimum power output, reduced by cover
                 float fraction = Mathf.Clamp01(Plugin.WindmillMinWind.Value);
-                if (fraction <= 0f)
+                if (fraction <= 0f || Excluded(__instance))
                 {
                     return;
                 }

@@ -101,12 +101,19 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public bool activeSelf => m_active;
         public bool activeInHierarchy => m_active && !m_destroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        // As in Unity, behaviours that come alive with the object wake the first time and are
+        // sent OnEnable after that; those that go with it are sent OnDisable.
         public void SetActive(bool value)
         {
             if (m_active == value) return;
+            var live = GetComponentsInChildren<MonoBehaviour>(true).Where(b => b.IsAwake && b.enabled && b.gameObject.activeInHierarchy).ToList();
             m_active = value;
-            if (value)
-                foreach (var b in GetComponentsInChildren<MonoBehaviour>(true)) b.Wake();
+            if (!value)
+                foreach (var b in live) b.Call("OnDisable");
+            else
+                foreach (var b in GetComponentsInChildren<MonoBehaviour>(true))
+                    if (!b.IsAwake) b.Wake();
+                    else if (b.enabled && b.gameObject.activeInHierarchy) b.Call("OnEnable");
         }
         public bool CompareTag(string t) => tag == t;
 

@@ -481,8 +481,13 @@ namespace EvleNo.Tests
             ability.m_spawnPrefab = new GameObject("TentaRoot");
             ability.m_spawnPrefab.transform.SetParent(root.transform, false);
             ability.m_maxSpawned = 2;
+            staff.m_shared.m_attack = new Attack { m_attackType = Attack.AttackType.Projectile, m_attackProjectile = ability.gameObject };
+            Wear(player, staff);
             for (int i = 0; i < casts; i++)
-                UnityEngine.Object.Instantiate(ability).Setup(player, Vector3.zero, 0, null, staff, null);
+            {
+                player.SetControls(Vector3.zero, true, false, false, false, false);
+                Host.Run(1.2f, 0.1f);
+            }
             return ability.GetSpawnedCount();
         }
 

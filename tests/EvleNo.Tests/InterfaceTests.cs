@@ -41,6 +41,18 @@ namespace EvleNo.Tests
             Assert.Equal(0f, DropGlowingItem(3).emission.rateOverTimeMultiplier, 3);
         }
 
+        [Fact]
+        public void UpgradedWeaponHiddenAndShownAgainKeepsTheSetGlow()
+        {
+            using var s = new Started();
+            Plugin.GlowStrength.Value = 2f;
+            ParticleSystem glow = DropGlowingItem(5);
+            GameObject weapon = glow.transform.parent.gameObject;
+            weapon.SetActive(false);
+            weapon.SetActive(true);
+            Assert.Equal(40f, glow.emission.rateOverTimeMultiplier, 3);
+        }
+
         // An effect list whose one prefab has particles and a light, built asleep.
         private static EffectList Effect()
         {
@@ -603,7 +615,6 @@ namespace EvleNo.Tests
         public void ComfortHelperInstalledTakesTheCommandAndMessage()
         {
             using var s = new Started("com.koendertjh.comforthelper");
-            Terminal.commands.Remove("comfort");
             var (player, _) = World();
             Console console = new GameObject("Console").AddComponent<Console>();
             console.TryRunCommand("comfort");

@@ -57,12 +57,21 @@ namespace EvleNo.Tests
                 scene.AddComponent<ZNetScene>().m_prefabs = Scene;
                 scene.SetActive(true);
                 Player = new GameObject("Player", typeof(ZNetView), typeof(Player)).GetComponent<Player>();
+                Player.SetPlayerID(Game.instance.GetPlayerProfile().GetPlayerID(), "Player");
                 Player.OnSpawned(false);
                 return this;
             }
 
             internal T Place<T>(GameObject prefab, Vector3 at) where T : Component =>
                 Object.Instantiate(prefab, at, Quaternion.identity).GetComponent<T>();
+
+            // Builds the piece as the player does.
+            internal T Build<T>(GameObject prefab, Vector3 at) where T : Component
+            {
+                typeof(Player).GetMethod("PlacePiece", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .Invoke(Player, new object[] { prefab.GetComponent<Piece>(), at, Quaternion.identity });
+                return Object.FindObjectsOfType<T>().Last();
+            }
 
             internal ItemDrop.ItemData Give(string name, int count) => Player.GetInventory().AddItem(name, count, 1, 0, 0L, "", false, false);
 
@@ -162,6 +171,34 @@ namespace EvleNo.Tests
             Assert.InRange(made, 11, 19);
         }
 
+        // A windmill grinding a flour every 10 s at full power.
+        private static (World, Smelter) Mill() => OneSmelter("windmill", "Barley", "BarleyFlour", prefab =>
+        {
+            prefab.m_maxFuel = 0;
+            prefab.m_secPerProduct = 10f;
+            prefab.m_windmill = prefab.gameObject.AddComponent<Windmill>();
+        });
+
+        [Fact]
+        public void ExcludedWindmillKeepsTheGamesPowerInCalm()
+        {
+            using var started = new Started();
+            Plugin.SmelterExcluded.Value = "windmill";
+            Plugin.WindmillMinWind.Value = 0.5f;
+            Windmill.s_windIntensity = 0f;
+            try
+            {
+                var (world, mill) = Mill();
+                Assert.Equal(10, Load(world, mill.OnAddOre, "Barley", 25));
+                Host.Run(30f, 1f);
+                Assert.Equal(0, World.Lying("BarleyFlour"));
+            }
+            finally
+            {
+                Windmill.s_windIntensity = 1f;
+            }
+        }
+
         [Fact]
         public void WindmillSettingsScaleCapacityOutputAndKeepItTurningInCalm()
         {
@@ -169,12 +206,7 @@ namespace EvleNo.Tests
             Plugin.WindmillCapacity.Value = 2f;
             Plugin.WindmillOutput.Value = 2f;
             Plugin.WindmillMinWind.Value = 0.5f;
-            var (world, mill) = OneSmelter("windmill", "Barley", "BarleyFlour", prefab =>
-            {
-                prefab.m_maxFuel = 0;
-                prefab.m_secPerProduct = 10f;
-                prefab.m_windmill = prefab.gameObject.AddComponent<Windmill>();
-            });
+            var (world, mill) = Mill();
             Assert.Equal(20, Load(world, mill.OnAddOre, "Barley", 25));
 
             Windmill.s_windIntensity = 0f;
@@ -447,9 +479,7 @@ namespace EvleNo.Tests
             Piece.Requirement cost = Assert.Single(table.m_pieces[1].GetComponent<Piece>().m_resources);
             Assert.Equal(("FishWraps", 1), (cost.m_resItem.name, cost.m_amount));
 
-            ItemDrop placed = world.Place<ItemDrop>(table.m_pieces[1], new Vector3(0f, 1f, 2f));
-            Assert.Equal("$item_fishwraps", placed.GetHoverText());
-            placed.MakePiece();
+            ItemDrop placed = world.Build<ItemDrop>(table.m_pieces[1], new Vector3(0f, 1f, 2f));
             Assert.Equal("$item_fishwraps\n[<color=yellow><b>$KEY_Use</b></color>] $item_eat", placed.GetHoverText());
             Assert.True(placed.transform.Find("EvleNo_Steam").gameObject.activeSelf);
         }
@@ -471,9 +501,7 @@ namespace EvleNo.Tests
             prefab.AddComponent<BoxCollider>().size = new Vector3(2f, 2f, 0.2f);
             world.Scene.Add(prefab);
             world.Start();
-            Door door = world.Place<Door>(prefab, new Vector3(0f, 1f, 10f));
-            door.GetComponent<Piece>().SetCreator(Game.instance.GetPlayerProfile().GetPlayerID());
-            return (world, door);
+            return (world, world.Build<Door>(prefab, new Vector3(0f, 1f, 10f)));
         }
 
         private static bool Open(Door door) => door.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state) != 0;

@@ -480,10 +480,14 @@ public partial class Player
         foreach (ItemDrop.ItemData item in m_inventory.GetEquippedItems()) UnequipItem(item, false);
     }
 
-    // Places the chosen piece where the player aims.
+    // Places the chosen piece where the player aims, as built by this player; an item placed as
+    // a piece becomes one.
     private bool PlacePiece(Piece piece, Vector3 position, Quaternion rotation)
     {
         GameObject placed = Object.Instantiate(piece.gameObject, position, rotation);
+        placed.GetComponent<Piece>().SetCreator(GetPlayerID());
+        ItemDrop item = placed.GetComponent<ItemDrop>();
+        if (item) item.MakePiece();
         WearNTear wear = placed.GetComponent<WearNTear>();
         if (wear) wear.OnPlaced();
         return true;

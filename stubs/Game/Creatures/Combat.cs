@@ -121,6 +121,7 @@ public partial class Attack
         Transform self = m_character.transform;
         GameObject shot = Object.Instantiate(m_attackProjectile, m_character.GetEyePoint(), self.rotation);
         shot.GetComponent<Projectile>()?.Setup(m_character, self.forward * m_projectileVel, Hit(shot.transform.position), m_weapon);
+        shot.GetComponent<SpawnAbility>()?.Setup(m_character, self.forward * m_projectileVel, 0f, Hit(shot.transform.position), m_weapon, null);
     }
 }
 
