@@ -106,14 +106,14 @@ namespace UnityEngine
         public void SetActive(bool value)
         {
             if (m_active == value) return;
-            var live = GetComponentsInChildren<MonoBehaviour>(true).Where(b => b.IsAwake && b.enabled && b.gameObject.activeInHierarchy).ToList();
+            var behaviours = GetComponentsInChildren<MonoBehaviour>(true);
+            var leaving = value ? new List<MonoBehaviour>() : behaviours.Where(b => b.IsLive).ToList();
             m_active = value;
-            if (!value)
-                foreach (var b in live) b.Call("OnDisable");
-            else
-                foreach (var b in GetComponentsInChildren<MonoBehaviour>(true))
+            foreach (var b in leaving) b.Call("OnDisable");
+            if (value)
+                foreach (var b in behaviours)
                     if (!b.IsAwake) b.Wake();
-                    else if (b.enabled && b.gameObject.activeInHierarchy) b.Call("OnEnable");
+                    else if (b.IsLive) b.Call("OnEnable");
         }
         public bool CompareTag(string t) => tag == t;
 
@@ -308,6 +308,8 @@ namespace UnityEngine
     {
         private bool m_awake;
         internal bool IsAwake => m_awake;
+        // Awake, enabled and on an active object: the behaviours Unity sends its messages to.
+        internal bool IsLive => m_awake && enabled && gameObject.activeInHierarchy;
         internal void Wake()
         {
             if (m_awake || !gameObject.activeInHierarchy) return;
@@ -427,7 +429,7 @@ namespace UnityEngine
         {
             var live = GameObject.s_all.Where(g => g && g.activeInHierarchy).SelectMany(g => g.m_components).OfType<MonoBehaviour>().ToList();
             foreach (var behaviour in live)
-                if (behaviour && behaviour.enabled && behaviour.IsAwake && behaviour.gameObject.activeInHierarchy)
+                if (behaviour && behaviour.IsLive)
                 {
                     // As in Unity, an exception is logged and the other behaviours still run.
                     try { behaviour.Call(message); }

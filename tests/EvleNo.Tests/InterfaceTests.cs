@@ -413,12 +413,8 @@ namespace EvleNo.Tests
             // A windmill without wind says so.
             smelter.m_windmill = smelter.gameObject.AddComponent<Windmill>();
             Windmill.s_windIntensity = 0f;
-            try
-            {
-                s.Frames(1);
-                Assert.Contains("\nNo wind\n", hud.m_hoverName.text);
-            }
-            finally { Windmill.s_windIntensity = 1f; }
+            s.Frames(1);
+            Assert.Contains("\nNo wind\n", hud.m_hoverName.text);
             Object.Destroy(smelter.gameObject);
 
             ItemDrop honey = Prefab("Mead base");

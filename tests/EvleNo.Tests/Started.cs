@@ -24,8 +24,10 @@ namespace EvleNo.Tests
         public Started(Action<string> prepare, params string[] guids)
         {
             Host.Reset();
-            // A fresh game: its console has only the commands registered from now on.
+            // A fresh game: its console has only the commands registered from now on, and the wind
+            // blows at full strength.
             Terminal.commands.Clear();
+            Windmill.s_windIntensity = 1f;
             string folder = Path.Combine(Path.GetTempPath(), "evleno-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             prepare?.Invoke(folder);

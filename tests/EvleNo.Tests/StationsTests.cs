@@ -186,17 +186,10 @@ namespace EvleNo.Tests
             Plugin.SmelterExcluded.Value = "windmill";
             Plugin.WindmillMinWind.Value = 0.5f;
             Windmill.s_windIntensity = 0f;
-            try
-            {
-                var (world, mill) = Mill();
-                Assert.Equal(10, Load(world, mill.OnAddOre, "Barley", 25));
-                Host.Run(30f, 1f);
-                Assert.Equal(0, World.Lying("BarleyFlour"));
-            }
-            finally
-            {
-                Windmill.s_windIntensity = 1f;
-            }
+            var (world, mill) = Mill();
+            Assert.Equal(10, Load(world, mill.OnAddOre, "Barley", 25));
+            Host.Run(30f, 1f);
+            Assert.Equal(0, World.Lying("BarleyFlour"));
         }
 
         [Fact]
@@ -210,19 +203,12 @@ namespace EvleNo.Tests
             Assert.Equal(20, Load(world, mill.OnAddOre, "Barley", 25));
 
             Windmill.s_windIntensity = 0f;
-            try
-            {
-                // Speed 2 (the default) halves 10 s; half power doubles it back.
-                Host.Run(12f, 1f);
-                Assert.Equal(2, World.Lying("BarleyFlour"));
-                Plugin.WindmillMinWind.Value = 0f;
-                Host.Run(12f, 1f);
-                Assert.Equal(2, World.Lying("BarleyFlour"));
-            }
-            finally
-            {
-                Windmill.s_windIntensity = 1f;
-            }
+            // Speed 2 (the default) halves 10 s; half power doubles it back.
+            Host.Run(12f, 1f);
+            Assert.Equal(2, World.Lying("BarleyFlour"));
+            Plugin.WindmillMinWind.Value = 0f;
+            Host.Run(12f, 1f);
+            Assert.Equal(2, World.Lying("BarleyFlour"));
         }
 
         [Fact]

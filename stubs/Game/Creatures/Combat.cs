@@ -120,8 +120,10 @@ public partial class Attack
         if (!m_attackProjectile) return;
         Transform self = m_character.transform;
         GameObject shot = Object.Instantiate(m_attackProjectile, m_character.GetEyePoint(), self.rotation);
-        shot.GetComponent<Projectile>()?.Setup(m_character, self.forward * m_projectileVel, Hit(shot.transform.position), m_weapon);
-        shot.GetComponent<SpawnAbility>()?.Setup(m_character, self.forward * m_projectileVel, 0f, Hit(shot.transform.position), m_weapon, null);
+        Vector3 velocity = self.forward * m_projectileVel;
+        HitData hit = Hit(shot.transform.position);
+        shot.GetComponent<Projectile>()?.Setup(m_character, velocity, hit, m_weapon);
+        shot.GetComponent<SpawnAbility>()?.Setup(m_character, velocity, 0f, hit, m_weapon, null);
     }
 }
 
