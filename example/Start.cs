@@ -21,6 +21,7 @@ namespace EvleNo.Example
         // EvleNo's log, once it is loaded.
         public ManualLogSource Log { get; private set; }
         private readonly GameObject manager = new GameObject("BepInEx_Manager");
+        private string[] installed;
 
         private Start(string configFolder) => ConfigFolder = configFolder;
 
@@ -35,21 +36,29 @@ namespace EvleNo.Example
             var start = new Start(configFolder);
             Type[] standIns = typeof(BaseUnityPlugin).Assembly.GetTypes()
                 .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null).ToArray();
+            start.installed = guids;
             start.Add(typeof(Jotunn.Main));
-            foreach (string guid in guids)
+            Type TypeOf(string guid) => guid == Plugin.Id ? typeof(Plugin) : standIns.FirstOrDefault(t => t.GetCustomAttribute<BepInPlugin>().GUID == guid);
+            // As BepInEx, a plugin loads after the installed ones it depends on; no other order is
+            // promised, and here it is that of the GUIDs.
+            var pending = guids.Append(Plugin.Id).OrderBy(g => g, StringComparer.Ordinal).ToList();
+            BaseUnityPlugin plugin = null;
+            while (pending.Count > 0)
             {
-                Type type = standIns.FirstOrDefault(t => t.GetCustomAttribute<BepInPlugin>().GUID == guid);
-                if (type != null) start.Add(type);
-                else Chainloader.PluginInfos[guid] = new PluginInfo { Metadata = new BepInPlugin(guid, guid, "1.0.0") };
+                string guid = pending.First(g => TypeOf(g) == null || TypeOf(g).GetCustomAttributes<BepInDependency>().All(d => !pending.Contains(d.DependencyGUID)));
+                pending.Remove(guid);
+                Type type = TypeOf(guid);
+                if (type == null) Chainloader.PluginInfos[guid] = new PluginInfo { Metadata = new BepInPlugin(guid, guid, "1.0.0") };
+                else if (type == typeof(Plugin)) plugin = start.Add(type);
+                else start.Add(type);
             }
-            var plugin = start.Add(typeof(Plugin));
             start.Log = plugin == null ? null : (ManualLogSource)typeof(BaseUnityPlugin)
                 .GetProperty("Logger", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(plugin);
             return start;
         }
 
-        // As BepInEx: a plugin whose hard dependency is missing, or that is incompatible with a
-        // loaded one, is not loaded; one that throws in Awake is taken out of PluginInfos.
+        // As BepInEx: a plugin whose hard dependency is missing, or that is incompatible with an
+        // installed one, is not loaded; one that throws in Awake is taken out of PluginInfos.
         private BaseUnityPlugin Add(Type type)
         {
             var metadata = type.GetCustomAttribute<BepInPlugin>();
@@ -57,7 +66,7 @@ namespace EvleNo.Example
                 .Where(d => d.Flags.HasFlag(BepInDependency.DependencyFlags.HardDependency) && !Chainloader.PluginInfos.ContainsKey(d.DependencyGUID))
                 .Select(d => d.DependencyGUID).ToArray();
             string[] clashing = type.GetCustomAttributes<BepInIncompatibility>()
-                .Where(i => Chainloader.PluginInfos.ContainsKey(i.IncompatibilityGUID)).Select(i => i.IncompatibilityGUID).ToArray();
+                .Where(i => installed.Contains(i.IncompatibilityGUID)).Select(i => i.IncompatibilityGUID).ToArray();
             if (missing.Length > 0 || clashing.Length > 0)
             {
                 Loader.LogError($"Could not load [{metadata.Name} {metadata.Version}]: " +

@@ -126,7 +126,13 @@ namespace EvleNo
         [HarmonyPatch(typeof(Container), nameof(Container.Awake))]
         internal static class Track
         {
-            private static void Postfix(Container __instance) => Known.Add(__instance);
+            // Chests destroyed since the last load are dropped first, so the list does not keep every
+            // chest ever loaded, whether or not the feature reads it.
+            private static void Postfix(Container __instance)
+            {
+                Known.RemoveAll(chest => !chest);
+                Known.Add(__instance);
+            }
         }
 
         [HarmonyPatch]

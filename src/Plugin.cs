@@ -36,6 +36,17 @@ namespace EvleNo
     [BepInDependency("goldenrevolver.quick_stack_store", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("com.koendertjh.essenceforall", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("com.koendertjh.comforthelper", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("tastychickenlegs.BlastFurnaceTakesAll", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("digitalroot.mods.chainmanager", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("smoke_collision", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("fentetor.valheim.epiclootstoragematerials", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("fentetor.valheim.epiclootfixes", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("fentetor.valheim.enchantglowtoggle", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("fentetor.valheim.shardexclusivity", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("welravan.valheim.epiclootstoragematerials", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("welravan.valheim.epiclootfixes", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("welravan.valheim.enchantglowtoggle", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency("welravan.valheim.shardexclusivity", BepInDependency.DependencyFlags.SoftDependency)]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Minor)]
     public sealed class Plugin : BaseUnityPlugin
     {

@@ -16,7 +16,7 @@ internal static class SleepVote
   /// <summary>
   /// Players carrying this flag are left out of both the count and the votes.
   /// </summary>
-  private static readonly int IgnoreSleep = "DEV_GhostIgnoreSleep".GetHashCode();
+  private static readonly int IgnoreSleep = "DEV_GhostIgnoreSleep".GetStableHashCode();
 
   /// <summary>Players counted as wanting to sleep in the last tally.</summary>
   private static readonly HashSet<ZDOID> Voters = new();

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using BepInEx.Logging;
 using Xunit;
 
@@ -40,6 +41,14 @@ namespace EvleNo.Tests
             using var started = new Started("hansenbansen.doublebed");
             Assert.Contains("Double Dragon Bed is installed, so EvleNo' double dragon bed stays off. Remove Double Dragon Bed to use it.",
                 started.Lines(LogLevel.Warning));
+        }
+
+        [Fact]
+        public void ModsWhoseNamesSortAfterItStillKeepTheirFeaturesOff()
+        {
+            using var started = new Started("smoke_collision", "tastychickenlegs.BlastFurnaceTakesAll");
+            Assert.Equal(new[] { "Blast Furnace Takes All", "Smoke Collision" },
+                started.Lines(LogLevel.Warning).Select(l => l.Substring(0, l.IndexOf(" is installed"))).OrderBy(n => n));
         }
     }
 }
