@@ -45,7 +45,7 @@ namespace EvleNo.Example
             BaseUnityPlugin plugin = null;
             while (pending.Count > 0)
             {
-                string guid = pending.First(g => TypeOf(g) == null || TypeOf(g).GetCustomAttributes<BepInDependency>().All(d => !pending.Contains(d.DependencyGUID)));
+                string guid = pending.First(g => TypeOf(g)?.GetCustomAttributes<BepInDependency>().All(d => !pending.Contains(d.DependencyGUID)) ?? true);
                 pending.Remove(guid);
                 Type type = TypeOf(guid);
                 if (type == null) Chainloader.PluginInfos[guid] = new PluginInfo { Metadata = new BepInPlugin(guid, guid, "1.0.0") };

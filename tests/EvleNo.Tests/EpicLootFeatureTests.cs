@@ -456,19 +456,12 @@ namespace EvleNo.Tests
             World(root);
             Equipment(root);
             Loot(("SwordIron", 1));
-            try
-            {
-                BountiesAdventureFeature.SpawnBountyInitilizer(Bounty("b1", adds: 1), Vector3.zero, Vector3.zero);
-                Kill(Spawned(mainTarget: false));
-                Assert.Single(Swords());
-                Kill(Spawned(mainTarget: true));
-                Assert.Equal(3, Swords().Length);
-                Assert.All(Swords(), sword => Assert.True(sword.m_itemData.IsMagic()));
-            }
-            finally
-            {
-                LootRoller.LootTables.Clear();
-            }
+            BountiesAdventureFeature.SpawnBountyInitilizer(Bounty("b1", adds: 1), Vector3.zero, Vector3.zero);
+            Kill(Spawned(mainTarget: false));
+            Assert.Single(Swords());
+            Kill(Spawned(mainTarget: true));
+            Assert.Equal(3, Swords().Length);
+            Assert.All(Swords(), sword => Assert.True(sword.m_itemData.IsMagic()));
         }
 
         [Fact]
@@ -480,16 +473,9 @@ namespace EvleNo.Tests
             Equipment(root);
             Loot(("SwordIron", 1));
             Set("Bounty extra enchanted copies", 0);
-            try
-            {
-                BountiesAdventureFeature.SpawnBountyInitilizer(Bounty("b1"), Vector3.zero, Vector3.zero);
-                Kill(Spawned(mainTarget: true));
-                Assert.Single(Swords());
-            }
-            finally
-            {
-                LootRoller.LootTables.Clear();
-            }
+            BountiesAdventureFeature.SpawnBountyInitilizer(Bounty("b1"), Vector3.zero, Vector3.zero);
+            Kill(Spawned(mainTarget: true));
+            Assert.Single(Swords());
         }
 
         [Fact]
@@ -500,22 +486,15 @@ namespace EvleNo.Tests
             World(root);
             Equipment(root);
             Loot(("SwordIron", 1));
-            try
-            {
-                BountiesAdventureFeature.SpawnBountyInitilizer(Bounty("b1"), Vector3.zero, Vector3.zero);
-                var target = Spawned(mainTarget: true);
-                var corpse = new GameObject("Troll_ragdoll");
-                corpse.AddComponent<ZNetView>();
-                var ragdoll = corpse.AddComponent<Ragdoll>();
-                Ragdoll_Setup_Patch.Postfix(ragdoll, target.GetComponent<CharacterDrop>());
-                UnityEngine.Object.Destroy(target.gameObject);
-                Ragdoll_SpawnLoot_Patch.Postfix(ragdoll, Vector3.zero);
-                Assert.Equal(2, Swords().Length);
-            }
-            finally
-            {
-                LootRoller.LootTables.Clear();
-            }
+            BountiesAdventureFeature.SpawnBountyInitilizer(Bounty("b1"), Vector3.zero, Vector3.zero);
+            var target = Spawned(mainTarget: true);
+            var corpse = new GameObject("Troll_ragdoll");
+            corpse.AddComponent<ZNetView>();
+            var ragdoll = corpse.AddComponent<Ragdoll>();
+            Ragdoll_Setup_Patch.Postfix(ragdoll, target.GetComponent<CharacterDrop>());
+            UnityEngine.Object.Destroy(target.gameObject);
+            Ragdoll_SpawnLoot_Patch.Postfix(ragdoll, Vector3.zero);
+            Assert.Equal(2, Swords().Length);
         }
 
         [Fact]
@@ -527,19 +506,12 @@ namespace EvleNo.Tests
             Equipment(root);
             Loot(("Coins", 1000), ("SwordIron", 0.001f));
             UnityEngine.Random.InitState(1);
-            try
-            {
-                BountiesAdventureFeature.SpawnBountyInitilizer(Bounty("b1", adds: 1), Vector3.zero, Vector3.zero);
-                Kill(Spawned(mainTarget: false));
-                Assert.Empty(Swords());
-                Kill(Spawned(mainTarget: true));
-                var sword = Assert.Single(Swords());
-                Assert.True(sword.m_itemData.IsMagic());
-            }
-            finally
-            {
-                LootRoller.LootTables.Clear();
-            }
+            BountiesAdventureFeature.SpawnBountyInitilizer(Bounty("b1", adds: 1), Vector3.zero, Vector3.zero);
+            Kill(Spawned(mainTarget: false));
+            Assert.Empty(Swords());
+            Kill(Spawned(mainTarget: true));
+            var sword = Assert.Single(Swords());
+            Assert.True(sword.m_itemData.IsMagic());
         }
 
         [Fact]
@@ -552,16 +524,9 @@ namespace EvleNo.Tests
             Loot(("Coins", 1000), ("SwordIron", 0.001f));
             Set("Bounty guaranteed enchanted item", false);
             UnityEngine.Random.InitState(1);
-            try
-            {
-                BountiesAdventureFeature.SpawnBountyInitilizer(Bounty("b1"), Vector3.zero, Vector3.zero);
-                Kill(Spawned(mainTarget: true));
-                Assert.Empty(Swords());
-            }
-            finally
-            {
-                LootRoller.LootTables.Clear();
-            }
+            BountiesAdventureFeature.SpawnBountyInitilizer(Bounty("b1"), Vector3.zero, Vector3.zero);
+            Kill(Spawned(mainTarget: true));
+            Assert.Empty(Swords());
         }
 
         // 7. Bounty normal star scaling with StarLevelSystem

@@ -24,10 +24,11 @@ namespace EvleNo.Tests
         public Started(Action<string> prepare, params string[] guids)
         {
             Host.Reset();
-            // A fresh game: its console has only the commands registered from now on, and the wind
-            // blows at full strength.
+            // A fresh game: its console has only the commands registered from now on, the wind
+            // blows at full strength and Epic Loot has no loot tables.
             Terminal.commands.Clear();
             Windmill.s_windIntensity = 1f;
+            EpicLoot.LootRoller.LootTables.Clear();
             string folder = Path.Combine(Path.GetTempPath(), "evleno-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             prepare?.Invoke(folder);
