@@ -65,14 +65,14 @@ namespace EvleNo
         /// <summary>
         /// Re-applies to the live database whenever a cost or level setting changes.
         /// </summary>
-        internal static void ej() => Apply(ObjectDB.instance);
+        internal static void Reapply() => Apply(ObjectDB.instance);
         internal static void Initialize()
         {
 
-            Plugin.WispLevels.SettingChanged += (_, __) => ej();
-            Plugin.WispWispsPerLevel.SettingChanged += (_, __) => ej();
-            Plugin.WispSilverPerLevel.SettingChanged += (_, __) => ej();
-            Plugin.WispEitrPerLevel.SettingChanged += (_, __) => ej();
+            Plugin.WispLevels.SettingChanged += (_, __) => Reapply();
+            Plugin.WispWispsPerLevel.SettingChanged += (_, __) => Reapply();
+            Plugin.WispSilverPerLevel.SettingChanged += (_, __) => Reapply();
+            Plugin.WispEitrPerLevel.SettingChanged += (_, __) => Reapply();
         }
 
         // Each level past the first adds the configured range to the base range.
