@@ -422,7 +422,7 @@ internal static class CreatureHover
             rayCount = Physics.RaycastNonAlloc(ray, rayHits, maximum, layers);
         }
 
-        var hitDistance = new RaycastHit();
+        var nearestHit = new RaycastHit();
         float nearest = float.PositiveInfinity;
         for (int i = 0; i < rayCount; i++)
         {
@@ -431,18 +431,18 @@ internal static class CreatureHover
             // picked by hand.
             if (candidate.collider.GetComponentInParent<Player>() == __instance
                 || candidate.distance >= nearest) continue;
-            hitDistance = candidate;
+            nearestHit = candidate;
             nearest = candidate.distance;
         }
-        if (!hitDistance.collider) return;
+        if (!nearestHit.collider) return;
 
-        var animal = hitDistance.collider.GetComponentInParent<Character>();
+        var animal = nearestHit.collider.GetComponentInParent<Character>();
         if (!Available(animal) || !KnownAnimal(animal)
             || Vector3.Distance(__instance.transform.position, animal.transform.position) >= showDistance)
             return;
 
         hoverCreature = animal;
-        point = Measurable(hitDistance.collider) ? hitDistance.collider.ClosestPoint(eye) : hitDistance.point;
+        point = Measurable(nearestHit.collider) ? nearestHit.collider.ClosestPoint(eye) : nearestHit.point;
         if (Vector3.Distance(eye, point) < InteractionDistance(__instance) + animal.GetHoverOffset()
             && !Physics.Linecast(eye, point, layers & ~CreatureMask, QueryTriggerInteraction.Ignore))
         {

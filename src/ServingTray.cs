@@ -287,7 +287,7 @@ namespace EvleNo
             const int Capacity = 90;
             // Counts only the template's category, since pieces on other tabs don't take its
             // space.
-            int inKept = table.m_pieces.Count(piece => piece && piece.GetComponent<Piece>() &&
+            int inTab = table.m_pieces.Count(piece => piece && piece.GetComponent<Piece>() &&
                 piece.GetComponent<Piece>().m_category == category);
             var added = new List<string>();
             int overflow = 0;
@@ -304,7 +304,7 @@ namespace EvleNo
                     var piece = food.GetComponent<Piece>();
                     // A food that already had a Piece in another category keeps that category and
                     // doesn't use the tray's tab.
-                    if (piece.m_category == category && inKept >= Capacity)
+                    if (piece.m_category == category && inTab >= Capacity)
                     {
                         // The tray's tab is full; put the food on its own tab.
                         piece.m_category = Jotunn.Managers.PieceManager.Instance.AddPieceCategory(OverflowTab);
@@ -312,7 +312,7 @@ namespace EvleNo
                     }
                     else if (piece.m_category == category)
                     {
-                        inKept++;
+                        inTab++;
                     }
                     table.m_pieces.Add(food.gameObject);
                     added.Add(food.gameObject.name);
@@ -390,9 +390,9 @@ namespace EvleNo
                 {
                     // The steam's offset above its source top is kept. For example, steam at y 0.4
                     // over a template top of 0.1 gives 0.3, so a food top of 0.25 puts it at 0.55.
-                    var drop = steam.transform.localPosition.y - sourceTop.Value.y;
+                    var height = steam.transform.localPosition.y - sourceTop.Value.y;
                     model.transform.localPosition = new Vector3(
-                        top.Value.x, top.Value.y + drop, top.Value.z);
+                        top.Value.x, top.Value.y + height, top.Value.z);
                 }
                 // If either top is missing, the steam stays at its copied local position.
                 food.m_pieceEnableObj = model;

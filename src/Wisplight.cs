@@ -115,7 +115,7 @@ namespace EvleNo
 
             ItemDrop wisp = db.GetItemPrefab(WispName)?.GetComponent<ItemDrop>();
             ItemDrop silver = db.GetItemPrefab(SilverName)?.GetComponent<ItemDrop>();
-            ItemDrop metal = db.GetItemPrefab(EitrName)?.GetComponent<ItemDrop>();
+            ItemDrop eitr = db.GetItemPrefab(EitrName)?.GetComponent<ItemDrop>();
 
             foreach (Recipe recipe in db.m_recipes)
             {
@@ -143,7 +143,7 @@ namespace EvleNo
                         {
                             requirement.m_amountPerLevel = Mathf.Max(0, Plugin.WispSilverPerLevel.Value);
                         }
-                        else if (requirement.m_resItem == metal)
+                        else if (requirement.m_resItem == eitr)
                         {
                             requirement.m_amountPerLevel = Mathf.Max(0, Plugin.WispEitrPerLevel.Value);
                         }
@@ -151,11 +151,11 @@ namespace EvleNo
 
                     // Eitr is added as an upgrade-only cost when the recipe lacks it, with no base
                     // amount for the first craft.
-                    if (metal && Plugin.WispEitrPerLevel.Value > 0 && requirements.All(r => r.m_resItem != metal))
+                    if (eitr && Plugin.WispEitrPerLevel.Value > 0 && requirements.All(r => r.m_resItem != eitr))
                     {
                         requirements.Add(new Piece.Requirement
                         {
-                            m_resItem = metal,
+                            m_resItem = eitr,
                             m_amount = 0,
                             m_amountPerLevel = Plugin.WispEitrPerLevel.Value,
                             m_recover = true,
@@ -285,10 +285,10 @@ namespace EvleNo
                     return;
                 }
 
-                ItemDrop.ItemData weapon = Utility(human);
+                ItemDrop.ItemData utility = Utility(human);
                 // Any other utility item, or none, counts as level 1.
-                int level = weapon != null && weapon.m_dropPrefab && weapon.m_dropPrefab.name == ItemName
-                    ? Mathf.Max(1, weapon.m_quality)
+                int level = utility != null && utility.m_dropPrefab && utility.m_dropPrefab.name == ItemName
+                    ? Mathf.Max(1, utility.m_quality)
                     : 1;
 
                 ZDO zdo = view.GetZDO();
