@@ -249,7 +249,7 @@ internal static class CombatHealthBars
         Camera camera = Utils.GetMainCamera();
         if (!player || player.IsDead() || !camera || ___m_huds == null) return;
 
-        ZDOID player_id = player.GetZDOID();
+        ZDOID playerId = player.GetZDOID();
         foreach (DictionaryEntry entry in ___m_huds)
         {
             Character character = (Character)entry.Key;
@@ -263,8 +263,8 @@ internal static class CombatHealthBars
 
             ZNetView view = QualityOfLife.CharacterView(character);
             ZDO zdo = view ? view.GetZDO() : null;
-            bool targetingPlayer = !player_id.IsNone() && zdo is not null
-                && zdo.GetZDOID(CombatTargets.TargetKey) == player_id
+            bool targetingPlayer = !playerId.IsNone() && zdo is not null
+                && zdo.GetZDOID(CombatTargets.TargetKey) == playerId
                 && Vector3.Distance(player.transform.position, character.transform.position) <= Plugin.QolAttackerRange.Value;
             // A creature targeting the player within range is never hidden. Any other creature is
             // hidden only when both the centre ray and the eye ray are blocked.

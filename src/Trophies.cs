@@ -437,24 +437,24 @@ internal static class Trophies
             }
             // The killer's dry counts: known directly on the killer's game, read off the
             // killer's ZDO anywhere else.
-            string character_key = null;
+            string characterKey = null;
             Dictionary<string, int> dry = killer.Dry;
             if (killer.Local)
             {
-                character_key = Trophies.CharacterKey();
-                if (character_key == null)
+                characterKey = Trophies.CharacterKey();
+                if (characterKey == null)
                 {
                     return;
                 }
                 Load();
-                ImportFromTrophyAssister(character_key);
-                dry = Set(Dry, character_key);
+                ImportFromTrophyAssister(characterKey);
+                dry = Set(Dry, characterKey);
             }
             string creature = Utils.GetPrefabName(character.gameObject);
             // The count is per creature, not per trophy, so every trophy entry on this creature
             // gets the same pity.
             int pity = dry.TryGetValue(creature, out int n) ? n : 0;
-            __state = new State { Creature = creature, Character = character_key, Peer = killer.Peer, Changed = new List<KeyValuePair<CharacterDrop.Drop, float>>() };
+            __state = new State { Creature = creature, Character = characterKey, Peer = killer.Peer, Changed = new List<KeyValuePair<CharacterDrop.Drop, float>>() };
             foreach (CharacterDrop.Drop entry in __instance.m_drops)
             {
                 if (entry == null || !IsTrophy(entry.m_prefab))
