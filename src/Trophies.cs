@@ -97,7 +97,7 @@ internal static class Trophies
                 }
                 if (bits[1] == "killed")
                 {
-                    Set(Killed, bits[0]).Add(bits[2]);
+                    GetOrAdd(Killed, bits[0]).Add(bits[2]);
                     continue;
                 }
                 if (bits[1] != "dry")
@@ -107,7 +107,7 @@ internal static class Trophies
                 string[] kv = bits[2].Split('=');
                 if (kv.Length == 2 && int.TryParse(kv[1], out int count))
                 {
-                    Set(Dry, bits[0])[kv[0]] = count;
+                    GetOrAdd(Dry, bits[0])[kv[0]] = count;
                 }
             }
         }
@@ -148,7 +148,7 @@ internal static class Trophies
     /// <summary>
     /// Returns the entry for the key, creating an empty one first if there is none.
     /// </summary>
-    private static T Set<T>(Dictionary<string, T> map, string key) where T : new()
+    private static T GetOrAdd<T>(Dictionary<string, T> map, string key) where T : new()
     {
         if (!map.TryGetValue(key, out T value))
         {
@@ -182,7 +182,7 @@ internal static class Trophies
                 string[] bits = kv[1].Split('=');
                 if (bits.Length == 2 && int.TryParse(bits[1], out int count))
                 {
-                    Set(theirs, kv[0])[bits[0]] = count;
+                    GetOrAdd(theirs, kv[0])[bits[0]] = count;
                 }
             }
             // The entry in that file with the most counts.
@@ -196,7 +196,7 @@ internal static class Trophies
             // page shows its trophy.
             foreach (string prefab in guess.Value.Keys)
             {
-                Set(Killed, character).Add(prefab);
+                GetOrAdd(Killed, character).Add(prefab);
             }
             // The marker is written before saving, so a failed save still won't import twice.
             File.WriteAllText(done, "Copied into " + Path.GetFileName(FilePath) + " for " + character);
@@ -327,7 +327,7 @@ internal static class Trophies
         }
         Load();
         ImportFromTrophyAssister(character);
-        string data = Format(Set(Dry, character), Plugin.TrophyOnlyUncollected.Value ? player.GetTrophies() : new List<string>());
+        string data = Format(GetOrAdd(Dry, character), Plugin.TrophyOnlyUncollected.Value ? player.GetTrophies() : new List<string>());
         // Skips the network write only when both the cached string and the ZDO already hold this
         // data. A ZDO that lost the value gets it again.
         if (data == published && zdo.GetString(PublishKey, "") == data)
@@ -448,7 +448,7 @@ internal static class Trophies
                 }
                 Load();
                 ImportFromTrophyAssister(characterKey);
-                dry = Set(Dry, characterKey);
+                dry = GetOrAdd(Dry, characterKey);
             }
             string creature = Utils.GetPrefabName(character.gameObject);
             // The count is per creature, not per trophy, so every trophy entry on this creature
@@ -655,10 +655,10 @@ internal static class Trophies
     {
         // Marked as killed even without pity, because the spoiler-free page reveals a trophy by
         // its creature being killed.
-        Set(Killed, character).Add(creature);
+        GetOrAdd(Killed, character).Add(creature);
         if (pity)
         {
-            Dictionary<string, int> count = Set(Dry, character);
+            Dictionary<string, int> count = GetOrAdd(Dry, character);
             if (dropped)
             {
                 // A drop resets this creature's count by removing it.
@@ -715,7 +715,7 @@ internal static class Trophies
                 if (drop != null && IsTrophy(drop.m_prefab))
                 {
                     // One trophy can come from several creatures, each with its own base chance.
-                    Set(sourcesByTrophy, drop.m_prefab.name).Add(new KeyValuePair<string, float>(prefab.name, drop.m_chance));
+                    GetOrAdd(sourcesByTrophy, drop.m_prefab.name).Add(new KeyValuePair<string, float>(prefab.name, drop.m_chance));
                 }
             }
         }
@@ -731,7 +731,7 @@ internal static class Trophies
         {
             return null;
         }
-        Dictionary<string, int> dry = Set(Dry, character);
+        Dictionary<string, int> dry = GetOrAdd(Dry, character);
         string creature = null;
         // Starts below any real chance, so the first source is always taken.
         float chance = -1f;
@@ -795,7 +795,7 @@ internal static class Trophies
         }
         // Hidden names are trimmed and compared without regard to case.
         HashSet<string> hidden = new HashSet<string>(Plugin.TrophyHidden.Value.Split(',').Select(name => name.Trim()), StringComparer.OrdinalIgnoreCase);
-        HashSet<string> killed = Set(Killed, character);
+        HashSet<string> killed = GetOrAdd(Killed, character);
         var sources = Sources();
         // Card positions grow downward as negative y. This tracks the lowest edge, one row under
         // the lowest card, so the list can be sized to fit.
