@@ -58,7 +58,7 @@ static class BountyLoot
     static void SpawnEquipment(LootDrop lootDrop, string objectName, Vector3 dropPoint, float luckFactor, object output)
     {
         SpawnNormalItem.Invoke(null, OutputObject
-            ? new[] { lootDrop, objectName, dropPoint, (object)luckFactor, output }
+            ? new[] { lootDrop, objectName, dropPoint, luckFactor, output }
             : new object[] { lootDrop, objectName, dropPoint, luckFactor, true, output });
     }
 

@@ -70,7 +70,7 @@ internal static class BountyRouteRetry
                 ZDO zdo = ___m_nview.GetZDO();
                 if (zdo != null && zdo.GetString(BountyCreature.IdKey, "").Length > 0)
                 {
-                    Vector3 from = ((Component)__instance).transform.position;
+                    Vector3 from = __instance.transform.position;
                     if (Unbuilt(from, __instance.m_pathAgentType) || Unbuilt(target, __instance.m_pathAgentType))
                     {
                         Waiting.Add(__instance, Marker);

@@ -54,7 +54,7 @@ namespace EvleNo
             var total = 0f;
             foreach (var player in players)
             {
-                var view = EpicLootFixes.CharacterView((Character)player);
+                var view = EpicLootFixes.CharacterView(player);
                 if (view != null && view.IsValid()) total += view.GetZDO().GetFloat(TotalKey, 0f);
             }
             // The summed Riches is divided by 100 to give a drop chance. For example, a total of

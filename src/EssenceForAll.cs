@@ -36,7 +36,7 @@ internal static class EssenceForAll
     /// Off until Initialize has read the item list, whatever the setting says.
     /// </summary>
     private static bool On => active && Plugin.EssenceForEveryone.Value;
-    internal static bool IsEssence(this GameObject prefab) => On && (bool)prefab && items.Contains(prefab.name);
+    internal static bool IsEssence(this GameObject prefab) => On && prefab && items.Contains(prefab.name);
     private static bool IsEssence(CharacterDrop.Drop drop) => drop != null && IsEssence(drop.m_prefab);
 
     private static bool CarriesEssence(CharacterDrop drops)
