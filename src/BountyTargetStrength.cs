@@ -25,7 +25,7 @@ static class BountyTargetStrength
     {
         // Throws a KeyNotFoundException if StarLevelSystem is not loaded; the caller must only
         // initialize this when that plugin is present.
-        var loader = Chainloader.PluginInfos["MidnightsFX.StarLevelSystem"].Instance.GetType().Assembly;
+        var loader = Chainloader.PluginInfos[EpicLootFeatures.StarLevelSystemId].Instance.GetType().Assembly;
         var composite = loader.GetType("StarLevelSystem.Data.CompositeLazyCache", true);
         var cacheEntry = AccessTools.Method(composite, "GetCacheEntry", new[] { typeof(Character) })?.ReturnType;
         baseValueModifiers = AccessTools.Property(cacheEntry, "CreatureBaseValueModifiers");

@@ -164,7 +164,7 @@ internal static class Recycling
         /// Runs ahead of normal-priority prefixes so the modified click is taken before other
         /// right-click handlers.
         /// </summary>
-        [HarmonyPriority(600)]
+        [HarmonyPriority(Priority.High)]
         private static bool Prefix(InventoryGui __instance, InventoryGrid grid, ItemDrop.ItemData item)
         {
             Player player = Player.m_localPlayer;
