@@ -60,7 +60,7 @@ namespace EvleNo
             // The summed Riches is divided by 100 to give a drop chance. For example, a total of
             // 50 gives a 50% chance, and totals of 100 or more always drop and scale the value
             // target.
-            var average = total / Radius;
+            var average = total / 100f;
             if (average <= 0f || (average < 1f && UnityEngine.Random.value >= average)) return false;
             var table = EpicLoot.MagicItemEffects.Riches_CharacterDrop_GenerateDropList_Patch.RichesTable;
             if (table.Count == 0)
@@ -72,7 +72,7 @@ namespace EvleNo
             // For example, an average of 2 gives a target of up to 200. A random entry worth 40
             // gives 5 coins. If the target is below the entry's value, the cheapest entry is used
             // instead.
-            var target = UnityEngine.Random.value * Radius * Mathf.Max(1f, average);
+            var target = UnityEngine.Random.value * 100f * Mathf.Max(1f, average);
             var roll = table.ElementAt(UnityEngine.Random.Range(0, table.Count));
             var fractional = target / roll.Value;
             var amount = fractional < 1f ? 0 : Mathf.RoundToInt(fractional);
