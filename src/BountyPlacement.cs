@@ -85,7 +85,7 @@ internal static class BountyPlacement
     {
         Assembly loot = typeof(BountyInfo).Assembly;
         Type index = loot.GetType("EpicLoot.Adventure.WorldBiomeIndex", true);
-        Type identity = loot.GetType("EpicLoot.Adventure.Feature.BountyLocationEarlyCache", true);
+        Type earlyCache = loot.GetType("EpicLoot.Adventure.Feature.BountyLocationEarlyCache", true);
         Type bucket = AccessTools.Inner(index, "BiomeBucket");
 
         MethodInfo state = AccessTools.PropertyGetter(index, "State");
@@ -106,10 +106,10 @@ internal static class BountyPlacement
 
         ensureBuilt = AccessTools.MethodDelegate<Action>(AccessTools.Method(index, "EnsureBuilt"));
         check = AccessTools.MethodDelegate<CandidateCheck>(AccessTools.Method(index, "TryCandidate"));
-        band = AccessTools.MethodDelegate<BandLookup>(AccessTools.Method(identity, "GetRadiusBand"));
+        band = AccessTools.MethodDelegate<BandLookup>(AccessTools.Method(earlyCache, "GetRadiusBand"));
 
         epicLootSearch = AccessTools.MethodDelegate<Func<Heightmap.Biome, AdventureSaveData, Action<bool, Vector3>, IEnumerator>>(
-            AccessTools.Method(identity, "TryGetBiomePoint"));
+            AccessTools.Method(earlyCache, "TryGetBiomePoint"));
         spawn = AccessTools.MethodDelegate<Action<BountyInfo, Vector3, Vector3>>(
             AccessTools.Method(typeof(BountiesAdventureFeature), "SpawnBountyInitilizer"));
 

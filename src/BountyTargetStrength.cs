@@ -25,18 +25,18 @@ static class BountyTargetStrength
     {
         // Throws a KeyNotFoundException if StarLevelSystem is not loaded; the caller must only
         // initialize this when that plugin is present.
-        var loader = Chainloader.PluginInfos[EpicLootFeatures.StarLevelSystemId].Instance.GetType().Assembly;
-        var composite = loader.GetType("StarLevelSystem.Data.CompositeLazyCache", true);
+        var assembly = Chainloader.PluginInfos[EpicLootFeatures.StarLevelSystemId].Instance.GetType().Assembly;
+        var composite = assembly.GetType("StarLevelSystem.Data.CompositeLazyCache", true);
         var cacheEntry = AccessTools.Method(composite, "GetCacheEntry", new[] { typeof(Character) })?.ReturnType;
         baseValueModifiers = AccessTools.Property(cacheEntry, "CreatureBaseValueModifiers");
-        var attribute = loader.GetType("StarLevelSystem.common.DataObjects+CreatureBaseAttribute");
+        var attribute = assembly.GetType("StarLevelSystem.common.DataObjects+CreatureBaseAttribute");
         baseHealth = attribute != null && Enum.IsDefined(attribute, "BaseHealth") ? Enum.Parse(attribute, "BaseHealth") : null;
-        var healthFactor = AccessTools.Method(loader.GetType("StarLevelSystem.modules.Damage.DamagePatches+ModifyDamagePerLevel"), "DetermineDamageFactor", new[] { typeof(Character) });
+        var healthFactor = AccessTools.Method(assembly.GetType("StarLevelSystem.modules.Damage.DamagePatches+ModifyDamagePerLevel"), "DetermineDamageFactor", new[] { typeof(Character) });
         if (cacheEntry == null || baseValueModifiers == null || baseHealth == null || healthFactor?.ReturnType != typeof(float))
             throw new InvalidOperationException("StarLevelSystem's creature cache or damage factor changed.");
 
-        var overrides = loader.GetType("StarLevelSystem.modules.CreatureSetup.CreatureStatOverrides", true);
-        var modifiers = loader.GetType("StarLevelSystem.modules.Modifiers.CreatureModifiers");
+        var overrides = assembly.GetType("StarLevelSystem.modules.CreatureSetup.CreatureStatOverrides", true);
+        var modifiers = assembly.GetType("StarLevelSystem.modules.Modifiers.CreatureModifiers");
         var persist = AccessTools.Method(composite, "ApplyPersistedStatOverrides", new[] { typeof(ZDO), cacheEntry });
         // Each of these methods takes the Character first; while one runs, a bounty creature is
         // treated as non-boss, so the level mod gives it ordinary levels, modifiers and damage.
@@ -44,7 +44,7 @@ static class BountyTargetStrength
         {
             AccessTools.Method(composite, "GetAndSetLocalCache"), healthFactor,
             AccessTools.Method(modifiers, "SelectModifiersForCreature"), AccessTools.Method(modifiers, "TryRollEvolutionModifier"),
-            AccessTools.Method(loader.GetType("StarLevelSystem.modules.LevelSystem.LevelSelection"), "GetMaxCreatureLevel"),
+            AccessTools.Method(assembly.GetType("StarLevelSystem.modules.LevelSystem.LevelSelection"), "GetMaxCreatureLevel"),
             AccessTools.Method(overrides, "Apply")
         };
         var overrideEntry = AccessTools.GetDeclaredMethods(overrides)

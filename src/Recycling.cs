@@ -65,7 +65,7 @@ internal static class Recycling
 
         // With upgrades refunded, costs sum over levels 1..quality: a quality 3 item costing 5, 3,
         // 3 totals 11.
-        int quality0 = Plugin.RecycleUpgrades.Value ? Mathf.Min(quality, Mathf.Max(1, item.m_shared.m_maxQuality)) : 1;
+        int levels = Plugin.RecycleUpgrades.Value ? Mathf.Min(quality, Mathf.Max(1, item.m_shared.m_maxQuality)) : 1;
         float share = Mathf.Clamp(Plugin.RecycleShare.Value, 0f, 100f) / 100f;
         var primary = new KeyValuePair<ItemDrop, int>(); // fallback: the costliest resource refunds 1
         int primaryCost = 0;
@@ -74,7 +74,7 @@ internal static class Recycling
             // Upgrader-only resources are never refunded.
             if (resource?.m_resItem == null || resource.m_upgraderResource) continue;
             int cost = 0;
-            for (int level = 1; level <= quality0; level++) cost += Mathf.Max(0, resource.GetAmount(level));
+            for (int level = 1; level <= levels; level++) cost += Mathf.Max(0, resource.GetAmount(level));
             if (cost > primaryCost) { primaryCost = cost; primary = new KeyValuePair<ItemDrop, int>(resource.m_resItem, 0); }
             // Rounds down; the tiny epsilon keeps float error from turning an exact value like 6.0
             // into 5. At 50% share, cost 11 gives 5.
@@ -151,8 +151,8 @@ internal static class Recycling
                 ItemDrop.DropItem(stack, entry.Value, player.transform.position + player.transform.forward + Vector3.up, Quaternion.identity);
             }
         }
-        CraftingStation effects = player.GetCurrentCraftingStation();
-        if (effects) effects.m_craftItemDoneEffects.Create(player.transform.position, Quaternion.identity);
+        CraftingStation station = player.GetCurrentCraftingStation();
+        if (station) station.m_craftItemDoneEffects.Create(player.transform.position, Quaternion.identity);
         player.Message(MessageHud.MessageType.TopLeft, "Recycled " + (plan.Batch > 1 ? plan.Batch + " " : "") + name + ": " + Describe(plan));
     }
 
