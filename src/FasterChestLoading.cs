@@ -31,7 +31,7 @@ namespace EvleNo
 			/// High priority so this runs before Epic Loot's load postfix and sets reloaded in
 			/// time.
 			/// </summary>
-			[HarmonyPriority(800)]
+			[HarmonyPriority(Priority.First)]
 			private static void Postfix(Container __instance, bool __result)
 			{
 				reloaded = __result ? __instance : null;
