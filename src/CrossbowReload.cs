@@ -18,7 +18,7 @@ internal static class CrossbowReload
     private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions, ILGenerator generator)
     {
         List<CodeInstruction> code = instructions.ToList();
-        LocalBuilder briefest = generator.DeclareLocal(typeof(float));
+        LocalBuilder loadingTime = generator.DeclareLocal(typeof(float));
         FieldInfo shared = AccessTools.Field(typeof(ItemDrop.ItemData), nameof(ItemDrop.ItemData.m_shared));
         FieldInfo attack = AccessTools.Field(typeof(ItemDrop.ItemData.SharedData), nameof(ItemDrop.ItemData.SharedData.m_attack));
         FieldInfo secondary = AccessTools.Field(typeof(ItemDrop.ItemData.SharedData), nameof(ItemDrop.ItemData.SharedData.m_secondaryAttack));
@@ -33,7 +33,7 @@ internal static class CrossbowReload
                 continue;
             }
 
-            code[i - 3] = new CodeInstruction(code[i - 3]) { opcode = OpCodes.Ldloc, operand = briefest };
+            code[i - 3] = new CodeInstruction(code[i - 3]) { opcode = OpCodes.Ldloc, operand = loadingTime };
             code.RemoveRange(i - 2, 3);
             // Steps back over the removed instructions so scanning resumes at the rewritten load.
             i -= 3;
@@ -50,7 +50,7 @@ internal static class CrossbowReload
         {
             new CodeInstruction(OpCodes.Ldarg_1),
             new CodeInstruction(OpCodes.Ldind_R4),
-            new CodeInstruction(OpCodes.Stloc, briefest),
+            new CodeInstruction(OpCodes.Stloc, loadingTime),
         });
         return code;
     }
