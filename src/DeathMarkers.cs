@@ -140,7 +140,7 @@ namespace EvleNo
             RectTransform anchor = pin == null ? null : pin.GetComponentInParent<Button>()?.transform as RectTransform ?? pin;
 
             Vector2 size = self.rect.size, place;
-            Rect docked = root.rect;
+            Rect bounds = root.rect;
             if (anchor) {
                 anchor.GetWorldCorners(Corners);
                 // Corners 0 and 2 are bottom-left and top-right, so this is the anchor's vertical
@@ -167,8 +167,8 @@ namespace EvleNo
 
             // Clamping by half the size keeps the whole button inside the map, not just its
             // centre.
-            place.x = Mathf.Clamp(place.x, docked.xMin + size.x * .5f, docked.xMax - size.x * .5f);
-            place.y = Mathf.Clamp(place.y, docked.yMin + size.y * .5f, docked.yMax - size.y * .5f);
+            place.x = Mathf.Clamp(place.x, bounds.xMin + size.x * .5f, bounds.xMax - size.x * .5f);
+            place.y = Mathf.Clamp(place.y, bounds.yMin + size.y * .5f, bounds.yMax - size.y * .5f);
             self.localPosition = new Vector3(place.x, place.y, 0f);
         }
 
