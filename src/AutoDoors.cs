@@ -47,12 +47,12 @@ internal static class AutoDoors
         Bounds bounds = new(door.transform.position, Vector3.zero);
         // The bounds start as a point at the door, so a door with no solid colliders still gets
         // the 2/1/2 margin around its pivot.
-        bool first = false;
+        bool found = false;
         foreach (Collider collider in door.GetComponentsInChildren<Collider>())
         {
             if (collider.isTrigger) continue;
-            if (first) bounds.Encapsulate(collider.bounds);
-            else { bounds = collider.bounds; first = true; }
+            if (found) bounds.Encapsulate(collider.bounds);
+            else { bounds = collider.bounds; found = true; }
         }
         bounds.Expand(new Vector3(2f, 1f, 2f));
         return bounds;
