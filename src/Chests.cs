@@ -268,7 +268,7 @@ internal static class Chests
             // Each slot is one icon wide plus a 3-unit gap: 5 icons at 32 gives a width of 175.
             row.sizeDelta = new Vector2(most * (size + Gap), size);
             // Count text is half the icon size but never below 10.
-            float count = Mathf.Max(10f, size * 0.5f);
+            float countSize = Mathf.Max(10f, size * 0.5f);
             for (int i = 0; i < most; i++)
             {
                 RectTransform icon = new GameObject("Item", typeof(RectTransform), typeof(Image)).GetComponent<RectTransform>();
@@ -281,7 +281,7 @@ internal static class Chests
                 image.preserveAspect = true;
                 image.raycastTarget = false;
                 icons.Add(image);
-                TextMeshProUGUI label = Label(text, icon, count, TextAlignmentOptions.BottomRight);
+                TextMeshProUGUI label = Label(text, icon, countSize, TextAlignmentOptions.BottomRight);
                 RectTransform rect = (RectTransform)label.transform;
                 rect.anchorMin = Vector2.zero;
                 rect.anchorMax = Vector2.one;
@@ -289,7 +289,7 @@ internal static class Chests
                 rect.offsetMax = new Vector2(3f, 0f);
                 counts.Add(label);
             }
-            more = Label(text, row, count, TextAlignmentOptions.Left);
+            more = Label(text, row, countSize, TextAlignmentOptions.Left);
             RectTransform extra = (RectTransform)more.transform;
             extra.pivot = new Vector2(0f, 0.5f);
             extra.anchorMin = extra.anchorMax = new Vector2(0f, 1f);
