@@ -57,10 +57,10 @@ namespace EvleNo.DoubleBed
             }
 
             // Both the new and the worn look of the piece.
-            foreach (GameObject mine in new[] { m_wear.m_new, m_wear.m_worn })
+            foreach (GameObject look in new[] { m_wear.m_new, m_wear.m_worn })
             {
-                if (mine == null) continue;
-                foreach (MeshFilter filter in mine.GetComponentsInChildren<MeshFilter>(true))
+                if (look == null) continue;
+                foreach (MeshFilter filter in look.GetComponentsInChildren<MeshFilter>(true))
                 {
                     // New and worn looks can hold the same filter, and it is kept only once.
                     if (m_filters.Exists(m => m.Item1 == filter)) continue;

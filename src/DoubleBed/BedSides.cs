@@ -183,15 +183,15 @@ namespace EvleNo.DoubleBed
                 // Boxes lying wholly on one side of the centre line are left whole.
                 if (extentMin >= 0 || extentMax <= 0) { continue; }
 
-                GameObject wide = new GameObject(
+                GameObject rightPart = new GameObject(
                     box.gameObject == root ? "collider_side2" : box.gameObject.name)
                 {
                     layer = box.gameObject.layer,
                     tag = box.gameObject.tag,
                 };
-                wide.transform.SetParent(side.transform, false);
+                rightPart.transform.SetParent(side.transform, false);
 
-                BoxCollider copy = wide.AddComponent<BoxCollider>();
+                BoxCollider copy = rightPart.AddComponent<BoxCollider>();
                 // The right part runs from 0 to extentMax. For extentMin -1 and extentMax 1.5, it
                 // is centred at 0.75 with size 1.5.
                 copy.center = new Vector3(extentMax / 2, p.y, p.z);
@@ -204,19 +204,19 @@ namespace EvleNo.DoubleBed
                 box.size = new Vector3(-extentMin, box.size.y, box.size.z);
             }
 
-            Transform first_spawn = first.m_spawnPoint;
-            Vector3 centre = first_spawn.position;
+            Transform firstSpawn = first.m_spawnPoint;
+            Vector3 centre = firstSpawn.position;
             Vector3 dir = root.transform.right * offset;
 
             Transform spawnpoint = new GameObject("spawnpoint").transform;
             spawnpoint.SetParent(side.transform, false);
-            spawnpoint.SetPositionAndRotation(centre + dir, first_spawn.rotation);
+            spawnpoint.SetPositionAndRotation(centre + dir, firstSpawn.rotation);
 
             // The shared point stays where the original spawn point was.
             Transform middle = new GameObject(MiddleName).transform;
             middle.SetParent(side.transform, false);
-            middle.SetPositionAndRotation(centre, first_spawn.rotation);
-            first_spawn.position = centre - dir;
+            middle.SetPositionAndRotation(centre, firstSpawn.rotation);
+            firstSpawn.position = centre - dir;
 
             Bed bed = side.AddComponent<Bed>();
             bed.m_spawnPoint = spawnpoint;

@@ -162,7 +162,7 @@ namespace EvleNo.DoubleBed
 
             // True when the blanket was not wanted before or the sleeper has changed, so measuring
             // starts over.
-            bool sameSleeper = !m_wanted || player != m_player;
+            bool newSleeper = !m_wanted || player != m_player;
             // The cover counts as moved once its centre shifts more than 1 cm or its tuck turns to
             // the other side.
             bool moved = Mathf.Abs(cover.CentreX - m_cover.CentreX) > 0.01f || cover.TuckSide != m_cover.TuckSide;
@@ -170,7 +170,7 @@ namespace EvleNo.DoubleBed
             m_player = player;
             m_cover = cover;
             m_middle = middle;
-            if (sameSleeper)
+            if (newSleeper)
             {
                 m_measure?.Cancel();
                 m_measure = null;

@@ -175,21 +175,21 @@ namespace EvleNo.DoubleBed
             // Sheets and ground are shared by every bed on this mesh, so they are cut once.
             if (model.Sheets != null) return true;
 
-            Vector3[] markers = model.Original.vertices;
+            Vector3[] vertices = model.Original.vertices;
             Vector2[] uv = model.Original.uv;
             // A model without one uv per vertex is left alone.
-            if (uv == null || uv.Length != markers.Length) return false;
+            if (uv == null || uv.Length != vertices.Length) return false;
 
             BedParts parts = model.Parts;
             model.Sheets = new[]
             {
-                Sheet.From(markers, uv, model.Triangles, parts.Parts[parts.Fur1], Finer),
-                Sheet.From(markers, uv, model.Triangles, parts.Parts[parts.Fur2], Finer),
+                Sheet.From(vertices, uv, model.Triangles, parts.Parts[parts.Fur1], Finer),
+                Sheet.From(vertices, uv, model.Triangles, parts.Parts[parts.Fur2], Finer),
             };
             model.Ground = Drape.NewField();
             // Cells the bed's triangles never reach stay at height 0.
             model.Ground.Fill(0f);
-            parts.Ground(markers, model.Triangles, model.Ground);
+            parts.Ground(vertices, model.Triangles, model.Ground);
             return true;
         }
     }
