@@ -158,8 +158,6 @@ namespace EvleNo.DoubleBed
             // get a second sleep spot.
             if (root.transform.Find(SideName) != null || first.m_spawnPoint == null) { return; }
 
-            const float offset = Offset;
-
             // Built inactive so the bed's Awake runs only once it is set up.
             GameObject side = new GameObject(SideName);
             side.SetActive(false);
@@ -206,7 +204,7 @@ namespace EvleNo.DoubleBed
 
             Transform firstSpawn = first.m_spawnPoint;
             Vector3 centre = firstSpawn.position;
-            Vector3 dir = root.transform.right * offset;
+            Vector3 dir = root.transform.right * Offset;
 
             Transform spawnpoint = new GameObject("spawnpoint").transform;
             spawnpoint.SetParent(side.transform, false);

@@ -130,8 +130,7 @@ namespace EvleNo.DoubleBed
                 drawn[tris.Length + t + 2] = tris[t + 1] + n;
             }
 
-            var mesh = new Mesh { name = Blankets.ObjectName + (side + 1) };
-            m_mesh = mesh;
+            m_mesh = new Mesh { name = Blankets.ObjectName + (side + 1) };
             m_mesh.MarkDynamic();
             Write(first: true, uv, drawn);
 
