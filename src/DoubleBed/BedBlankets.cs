@@ -48,7 +48,7 @@ namespace EvleNo.DoubleBed
             m_second = BedSides.SecondSide(gameObject);
             // The point between the two spawn points is what tells a sleeper in the middle apart
             // from one on a side.
-            m_middle = transform.Find("DoubleBed_side2/spawnpoint_both");
+            m_middle = transform.Find(BedSides.SideName + "/" + BedSides.MiddleName);
             m_wear = GetComponent<WearNTear>();
             if (m_first == null || m_second == null || m_middle == null
                 || m_wear == null || m_wear.m_new == null)

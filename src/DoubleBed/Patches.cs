@@ -137,7 +137,7 @@ namespace EvleNo.DoubleBed {
                             yield return Moved(ins, new CodeInstruction(OpCodes.Ldarg_0));
                             // Ldarg_0 pushes this, so the static replacement receives the bed in
                             // place of the field read.
-                            yield return Call("OwnerKey"); break;
+                            yield return Call(nameof(BedSides.OwnerKey)); break;
                         }
                         case Site.OwnerNameKey: {
                             yield return Moved(ins, new CodeInstruction(OpCodes.Ldarg_0));
@@ -236,7 +236,7 @@ namespace EvleNo.DoubleBed {
                     Game.instance.RemoveCustomSpawnPoint(Game.instance.GetPlayerProfile().GetCustomSpawnPoint());
                 }
 
-                human.Message(MessageHud.MessageType.Center, "Bed unclaimed");
+                human.Message(MessageHud.MessageType.Center, BedSides.UnclaimedText);
                 // The skipped Interact reports false.
                 __result = false;
                 return false;
@@ -257,7 +257,7 @@ namespace EvleNo.DoubleBed {
                     // The key hint follows the active input scheme: gamepad alt keys or the
                     // keyboard alt place key.
                     string alt = ZInput.IsNonClassicFunctionality() && ZInput.IsGamepadActive() ? "$KEY_AltKeys + $KEY_Use" : "$KEY_AltPlace + $KEY_Use";
-                    __result += Localization.instance.Localize("\n[<color=yellow><b>" + alt + "</b></color>] ") + "Unclaim";
+                    __result += Localization.instance.Localize("\n[<color=yellow><b>" + alt + "</b></color>] ") + BedSides.UnclaimText;
                 }
             }
         }
