@@ -17,13 +17,13 @@ internal static class InventoryRows
         // Only this trader's list is changed.
         if (__instance.m_name != "$npc_haldor" || __instance.m_items == null) return;
 
-        Trader.TradeItem eikthyr = null, voila = null;
+        Trader.TradeItem secondRow = null, thirdRow = null;
         foreach (var item in __instance.m_items)
         {
             if (item == null || item.m_incrementKey != RowsKey) continue;
             if (item.m_buyKey == ThirdRowKey)
             {
-                voila = item;
+                thirdRow = item;
                 continue;
             }
 
@@ -39,39 +39,39 @@ internal static class InventoryRows
                 item.m_requiredGlobalKey = Plugin.RowsEarlier.Value
                     ? "defeated_bonemass"
                     : original;
-                eikthyr = item;
+                secondRow = item;
             }
         }
 
         // Off removes the extra row offer if present.
         if (!Plugin.RowsThird.Value)
         {
-            if (voila != null) __instance.m_items.Remove(voila);
+            if (thirdRow != null) __instance.m_items.Remove(thirdRow);
             return;
         }
 
         // The extra row is only created by copying the second row's effects and icon.
-        if (voila == null && eikthyr != null)
+        if (thirdRow == null && secondRow != null)
         {
-            voila = new Trader.TradeItem
+            thirdRow = new Trader.TradeItem
             {
-                m_levelUpEffect = eikthyr.m_levelUpEffect,
-                m_buyPlayerEffects = eikthyr.m_buyPlayerEffects,
-                m_icon = eikthyr.m_icon,
+                m_levelUpEffect = secondRow.m_levelUpEffect,
+                m_buyPlayerEffects = secondRow.m_buyPlayerEffects,
+                m_icon = secondRow.m_icon,
                 m_name = "Roomier pockets",
                 m_tooltip = "Permanently adds one inventory row (8 slots).",
                 m_buyKey = ThirdRowKey,
                 m_incrementKey = RowsKey,
                 m_incrementAmount = 1,
             };
-            __instance.m_items.Add(voila);
+            __instance.m_items.Add(thirdRow);
         }
 
         // Price and required key are reapplied on every call, so setting changes take effect.
-        if (voila != null)
+        if (thirdRow != null)
         {
-            voila.m_price = Plugin.RowsThirdPrice.Value;
-            voila.m_requiredGlobalKey = Plugin.RowsThirdBoss.Value;
+            thirdRow.m_price = Plugin.RowsThirdPrice.Value;
+            thirdRow.m_requiredGlobalKey = Plugin.RowsThirdBoss.Value;
         }
     }
 }
