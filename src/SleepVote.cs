@@ -119,7 +119,7 @@ internal static class SleepVote
         // 2.25.
         var dx = position.x - recorded.Where.x;
         var dz = position.z - recorded.Where.z;
-        return recorded.Fresh && dx * dx + dz * dz <= 1.5f * 1.5f;
+        return recorded.Fresh && dx * dx + dz * dz <= StillWithin * StillWithin;
     }
 
     private static void Announce(int voters, int total, int needed, SleepVotes mode)
