@@ -24,7 +24,7 @@ namespace EvleNo
     [BepInDependency("randyknapp.mods.epicloot", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("MidnightsFX.StarLevelSystem", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("randyknapp.mods.equipmentandquickslots", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("wheeze.valheim.dimmercombatparticleeffects", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(DimmerModId, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("hansenbansen.doublebed", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("com.koendertjh.trophyassister", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("fentetor.valheim.epiclootaddons", BepInDependency.DependencyFlags.SoftDependency)]
@@ -68,7 +68,7 @@ namespace EvleNo
         internal static ConfigEntry<float> TrophyChanceMultiplier, TrophyGrowth, TrophyRareThreshold, TrophyRareGrowth, TrophyFlatBonus;
         internal static ConfigEntry<int> TrophyGuarantee, TrophyExtraKillsPerStar;
         internal static ConfigEntry<string> TrophyHidden;
-        // Must stay equal to the literal in the dimmer mod's soft dependency attribute. Awake uses
+        // The dimmer mod's id, also its soft dependency above. Awake uses
         // this id both to skip the settings import and to skip the dimmer patches.
         internal const string DimmerModId = "wheeze.valheim.dimmercombatparticleeffects";
         internal static ConfigEntry<bool> HideGlowing, HideEnchantEffects, HideLegendaryLooks, FasterChestLoading, ChestTrophies, ChestShardstones,
