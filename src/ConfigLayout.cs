@@ -146,18 +146,18 @@ internal static class ConfigLayout
             }
 
             // Everything written under an old name is also tidied away, so one setting doesn't show up twice.
-            int left = 0;
+            int tidied = 0;
             if (orphaned != null)
                 foreach (var definition in orphaned.Keys.ToList())
                     if (Sections.ContainsKey(definition.Section) || Keys.ContainsKey((definition.Section, definition.Key))
                         || definition.Section == "11 - Quality of life")
-                    { orphaned.Remove(definition); left++; }
+                    { orphaned.Remove(definition); tidied++; }
             // The file is saved only when something was carried or removed, so a file already in
             // the new layout is not rewritten.
-            if (carried > 0 || left > 0)
+            if (carried > 0 || tidied > 0)
             {
                 config.Save();
-                Plugin.Log.LogInfo($"Settings regrouped into 9 sections: {carried} values carried over to their new places, {left} old lines tidied away.");
+                Plugin.Log.LogInfo($"Settings regrouped into 9 sections: {carried} values carried over to their new places, {tidied} old lines tidied away.");
             }
         }
         catch (Exception error) { Plugin.Log.LogWarning($"Couldn't carry the old settings over to the new layout: {error.Message}"); }
