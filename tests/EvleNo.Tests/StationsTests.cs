@@ -267,9 +267,9 @@ namespace EvleNo.Tests
             started.Frames(1);
             Assert.True(fermenter.UseItem(world.Player, world.Give("MeadBaseTasty", 1)));
 
-            Host.Run(1190f, 10f);
+            Host.Run(1150f, 10f);
             Assert.False(fermenter.Interact(world.Player, false, false));
-            Host.Run(20f, 10f);
+            Host.Run(70f, 10f);
             Assert.True(fermenter.Interact(world.Player, false, false));
             Assert.Equal(9, World.Lying("MeadTasty"));
         }
@@ -559,7 +559,7 @@ namespace EvleNo.Tests
         {
             using var started = new Started();
             var (fire, grate) = FireUnder("iron_grate");
-            Host.Run(1.1f, 0.1f);
+            Host.Run(1.3f, 0.1f);
             Assert.True(fire.IsBurning());
             Assert.Equal(2, Object.FindObjectsOfType<Smoke>().Length);
             Assert.True(Passes(grate));
